@@ -226,4 +226,12 @@ namespace rmsql
         }
 
     }
+
+    // Status and console-level names the commands share (a level of 1 also prints to the console).
+    enum ErrorCode : uint { SUCCESS = 0 }
+    enum ReturnCode { OK = 0, ERR_OK = 0, ERR_RC = 1 }
+    enum Verbosity { DEBUG = 0, ERROR = 1, NOTIFY = 1 }
+    static class RmcliRetVal { public const uint SUCCESS = 0, FAILURE = 1; }
+    static class RmsCliConsts { public const uint SUCCESS = 0, CMD_ERROR = 1; }
+    static class LogLevel { public const int INFO = 1, DEBUG = 0; }
 }

@@ -18,6 +18,11 @@ namespace vcdbaPSlib
         static int MinNumFiles = 5;       // min number of log files
         #endregion //private members
 
+        // Write prints to the console when level >= 1: a level meant for the user is 1, one for the log only is 0.
+        public enum LogMsg { INFO = 0, BOLD = 1 }
+        public enum Level { Debug = 0, Verbose = 0, Normal = 1, Error = 1 }
+        public const int ERROR = 1, WARN = 1, HIGHLIGHT = 1, INFO = 0, DBG = 0;
+
         #region public members
         static int TraceHistory;             // minimum trace file to keep
         static int TraceLevel;               // level at which entries are logged

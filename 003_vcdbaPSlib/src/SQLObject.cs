@@ -9,7 +9,6 @@ using System.Xml;
 using System.IO;
 using Microsoft.Win32;
 using VcdbaUtils;
-using GenericDiff;
 
 namespace vcdbaPSlib
 {

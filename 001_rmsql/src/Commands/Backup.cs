@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using vcdbaPSlib;
 using Microsoft.Win32;
-using vcdbaPSlib.Exceptions;
 using rmsql.Helper;
 using System.Net;
 using System.Xml.XPath;
-using vcdbaUtilsWrapper;
 
 namespace rmsql.Commands
 {
@@ -83,7 +81,7 @@ namespace rmsql.Commands
             }
 
             // This resolves the cluster host name that is later passed to CreateVC.
-            RmsShared.ResolveClusterHost(virtualserver, out clusterHostName, out bIsCluster);
+            RmsShared.ResolveClusterHost(virtualserver, ref clusterHostName, ref bIsCluster);
             return 0;
         }
 
@@ -126,9 +124,9 @@ namespace rmsql.Commands
                 return ret;
 
             //create objects
-            RmsShared.CreateLocalObject(out lobj);
-            RmsShared.CreateSQLObject(targetserver, out sqlobj);
-            RmsShared.CreateRmSqlObject(targetserver, out rmsqlobj);
+            RmsShared.CreateLocalObject(ref lobj);
+            RmsShared.CreateSQLObject(targetserver, ref sqlobj);
+            RmsShared.CreateRmSqlObject(targetserver, ref rmsqlobj);
 
             Logger.Write(log, "<<Backup function called>>", Logger.INFO);
 
@@ -180,13 +178,13 @@ namespace rmsql.Commands
                     string msg = "";
                     // With -r the retention policy is applied before the new copy is created,
                     // using the local host name rather than the -ts target.
-                    ret = RmsShared.ApplyPolicy(virtualserver, instance, database, Dns.GetHostName().ToUpper(), out msg, out expireVC_result);
+                    ret = RmsShared.ApplyPolicy(virtualserver, instance, database, Dns.GetHostName().ToUpper(), ref msg, ref expireVC_result);
                     if (ret > 0)
                         return ret;
                 }
 
                 //virtual copy
-                ret = RmsShared.CreateVC(virtualserver, database, instance, clusterHostName, copyBackup, false, no_notify, out timestamp);
+                ret = RmsShared.CreateVC(virtualserver, database, instance, clusterHostName, copyBackup, false, no_notify, ref timestamp);
                 if (ret != 0)
                 {
                     Logger.Write(log, "Error during create Virtual Copy\n", Logger.WARN);
@@ -235,7 +233,7 @@ namespace rmsql.Commands
             skey.SetValue("backuphost", targetserver);
 
             //mount VC
-            ret = RmsShared.Mount(sqlobj, timestamp, virtualserver, targetserver, mountpoint, database, instance,RmsShared.DataFilePath, no_notify, out mount);
+            ret = RmsShared.Mount(sqlobj, timestamp, virtualserver, targetserver, mountpoint, database, instance,RmsShared.DataFilePath, no_notify, ref mount);
                 // On a mount failure backupcleanup is called with the timestamp and target, and
                 // the run stops before any notify script is written.
                 if (ret > 0)

@@ -120,7 +120,7 @@ namespace rmsql.Commands
 
             /* Check if server is (or used to be) part of a cluster. 
              * If so, we should create cluster objects instead of plain old machine objects */
-            RmsShared.ResolveClusterHost(virtualserver, out clusterHostName, out bIsCluster);
+            RmsShared.ResolveClusterHost(virtualserver, ref clusterHostName, ref bIsCluster);
 
             return rv;
         }
@@ -162,7 +162,7 @@ namespace rmsql.Commands
             {
                 return ret;
             }
-            RmsShared.CreateLocalObject(out local);
+            RmsShared.CreateLocalObject(ref local);
 
             // Check RC license for local machine
             if (DisasterRecovery)
@@ -178,7 +178,7 @@ namespace rmsql.Commands
 
 
             Logger.Write(log, "Server is:" + virtualserver + " Target is:" + clusterHostName, (int)Verbosity.DEBUG);
-            RmsShared.CreateSQLObject(clusterHostName, out sqlobj_Source);
+            RmsShared.CreateSQLObject(clusterHostName, ref sqlobj_Source);
             // An empty data path means the setting has never been stored for this host; it is set
             // once here, and failure stops the command.
             if (sqlobj_Source.getDataPath().Equals(""))
@@ -199,12 +199,12 @@ namespace rmsql.Commands
                     // Check the InServ level of the SQL server
                     string inservLevel = "";
                     // Without -rc this block does nothing and the socket catch cannot fire.
-                    if (!Helper.InServ.InserveLevelcheck(sqlobj_Source, out inservLevel))
+                    if (!Helper.InServ.InserveLevelcheck(sqlobj_Source, ref inservLevel))
                         return (uint)ReturnCode.ERR_RC;
 
                     RmsShared.CheckRemoteVersion(secondaryserver);
                     Logger.Write(log, "Server is:" + virtualserver + " Target is:" + secondaryserver, (int)Verbosity.DEBUG);
-                    RmsShared.CreateRCObject(secondaryserver, out remote);   // object to establish connection to remote server
+                    RmsShared.CreateRCObject(secondaryserver, ref remote);   // object to establish connection to remote server
                     string remoteDataPath = "";
                     remoteDataPath = remote.getDataPath();    // path to the remote data directory
                 }
@@ -295,7 +295,7 @@ namespace rmsql.Commands
             Logger.Write(log, "Checking Virtual Copy policy on server [" + localserver + "]...\n", (int)Verbosity.NOTIFY);
             // bRemoveBackup reports that the policy limit is exceeded. The oldest copy is then
             // removed locally after creation, or by the remote run through -r.
-            ret = RmsShared.ApplyPolicy(virtualserver, instance, database, localserver, out target, out bRemoveBackup);
+            ret = RmsShared.ApplyPolicy(virtualserver, instance, database, localserver, ref target, ref bRemoveBackup);
             if (ret != 0)
             {
                 sqlobj_Source.close();
@@ -305,7 +305,7 @@ namespace rmsql.Commands
             // The snapshot is created before any remote copy checks, so any failure from here on
             // must clean up the new timestamp.
             ret = RmsShared.CreateVC(virtualserver, database, instance, clusterHostName, copyBackup, DisasterRecovery,
-                                     no_notify, out timestamp);
+                                     no_notify, ref timestamp);
             
             
             if (ret == 0)
@@ -332,7 +332,7 @@ namespace rmsql.Commands
                     Logger.Write(log, "Validating Remote Copy configuration...\n", (int)Verbosity.NOTIFY);
 
                     // Check the Remote copy group containing the base volumes
-                    if (XmlRepository.getbaseVVsROsRWs(snapshotinfo, out base_vv, out ro, out rw,
+                    if (XmlRepository.getbaseVVsROsRWs(snapshotinfo, ref base_vv, ref ro, ref rw,
                         RmsShared.log) == (int)ReturnCode.OK)
                     {
                         // The group is found from the first base volume only;
@@ -340,7 +340,7 @@ namespace rmsql.Commands
                         // to it.
                         if (base_vv[0] != null)
                         {
-                            if (localrcutil.SearchRCGroupNameByVVMember((string)base_vv[0], 0, out RC_groupName) == true)
+                            if (localrcutil.SearchRCGroupNameByVVMember((string)base_vv[0], 0, ref RC_groupName) == true)
                             {
                                 Logger.Write(log, "RCgroup found as " + RC_groupName, (int)Verbosity.DEBUG);
 
@@ -425,7 +425,7 @@ namespace rmsql.Commands
                             }
                         }
 
-                        RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), out rmsql_Source);
+                        RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmsql_Source);
 
                         // The repository is updated after the sync succeeds and before the XML
                         // files are moved, so the files reflect the synced state.

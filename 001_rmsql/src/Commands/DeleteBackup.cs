@@ -61,7 +61,7 @@ namespace rmsql.Commands
 
             // The delete always goes through the local host's agent, whatever server -s names; -s
             // only selects the repository entry.
-            RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), out rmsqlObjRemote);
+            RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmsqlObjRemote);
 
             Logger.Write(log, "\nDeleting Backup for Virtual Copy [" + timestamp + "]...\n", 1);
             // With no -d, database stays empty, and the instance defaults to "(local)" when -i is

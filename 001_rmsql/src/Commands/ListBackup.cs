@@ -11,7 +11,6 @@ using vcdbaPSlib;
 using System.Xml.XPath;
 using rmsql.Helper;
 using System.Collections.Generic;
-using rmsql.SqlDB;
 
 namespace rmsql.Commands
 {

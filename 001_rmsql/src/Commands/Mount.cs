@@ -102,9 +102,9 @@ namespace rmsql.Commands
             }
 
             Logger.Write(log, "<<Mount function called>>",(int)Verbosity.DEBUG);
-            RmsShared.CreateLocalObject(out local);
+            RmsShared.CreateLocalObject(ref local);
             
-            RmsShared.CreateSQLObject(targetserver, out sqlobj_Target);
+            RmsShared.CreateSQLObject(targetserver, ref sqlobj_Target);
 
             if (!RmsShared.PreRunCheck(local, targetserver, virtualserver, instance, database, verbose) ||
                 !Helper.InServ.Inservecheck(sqlobj_Target, local))
@@ -124,7 +124,7 @@ namespace rmsql.Commands
             // mountResult is ignored; the command returns only ret. An empty mountpoint is passed
             // as is when -m is not given.
             ret = RmsShared.Mount(sqlobj_Target, timestamp, virtualserver, targetserver, mountpoint,
-                database, instance, RmsShared.DataFilePath, no_notify, out mountResult);
+                database, instance, RmsShared.DataFilePath, no_notify, ref mountResult);
 
             sqlobj_Target.close();
             return ret;

@@ -8,7 +8,7 @@ using System.Threading;
 using vcdbaPSlib;
 using RcUtilWrap;
 using VcdbaUtils;
-using RMSql;
+using rmsql;
 
 namespace rmsql.Commands
 {

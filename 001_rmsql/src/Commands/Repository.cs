@@ -57,11 +57,11 @@ namespace rmsql.Commands
             uint l_ret = 0;
             string repPath = "",errMsg="";
 
-            RmsShared.CreateRmSqlObject(Dns.GetHostName().ToUpper(), out rmsqlObjRemote);
+            RmsShared.CreateRmSqlObject(Dns.GetHostName().ToUpper(), ref rmsqlObjRemote);
 
             //Display repository details
 
-            l_ret = rmsqlObjRemote.GetRepositoryPath("", "", "", out repPath);
+            l_ret = rmsqlObjRemote.GetRepositoryPath("", "", "", ref repPath);
             if (l_ret == 0)
             {
                 Logger.Write(log, "\nRepository of Recovery Manager for SQL is located at: \n", 1);
@@ -84,7 +84,7 @@ namespace rmsql.Commands
                     Directory.CreateDirectory(alterLocation);
                 }
 
-                l_ret = rmsqlObjRemote.MoveRepository("", "", "", alterLocation, retainOrignal, out errMsg);
+                l_ret = rmsqlObjRemote.MoveRepository("", "", "", alterLocation, retainOrignal);
                 if (l_ret != 0)
                 {
                     Logger.Write(log, "Error while copying repository\n", 1);

@@ -87,7 +87,7 @@ namespace rmsql.Commands
                 if (nbubkupserver.Equals(""))
                 {
 
-                    RmsShared.ResolveClusterHost(virtualserver, out targetserver,out bIsCluster);
+                    RmsShared.ResolveClusterHost(virtualserver, ref targetserver,ref bIsCluster);
                 }
                 else
                 {
@@ -149,10 +149,10 @@ namespace rmsql.Commands
             if (l_ret != 0)
                 return l_ret;
 
-            RmsShared.CreateLocalObject(out localObj);
-            RmsShared.CreateSQLObject(targetserver, out SQLObj);
-            RmsShared.CreateRmSqlObject(targetserver, out rmsqlObjRemote);
-            RmsShared.CreateRmSqlObject(Dns.GetHostName().ToUpper(), out rmsqlObjLocal);
+            RmsShared.CreateLocalObject(ref localObj);
+            RmsShared.CreateSQLObject(targetserver, ref SQLObj);
+            RmsShared.CreateRmSqlObject(targetserver, ref rmsqlObjRemote);
+            RmsShared.CreateRmSqlObject(Dns.GetHostName().ToUpper(), ref rmsqlObjLocal);
 
             //For Flat File and Volume restore
             //we need to bring the database offline since we need to
@@ -275,7 +275,7 @@ namespace rmsql.Commands
                 Logger.Write(log, "Syncing Volumes. Please wait...\n\n", 1);
                 // The remote object is created again just before Restore. The earlier instance was
                 // used only for the service check.
-                RmsShared.CreateRmSqlObject(targetserver, out rmsqlObjRemote);
+                RmsShared.CreateRmSqlObject(targetserver, ref rmsqlObjRemote);
                 l_ret = rmsqlObjRemote.Restore(virtualserver,
                     instance,
                     database,
@@ -346,7 +346,7 @@ namespace rmsql.Commands
                 // restore fails.
                 RmsShared.CopyWriterXml(timestamp, virtualserver, SQLObj);
 
-                RmsShared.CreateRmSqlObject(targetserver, out rmsqlObjRemote);
+                RmsShared.CreateRmSqlObject(targetserver, ref rmsqlObjRemote);
                 l_ret = rmsqlObjRemote.Restore(virtualserver,
                     instance,
                     database,
@@ -446,7 +446,7 @@ namespace rmsql.Commands
             string out_log, out_log_remote;
             
              
-            RmsShared.CreateRmSqlObject(targetserver, out rmsqlObjRemote);
+            RmsShared.CreateRmSqlObject(targetserver, ref rmsqlObjRemote);
 
             Logger.Write(log, "Restoring from Media\n", 0);
             Logger.Write(log, "Restoring [" + timestamp + "] from backup\n", 1);

@@ -6,9 +6,8 @@ using System.Net;
 using vcdbaPSlib;
 using VcdbaUtils;
 using RcUtilWrap;
-using RecoveryManager.Utilities;
 
-using RMSql;
+using rmsql;
 
 namespace rmsql.Commands
 {

@@ -25,6 +25,7 @@ namespace rmsql.Helper
 {
     class RmsShared
     {
+        public const uint OK = 0, NOT_OK = 1;
         public static int exitcode = -1;
         public static string rcrepository = "RCSQLServerRepository.xml";
         public static string NBUrepository = "SQLNBUBackupRepository.xml";
