@@ -22,14 +22,6 @@ namespace RM.Sql
 
         public void Dispose() { }
 
-        public uint CreateVirtualCopy(bool disaster, bool copyBackup, ref string timestamp) { throw new NotImplementedException(); }
-        public uint MountVirtualCopy(string host, string timestamp, string mountPoint, bool readWrite) { throw new NotImplementedException(); }
-        public uint UnmountVirtualCopy(string host, string timestamp) { throw new NotImplementedException(); }
-        public uint RemoveVirtualCopy(string timestamp, bool no_notify) { throw new NotImplementedException(); }
-        public uint CleanVirtualCopy(string timestamp) { throw new NotImplementedException(); }
-        public uint Restore(string timestamp, string alterLocation, string backupServer, bool isClustered, bool snap) { throw new NotImplementedException(); }
-        public uint CreateBackup(string timestamp, string policy, string schedule, string master) { throw new NotImplementedException(); }
-        public uint DeleteBackup(string timestamp) { throw new NotImplementedException(); }
         public uint ListBackup(string timestamp) { throw new NotImplementedException(); }
         public uint PostBackup(string timestamp, string backupStatus) { throw new NotImplementedException(); }
         public uint SetVirtualCopyPolicy(uint numDatabaseVCs, uint numInstanceVCs, bool removeVC) { throw new NotImplementedException(); }
