@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using Microsoft.Win32;
@@ -270,20 +271,473 @@ namespace RM.Sql
             return Path.Combine(_installPath, "Mount", ServerName + "_" + timestamp);
         }
 
-        public uint ListBackup(string timestamp) { throw new NotImplementedException(); }
-        public uint PostBackup(string timestamp, string backupStatus) { throw new NotImplementedException(); }
-        public uint SetVirtualCopyPolicy(uint numDatabaseVCs, uint numInstanceVCs, bool removeVC) { throw new NotImplementedException(); }
-        public uint QueryVirtualCopyPolicy(ref uint numDatabaseVCs, ref uint numInstanceVCs, ref bool removeVC) { throw new NotImplementedException(); }
-        public uint Repository(string alterLocation, bool retainOriginal) { throw new NotImplementedException(); }
-        public uint GetRepositoryPath(ref string repositoryPath) { throw new NotImplementedException(); }
-        public uint MoveRepository(string alterLocation, bool retainOriginal) { throw new NotImplementedException(); }
-        public uint MigrateRepository() { throw new NotImplementedException(); }
-        public uint AnalyzeRepository(ref ArrayList notOnInServ, ref ArrayList notInRepository) { throw new NotImplementedException(); }
-        public uint UpdateCreate(string timestamp, string rcgroup, bool no_notify) { throw new NotImplementedException(); }
-        public uint UpdateClean(string timestamp, bool no_notify) { throw new NotImplementedException(); }
-        public uint UpdateBackup(string timestamp, string master, string policy, bool no_notify) { throw new NotImplementedException(); }
-        public uint UpdateMountUnmount(string timestamp, string host, string mountBase, bool unmount, bool no_notify) { throw new NotImplementedException(); }
-        public uint CheckServiceState(string serviceName) { throw new NotImplementedException(); }
+        //
+        // Virtual copy records (design §7 items 2-4)
+        //
+
+        /// <summary>
+        /// Adds the Snapshot record of timestamp: one RCvv/RCsnapshotvv pair a volume, from the reserve
+        /// snapshot info, or with rcgroup from the array: each secondary vv of the group paired with
+        /// its snapshot named ..._ro_&lt;ts&gt; (the ones remoterun makes).
+        /// </summary>
+        public uint UpdateCreate(string timestamp, string rcgroup, bool no_notify)
+        {
+            XmlDocument doc;
+            if (!IsTimestamp(timestamp))
+            {
+                Log("UpdateCreate: not a timestamp: " + timestamp);
+                return 1;
+            }
+            if (FindSnapshot(timestamp, out doc) != null)
+            {
+                Log("UpdateCreate: [" + timestamp + "] is already recorded");
+                return 1;
+            }
+            List<string[]> volumes = new List<string[]>();
+            if (String.IsNullOrEmpty(rcgroup))
+            {
+                string info = ReserveSnapshotInfo(timestamp);
+                if (!File.Exists(info))
+                {
+                    Log("UpdateCreate: no snapshot info " + info);
+                    return 1;
+                }
+                volumes = SnapshotInfoVolumes(info);
+            }
+            else
+            {
+                List<string> secondaries;
+                Dictionary<string, string> parents;
+                if (RemoteCopySecondaries(rcgroup, out secondaries) != 0 || ArrayVolumes(out parents) != 0)
+                    return 1;
+                foreach (KeyValuePair<string, string> vv in parents)
+                    if (secondaries.Contains(vv.Value) && vv.Key.EndsWith("_ro_" + timestamp))
+                        volumes.Add(new string[] { vv.Value, vv.Key });
+            }
+            if (volumes.Count == 0)
+            {
+                Log("UpdateCreate: no volumes for [" + timestamp + "]");
+                return 1;
+            }
+            XmlElement snapshot = AddElement(RecordOwner(doc, true, false).SelectSingleNode("Snapshots"), "Snapshot", null);
+            AddElement(snapshot, "VCTimestamp", timestamp);
+            foreach (string[] v in volumes)
+            {
+                AddElement(snapshot, "RCvv", v[0]);
+                AddElement(snapshot, "RCsnapshotvv", v[1]);
+            }
+            SaveRepository(doc, false);
+            Log("UpdateCreate: recorded [" + timestamp + "] with " + volumes.Count + " volume(s)");
+            RaiseEvent("VirtualCopyCreated " + timestamp, no_notify);
+            return 0;
+        }
+
+        /// <summary>The secondary vvs of a Remote Copy group, from showrcopy.</summary>
+        uint RemoteCopySecondaries(string rcgroup, out List<string> secondaries)
+        {
+            secondaries = new List<string>();
+            string output;
+            uint rc = ArrayCommand("showrcopy", out output);
+            if (rc != 0)
+                return rc;
+            bool inGroup = false;
+            foreach (string line in output.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] t = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                // A group line starts in the first column; its pairs are indented.
+                if (!Char.IsWhiteSpace(line[0]))
+                    inGroup = t.Length > 0 && t[0] == rcgroup;
+                else if (inGroup && t.Length >= 2)
+                    secondaries.Add(t[1]);
+            }
+            if (secondaries.Count == 0)
+            {
+                Log("Remote Copy group [" + rcgroup + "] not found or empty");
+                return 1;
+            }
+            return 0;
+        }
+
+        /// <summary>Drops the record of timestamp; an error when there is none.</summary>
+        public uint UpdateClean(string timestamp, bool no_notify)
+        {
+            XmlDocument doc;
+            XmlElement snapshot = FindSnapshot(timestamp, out doc);
+            if (snapshot == null)
+            {
+                Log("UpdateClean: no record for [" + timestamp + "]");
+                return 1;
+            }
+            snapshot.ParentNode.RemoveChild(snapshot);
+            SaveRepository(doc, false);
+            Log("UpdateClean: removed [" + timestamp + "]");
+            RaiseEvent("VirtualCopyRemoved " + timestamp, no_notify);
+            return 0;
+        }
+
+        /// <summary>
+        /// Mount: an Exposure (text host, MountPoint the mount base or the default folder) per volume,
+        /// after the volumes and before any Ownership. Unmount: drops host's Exposures (error when none).
+        /// </summary>
+        public uint UpdateMountUnmount(string timestamp, string host, string mountBase, bool unmount, bool no_notify)
+        {
+            XmlDocument doc;
+            XmlElement snapshot = FindSnapshot(timestamp, out doc);
+            if (snapshot == null || String.IsNullOrEmpty(host))
+            {
+                Log("UpdateMountUnmount: no record for [" + timestamp + "] or no host");
+                return 1;
+            }
+            int dropped = 0;
+            foreach (XmlNode e in new List<XmlNode>(snapshot.SelectNodes("Exposure").Cast<XmlNode>()))
+            {
+                if (String.Compare(e.InnerText, host, true) == 0)
+                {
+                    snapshot.RemoveChild(e);
+                    dropped++;
+                }
+            }
+            if (unmount && dropped == 0)
+            {
+                Log("UpdateMountUnmount: [" + timestamp + "] is not mounted on " + host);
+                return 1;
+            }
+            if (!unmount)
+            {
+                XmlNode after = snapshot.SelectSingleNode("(VCTimestamp|RCvv|RCsnapshotvv|Exposure)[last()]");
+                string mountPoint = String.IsNullOrEmpty(mountBase) ? DefaultMountPoint(timestamp) : mountBase;
+                foreach (XmlNode vv in snapshot.SelectNodes("RCsnapshotvv"))
+                {
+                    XmlElement exposure = doc.CreateElement("Exposure");
+                    exposure.SetAttribute("MountPoint", mountPoint);
+                    exposure.InnerText = host;
+                    after = snapshot.InsertAfter(exposure, after);
+                }
+            }
+            SaveRepository(doc, false);
+            Log("UpdateMountUnmount: [" + timestamp + "] " + (unmount ? "unmounted from " : "mounted on ") + host);
+            RaiseEvent((unmount ? "VirtualCopyUnmounted " : "VirtualCopyMounted ") + timestamp, no_notify);
+            return 0;
+        }
+
+        //
+        // Backup records (design §7 item 9)
+        //
+
+        /// <summary>The NetBackup records (one Snapshots element a backup) of timestamp, all when "".</summary>
+        static List<XmlElement> BackupRecords(XmlDocument doc, string timestamp)
+        {
+            List<XmlElement> records = new List<XmlElement>();
+            foreach (XmlNode ts in doc.GetElementsByTagName("VCTimestamp"))
+                if (timestamp.Equals("") || ts.InnerText.Equals(timestamp))
+                    records.Add((XmlElement)ts.ParentNode);
+            return records;
+        }
+
+        /// <summary>
+        /// Adds the backup record of timestamp under this instance or database: VCTimestamp,
+        /// BackupKeyword, BackupTimestamp (now), Master, then an IncludePath per line of the include
+        /// list that Backup copies to &lt;DataFilePath&gt;S_&lt;instance&gt;_&lt;database&gt;_includes. A record of
+        /// the same timestamp there is replaced.
+        /// </summary>
+        public uint UpdateBackup(string timestamp, string master, string policy, bool no_notify)
+        {
+            if (!IsTimestamp(timestamp) || String.IsNullOrEmpty(master))
+            {
+                Log("UpdateBackup: bad timestamp [" + timestamp + "] or no master");
+                return 1;
+            }
+            XmlDocument doc = LoadRepository(true);
+            XmlElement owner = RecordOwner(doc, true, true);
+            foreach (XmlElement old in BackupRecords(doc, timestamp))
+                if (old.ParentNode == owner)
+                    owner.RemoveChild(old);
+            XmlElement record = AddElement(owner, "Snapshots", null);
+            AddElement(record, "VCTimestamp", timestamp);
+            AddElement(record, "BackupKeyword", BackupKeyword(timestamp));
+            AddElement(record, "BackupTimestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            AddElement(record, "Master", master);
+            string includes = _dataPath + ServerName + "_" + _instance + "_" + _database + "_includes";
+            if (File.Exists(includes))
+            {
+                foreach (string line in File.ReadAllLines(includes))
+                    if (line.Trim().Length > 0)
+                        AddElement(record, "IncludePath", null).SetAttribute("Dir", line.Trim());
+            }
+            else
+            {
+                Log("UpdateBackup: no include list at " + includes);
+            }
+            SaveRepository(doc, true);
+            Log("UpdateBackup: recorded backup of [" + timestamp + "] on master " + master + ", policy " + policy);
+            RaiseEvent("BackupRecorded " + timestamp, no_notify);
+            return 0;
+        }
+
+        /// <summary>Logs the backup records of timestamp (all when ""); an error when there are none.</summary>
+        public uint ListBackup(string timestamp)
+        {
+            if (!File.Exists(RepositoryFile(true)))
+            {
+                Log("ListBackup: no backup repository");
+                return 1;
+            }
+            List<XmlElement> records = BackupRecords(LoadRepository(true), timestamp ?? "");
+            foreach (XmlElement r in records)
+            {
+                StringBuilder line = new StringBuilder("ListBackup: " + r.ParentNode.FirstChild.InnerText);
+                foreach (XmlNode c in r.ChildNodes)
+                    line.Append(" " + c.Name + "=" + (c.Attributes["Dir"] != null ? c.Attributes["Dir"].Value : c.InnerText));
+                Log(line.ToString());
+            }
+            if (records.Count == 0)
+                Log("ListBackup: no backup of [" + timestamp + "]");
+            return records.Count == 0 ? 1u : 0u;
+        }
+
+        /// <summary>
+        /// End of a backup run: the status into its progress log, the notify scripts removed from
+        /// &lt;DataFilePath&gt;S, and when the status is not 0 the run's backup record dropped.
+        /// </summary>
+        public uint PostBackup(string timestamp, string backupStatus)
+        {
+            string progress = ProgressLog(timestamp);
+            Directory.CreateDirectory(Path.GetDirectoryName(progress));
+            File.AppendAllText(progress, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " Backup of [" + timestamp + "] ended with status " + backupStatus + Environment.NewLine);
+            foreach (string script in new string[] { "bpstart_notify.bat", "bpend_notify.bat" })
+                File.Delete(Path.Combine(ServerFolder, script));
+            if (backupStatus != "0" && File.Exists(RepositoryFile(true)))
+            {
+                XmlDocument doc = LoadRepository(true);
+                XmlElement owner = RecordOwner(doc, false, true);
+                foreach (XmlElement r in BackupRecords(doc, timestamp))
+                    if (r.ParentNode == owner)
+                        owner.RemoveChild(r);
+                SaveRepository(doc, true);
+                Log("PostBackup: failed run, record of [" + timestamp + "] dropped");
+            }
+            return 0;
+        }
+
+        //
+        // Policy (design §7 item 10): <DataFilePath>S\S_<INSTANCE>_Policy.xml and ..._Policy.INST.xml
+        //
+
+        string PolicyFile(bool instanceLevel)
+        {
+            return Path.Combine(ServerFolder, ServerName + "_" + _instance.ToUpper() + (instanceLevel ? "_Policy.INST.xml" : "_Policy.xml"));
+        }
+
+        public uint SetVirtualCopyPolicy(uint numDatabaseVCs, uint numInstanceVCs, bool removeVC)
+        {
+            if (numDatabaseVCs + numInstanceVCs > 500)
+            {
+                Log("SetVirtualCopyPolicy: " + numDatabaseVCs + " + " + numInstanceVCs + " exceeds 500");
+                return 1;
+            }
+            Directory.CreateDirectory(ServerFolder);
+            WritePolicy(PolicyFile(false), numDatabaseVCs, removeVC);
+            WritePolicy(PolicyFile(true), numInstanceVCs, removeVC);
+            Log("SetVirtualCopyPolicy: database " + numDatabaseVCs + ", instance " + numInstanceVCs + ", remove oldest " + removeVC);
+            return 0;
+        }
+
+        static void WritePolicy(string file, uint number, bool removeVC)
+        {
+            XmlDocument doc = new XmlDocument();
+            XmlElement root = (XmlElement)AddElement(doc, "CVcdbaPolicyData", null);
+            AddElement(root, "NumberOfVCs", number.ToString());
+            AddElement(root, "RemoveOldestVC", removeVC ? "true" : "false");
+            doc.Save(file);
+        }
+
+        /// <summary>The two limits and the remove flag; an absent file means 10 and false.</summary>
+        public uint QueryVirtualCopyPolicy(ref uint numDatabaseVCs, ref uint numInstanceVCs, ref bool removeVC)
+        {
+            try
+            {
+                bool dbRemove = false, instRemove = false;
+                bool dbFile = ReadPolicy(PolicyFile(false), out numDatabaseVCs, out dbRemove);
+                ReadPolicy(PolicyFile(true), out numInstanceVCs, out instRemove);
+                removeVC = dbFile ? dbRemove : instRemove;
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Log("QueryVirtualCopyPolicy: " + e.Message);
+                return 1;
+            }
+        }
+
+        static bool ReadPolicy(string file, out uint number, out bool removeVC)
+        {
+            number = 10;
+            removeVC = false;
+            if (!File.Exists(file))
+                return false;
+            XmlDocument doc = new XmlDocument();
+            doc.Load(file);
+            XmlNode first = doc.SelectSingleNode("//CVcdbaPolicyData").FirstChild;
+            number = UInt32.Parse(first.InnerText);
+            removeVC = Boolean.Parse(first.NextSibling.InnerText);
+            return true;
+        }
+
+        //
+        // Repository location (design §7 items 11, 13)
+        //
+
+        public uint GetRepositoryPath(ref string repositoryPath)
+        {
+            repositoryPath = _dataPath;
+            return _dataPath.Equals("") ? 1u : 0u;
+        }
+
+        public uint Repository(string alterLocation, bool retainOriginal)
+        {
+            return MoveRepository(alterLocation, retainOriginal);
+        }
+
+        /// <summary>
+        /// Copies the whole repository (DataFilePath) to alterLocation (an absolute folder, neither
+        /// inside it nor holding it), points DataFilePath there and deletes the old unless retained.
+        /// </summary>
+        public uint MoveRepository(string alterLocation, bool retainOriginal)
+        {
+            // A Windows-style \path is taken as /path here (the console reads /word as a flag).
+            char sep = Path.DirectorySeparatorChar;
+            alterLocation = (alterLocation ?? "").Replace('\\', sep);
+            if (!Path.IsPathRooted(alterLocation) || _dataPath.Equals(""))
+            {
+                Log("MoveRepository: not an absolute folder: " + alterLocation);
+                return 1;
+            }
+            string from = Path.GetFullPath(_dataPath).TrimEnd('/', '\\') + sep;
+            string to = Path.GetFullPath(alterLocation).TrimEnd('/', '\\') + sep;
+            if (to.StartsWith(from) || from.StartsWith(to))
+            {
+                Log("MoveRepository: " + to + " and " + from + " overlap");
+                return 1;
+            }
+            try
+            {
+                CopyFolder(from, to);
+                SetSetting("DataFilePath", to);
+                if (!retainOriginal)
+                    Directory.Delete(from, true);
+            }
+            catch (Exception e)
+            {
+                Log("MoveRepository: " + e.Message);
+                return 1;
+            }
+            Log("MoveRepository: " + from + " -> " + to + (retainOriginal ? " (original kept)" : ""));
+            return 0;
+        }
+
+        static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            if (!Directory.Exists(from))
+                return;
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            foreach (string dir in Directory.GetDirectories(from))
+                CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        /// <summary>
+        /// Moves the files of the older flat layout, &lt;DataFilePath&gt;S_….xml, into &lt;DataFilePath&gt;S\
+        /// (only this server's when one is named). A file already there is left in place: an error.
+        /// </summary>
+        public uint MigrateRepository()
+        {
+            uint ret = 0;
+            int moved = 0;
+            if (!Directory.Exists(_dataPath))
+                return 1;
+            foreach (string file in Directory.GetFiles(_dataPath, "*_*.xml"))
+            {
+                string name = Path.GetFileName(file);
+                string server = name.Substring(0, name.IndexOf('_')).ToUpper();
+                if (!ServerName.Equals("") && !server.Equals(ServerName))
+                    continue;
+                string target = Path.Combine(_dataPath, server, server + name.Substring(server.Length));
+                if (File.Exists(target))
+                {
+                    Log("MigrateRepository: " + target + " exists, " + file + " left in place");
+                    ret = 1;
+                    continue;
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Move(file, target);
+                Log("MigrateRepository: " + file + " -> " + target);
+                moved++;
+            }
+            Log("MigrateRepository: " + moved + " file(s) moved");
+            return ret;
+        }
+
+        //
+        // Analyze (design §7 item 12)
+        //
+
+        /// <summary>
+        /// notOnInServ: the snapshot vvs of the records that the array lacks. notInRepository: the
+        /// array's ..._ro_&lt;ts&gt; snapshots of this server's vvs (those of its records and those
+        /// exported to this host) that no record names. Each null when empty.
+        /// </summary>
+        public uint AnalyzeRepository(ref ArrayList notOnInServ, ref ArrayList notInRepository)
+        {
+            Dictionary<string, string> parents;
+            string exports;
+            if (ArrayVolumes(out parents) != 0 || ArrayCommand("showvlun", out exports) != 0)
+                return 1;
+            XmlDocument doc = LoadRepository(false);
+            List<string> recorded = new List<string>(), serverVVs = new List<string>();
+            foreach (XmlNode n in doc.SelectNodes("//Snapshot/RCsnapshotvv"))
+                recorded.Add(n.InnerText);
+            foreach (XmlNode n in doc.SelectNodes("//Snapshot/RCvv"))
+                serverVVs.Add(n.InnerText);
+            foreach (string line in exports.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                serverVVs.Add(line.Trim().Split(' ', '\t')[0]);
+
+            ArrayList missing = new ArrayList(), unknown = new ArrayList();
+            foreach (string vv in recorded)
+                if (!parents.ContainsKey(vv) && !missing.Contains(vv))
+                    missing.Add(vv);
+            foreach (KeyValuePair<string, string> vv in parents)
+            {
+                int at = vv.Key.LastIndexOf("_ro_");
+                if (at > 0 && IsTimestamp(vv.Key.Substring(at + 4)) && serverVVs.Contains(vv.Value) && !recorded.Contains(vv.Key))
+                    unknown.Add(vv.Key);
+            }
+            notOnInServ = missing.Count == 0 ? null : missing;
+            notInRepository = unknown.Count == 0 ? null : unknown;
+            Log("AnalyzeRepository: " + missing.Count + " not on the array, " + unknown.Count + " not in the repository");
+            return 0;
+        }
+
+        //
+        // Service state (design §7 item 15)
+        //
+
+        /// <summary>0 when &lt;InstallPath&gt;&lt;name&gt;.lock names a live process, else 1.</summary>
+        public uint CheckServiceState(string serviceName)
+        {
+            string lockFile = _installPath + serviceName + ".lock";
+            try
+            {
+                int pid = Int32.Parse(File.ReadAllText(lockFile).Trim());
+                using (Process p = Process.GetProcessById(pid))
+                    return p.HasExited ? 1u : 0u;
+            }
+            catch (Exception)
+            {
+                Log("CheckServiceState: " + serviceName + " is not running (" + lockFile + ")");
+                return 1;
+            }
+        }
 
         /// <summary>Appends the event line: time, event, server, instance, database (tab-separated).</summary>
         public uint NotifyJavaGUI(string eventName)

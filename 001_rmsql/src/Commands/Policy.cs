@@ -100,8 +100,8 @@ namespace rmsql.Commands
 				
 				// Query mode fails early when neither the instance policy file nor the database
 				// policy file exists under DataFilePath\<server>\.
-				inst_policy_xml_file = datafilePath + virtualserver + "\\"+ virtualserver + "_" + instance + "_Policy.INST.xml";
-				policy_xml_file = datafilePath + virtualserver + "\\"+ virtualserver + "_" + instance + "_Policy.xml";
+				inst_policy_xml_file = datafilePath + virtualserver + "\\"+ virtualserver + "_" + instance.ToUpper() + "_Policy.INST.xml";
+				policy_xml_file = datafilePath + virtualserver + "\\"+ virtualserver + "_" + instance.ToUpper() + "_Policy.xml";
 					
 				if( System.IO.File.Exists(inst_policy_xml_file)==false && 
 					System.IO.File.Exists(policy_xml_file)==false )
