@@ -75,7 +75,7 @@ namespace vcdbaPSlib
             string sBaseRmPath = (String)Registry.GetValue(RegKeyPath, "InstallPath", null);
             sBaseRmPath = sBaseRmPath.Remove(sBaseRmPath.Length - 4);
             string sLogDirPath = sBaseRmPath + @"goodies\temp\";
-            string arguments = "/path=\"" + sLogDirPath + "\"";
+            string arguments = "/path=\"" + sLogDirPath.TrimEnd('\\') + "\""; // no \" before the closing quote: it escapes it
             if (Directory.Exists(sLogDirPath))
             {
                 Directory.Delete(sLogDirPath, true);
