@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Xml;
+using Microsoft.Win32;
+using rmsql.Helper;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The SQL Server and cluster stand-ins as the console's own helpers meet them. ValidateServer
+    /// stops under Mono (design §2), so the tests call the helpers that follow it.
+    /// </summary>
+    public class SqlServerStandInTests
+    {
+        static readonly string Log = TestEnv.LogPath + "rmsql.log";
+
+        static string DataRoot
+        {
+            get { return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot"); }
+        }
+
+        [Fact]
+        public void ListHostNamesEveryInstance()
+        {
+            string inst = DataRoot + "INST1";
+            Directory.CreateDirectory(inst);
+            try
+            {
+                string output;
+                Assert.Equal(0u, TestEnv.Run(out output, "listhost"));
+                Assert.Contains("<<" + TestEnv.Host + ">>", output);
+                Assert.Contains("<<" + TestEnv.Host + "\\INST1>>", output);
+                Assert.Contains("2 SQL servers found.", output);
+            }
+            finally
+            {
+                Directory.Delete(inst, true);
+            }
+        }
+
+        [Fact]
+        public void GenerateSQLTreeWritesEachInstanceAndKeepsTheOthers()
+        {
+            string ts = TestEnv.NewTimestamp();
+            string inst = "TREE" + ts, dir = TestEnv.DataPath + "SqlTree_" + ts + "/", file = dir + "SQLServerInfo.xml";
+            string dbFolder = DataRoot + inst + "/db1";
+            Directory.CreateDirectory(dbFolder);
+            File.WriteAllBytes(dbFolder + "/db1.mdf", new byte[1048576]);
+            File.WriteAllBytes(dbFolder + "/db1_log.ldf", new byte[524288]);
+            Directory.CreateDirectory(dir);
+            // The file as SMOGenerateSQLTree first lays it out, with the user named in its header:
+            // Mono lacks the WindowsIdentity.User that the method's own header asks for (§2).
+            XmlDocument doc = new XmlDocument();
+            doc.AppendChild(doc.CreateProcessingInstruction("xml", "version='1.0' encoding='UTF-8'"));
+            doc.AppendChild(doc.CreateElement("SQLServerInfo"));
+            doc.DocumentElement.AppendChild(doc.CreateComment("SQL Server Info file created by RMSQL"));
+            doc.DocumentElement.AppendChild(Smo.CreateOutputFileHeader(Log, doc, "4.0.0", "", Environment.UserName, ""));
+            doc.DocumentElement.AppendChild(doc.CreateElement("Servers"));
+            doc.Save(file);
+            try
+            {
+                Assert.True(Smo.SMOGenerateSQLTree(Log, TestEnv.Host, "(local)", false, dir, "", ""));
+                Assert.True(Smo.SMOGenerateSQLTree(Log, TestEnv.Host, inst, false, dir, "", ""));
+
+                doc.Load(file);
+                string server = "//Servers/Server[Name='" + TestEnv.Host + "']/Instances/Instance";
+                XmlNodeList local = doc.SelectNodes(server + "[Name='(local)']/Databases/Database");
+                Assert.Equal(Directory.GetDirectories(DataRoot + "MSSQLSERVER").Length, local.Count);
+                XmlNode master = doc.SelectSingleNode(server + "[Name='(local)']/Databases/Database[Name='master']");
+                Assert.Equal("True", master["IsSystemObject"].InnerText);
+                Assert.Equal(DataRoot + "MSSQLSERVER/master", master["PrimaryFilePath"].InnerText);
+
+                XmlNodeList own = doc.SelectNodes(server + "[Name='" + inst + "']/Databases/Database");
+                Assert.Equal(1, own.Count);
+                XmlElement db1 = (XmlElement)own[0];
+                Assert.Equal(new[] { "db1", "1.5", "False", dbFolder, Environment.UserName, "Normal" },
+                    Array.ConvertAll(new[] { "Name", "Size", "IsSystemObject", "PrimaryFilePath", "Owner", "Status" }, n => db1[n].InnerText));
+            }
+            finally
+            {
+                Directory.Delete(DataRoot + inst, true);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ValidateSqlConfigFindsADatabaseNamedInAnotherCase()
+        {
+            Assert.Equal(RmsShared.OK, Smo.ValidateSqlConfig(TestEnv.Host.ToLower(), "", "MASTER", Log));
+        }
+
+        [Fact]
+        public void ValidateSqlConfigRejectsAnUnknownDatabase()
+        {
+            Assert.Equal(RmsShared.NOT_OK, Smo.ValidateSqlConfig(TestEnv.Host, "", "nosuchdb", Log));
+        }
+
+        [Fact]
+        public void ValidateSqlConfigRejectsAnotherServer()
+        {
+            Assert.Equal(RmsShared.NOT_OK, Smo.ValidateSqlConfig("NOT" + TestEnv.Host, "", "master", Log));
+        }
+
+        [Fact]
+        public void SqlAccessCheckPassesForTheAdministrator()
+        {
+            Assert.True(Smo.SMOSqlAccessCheck(Log, TestEnv.Host, "", "", "", ""));
+        }
+
+        [Fact]
+        public void SqlAccessCheckFailsForAMissingInstance()
+        {
+            Assert.False(Smo.SMOSqlAccessCheck(Log, TestEnv.Host, "NOSUCHINST", "master", "", ""));
+        }
+
+        [Fact]
+        public void ResolveClusterHostKeepsTheServerOfNoCluster()
+        {
+            string target = "";
+            bool isCluster = false;
+            Assert.Equal(0u, RmsShared.ResolveClusterHost(TestEnv.Host, ref target, ref isCluster));
+            Assert.Equal(TestEnv.Host, target);
+            Assert.False(isCluster);
+            Assert.False(RmsShared.IsClustered(TestEnv.Host));
+        }
+    }
+}
