@@ -191,6 +191,7 @@ namespace vcdbaPSlib
 
                 result = myProcess.StandardOutput.ReadToEnd();
                 Logger.Write(remotelog, "result:"+result);
+                myProcess.WaitForExit();
 
                 if(myProcess.HasExited == true)
                 {

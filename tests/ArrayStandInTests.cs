@@ -1,0 +1,201 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Microsoft.Win32;
+using rmsql.Helper;
+using RcUtilWrap;
+using vcdbaPSlib;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The storage array stand-in as the first commit's callers reach it (issue 4).</summary>
+    public class ArrayStandInTests
+    {
+        readonly LocalObject local = null;
+        readonly SQLObject sql = null;
+        readonly RCObject rc = null;
+
+        public ArrayStandInTests()
+        {
+            RmsShared.ReadRegistryValues();
+            RmsShared.CreateLocalObject(ref local);
+            RmsShared.CreateSQLObject(TestEnv.Host, ref sql);
+            RmsShared.CreateRCObject(TestEnv.Host, ref rc);
+        }
+
+        /// <summary>Runs an array command through the agent's LocalObject; returns its output, or null on failure.</summary>
+        string ArrayCmd(string cmd)
+        {
+            string output = local.PipeExecute(cmd);
+            return local.getExitcode() == 0 ? output : null;
+        }
+
+        static string Content(string vv)
+        {
+            string state = (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\StandIn\InServ").GetValue("StatePath");
+            return Path.Combine(state, "vv", vv);
+        }
+
+        /// <summary>The vv's id as RemoteRun reads it: the token after the CreationTime label of cli.exe showvv -d.</summary>
+        string IdOf(string vv)
+        {
+            string[] t = rc.Execute("cli.exe", "showvv -d " + vv).Split(new[] { ',', ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            int i = System.Array.FindIndex(t, x => x.Contains("CreationTime"));
+            return i >= 0 && i + 1 < t.Length ? t[i + 1] : null;
+        }
+
+        bool Listed(string vv)
+        {
+            return ArrayCmd("showvv").Split('\n').Any(l => l.Split(' ').Length > 1 && l.Split(' ')[1] == vv);
+        }
+
+        [Fact]
+        public void SerialIsTheSameThroughEveryObject()
+        {
+            Assert.True(InServ.Inservecheck(sql, local));
+            string serial = rc.getInserve();
+            Assert.Matches("^[0-9]+$", serial);
+            Assert.Contains("Serial Number," + serial + "\n", sql.PipeExecute(" showsys -d "));
+        }
+
+        [Fact]
+        public void LevelIsAboveTheMinimumAndNoLicenceIsGranted()
+        {
+            string version = "";
+            Assert.True(InServ.InserveLevelcheck(sql, ref version));
+            Assert.Equal("2.3.1", version);
+            Assert.False(InServ.checklicense(local, "Recovery Manager for SQL"));
+            Assert.False(InServ.checklicense(local, "Remote Copy"));
+            Assert.NotEqual(0, local.localrcwrapper.CheckRCLicense());
+        }
+
+        [Fact]
+        public void CreatevvIsListedWithItsIdAndRemoveRefusesUnknownVv()
+        {
+            string vv = "h4vv" + TestEnv.NewTimestamp();
+            Assert.Equal(0, rc.createvv(vv, "1g", "2g"));
+            string id = IdOf(vv);
+            Assert.Matches("^[0-9]+$", id);
+            Assert.Contains("\n" + id + " " + vv + " - no ", ArrayCmd("showvv"));
+            Assert.NotEqual(0, rc.createvv(vv, "1g", "2g"));
+            Assert.NotNull(ArrayCmd("Tpd::rtpd {removevv " + vv + "}"));
+            StringBuilder output = new StringBuilder(), error = new StringBuilder();
+            int errLength = -1;
+            Assert.NotEqual(0, new VcdbaUtils.VcdbaUtilsWrapper().ExecCmd2(0, "removevv " + vv, output, error, "", "", ref errLength));
+            Assert.Contains("does not exist", error.ToString());
+            Assert.Equal(error.Length, errLength);
+        }
+
+        [Fact]
+        public void SnapshotKeepsContentPromoteRestoresItAndExportShowsIt()
+        {
+            string ts = TestEnv.NewTimestamp(), sv = "sqldata_ro_" + ts, mnt = Path.Combine(TestEnv.InstallPath, "h4mnt" + ts);
+            string dir = Path.Combine(Content("sqldata"), "h4_" + ts);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "f"), "before");
+            try
+            {
+                Assert.NotNull(ArrayCmd("createsv -ro " + sv + " sqldata"));
+                File.WriteAllText(Path.Combine(dir, "f"), "after");
+                Assert.NotNull(ArrayCmd("createvlun " + sv + " " + mnt));
+                Assert.Contains(sv + " " + mnt + "\n", ArrayCmd("showvlun"));
+                Assert.Equal("before", File.ReadAllText(Path.Combine(mnt, "h4_" + ts, "f")));
+                Assert.Null(ArrayCmd("removevv " + sv));
+                Assert.NotNull(ArrayCmd("removevlun " + sv + " " + mnt));
+                Assert.False(Directory.Exists(mnt));
+                Directory.CreateDirectory(Path.Combine(mnt, "busy"));
+                Assert.Null(ArrayCmd("createvlun " + sv + " " + mnt));
+                Assert.NotNull(ArrayCmd("promotesv " + sv));
+                Assert.Equal("before", File.ReadAllText(Path.Combine(dir, "f")));
+                Assert.Null(ArrayCmd("promotesv sqldata"));
+            }
+            finally
+            {
+                ArrayCmd("removevv " + sv);
+                Directory.Delete(dir, true);
+                if (Directory.Exists(mnt)) Directory.Delete(mnt, true);
+            }
+        }
+
+        [Fact]
+        public void GroupIsFoundFromEitherSideAndSyncedAfterSyncrcopy()
+        {
+            string ts = TestEnv.NewTimestamp(), p = "h4p" + ts, s = "h4s" + ts, g = "h4g" + ts, status = "", group = "";
+            RcUtilWrapper w = new RcUtilWrapper(0, "", "");
+            Assert.True(w.SearchRCGroupNameByVVMember("sqldata", 0, ref group));
+            Assert.Equal("rcgroup1", group);
+            Assert.True(w.SearchRCGroupNameByVVMember("sqldata_sec", 1, ref group));
+            Assert.Equal("rcgroup1", group);
+            Assert.False(w.SearchRCGroupNameByVVMember("sqldata_sec", 0, ref group));
+            Assert.True(w.ValidateVvBasedVolByRCGroup("rcgroup1", new ArrayList { "sqldata" }));
+            Assert.False(w.ValidateVvBasedVolByRCGroup("rcgroup1", new ArrayList { "sqldata_sec" }));
+            Assert.False(w.ValidateVvBasedVolByRCGroup("nogroup", new ArrayList { "sqldata" }));
+            ArrayList list = new ArrayList();
+            Assert.False(w.QuerySourceVvListByRCGroup("nogroup", ref list));
+            Assert.False(w.QueryRCGroupStatus2("nogroup", 1, ref status));
+            Assert.Null(ArrayCmd("syncrcopy nogroup"));
+
+            Assert.NotNull(ArrayCmd("createvv " + p + " 100"));
+            Assert.NotNull(ArrayCmd("createvv " + s + " 100"));
+            Assert.NotNull(ArrayCmd("creatercopygroup " + g));
+            Assert.NotNull(ArrayCmd("admitrcopyvv " + p + " " + g + " " + s));
+            Assert.Null(ArrayCmd("admitrcopyvv " + p + " " + g + " sqldata_sec"));
+            File.WriteAllText(Path.Combine(Content(p), "f"), ts);
+            Assert.True(w.QueryRCGroupStatus2(g, 1, ref status));
+            Assert.Equal("New", status);
+            Assert.Null(ArrayCmd("syncrcopy " + g + " " + p + ":" + s));
+            Assert.NotNull(ArrayCmd("syncrcopy " + g));
+            Assert.True(w.QueryRCGroupStatus2(g, 1, ref status));
+            Assert.Equal("Synced", status);
+            Assert.Equal(ts, File.ReadAllText(Path.Combine(Content(s), "f")));
+            w.ReloadRCGroupInformation();
+            Assert.True(w.QuerySourceVvListByRCGroup(g, ref list));
+            Assert.Equal(new[] { s }, list.Cast<string>());
+            Assert.Null(ArrayCmd("removevv " + s));
+        }
+
+        [Fact]
+        public void RemoteRunSnapshotsTheSyncedSecondaryVv()
+        {
+            string ts = TestEnv.NewTimestamp(), output;
+            string dir = Path.Combine(Content("sqldata"), "h4_" + ts);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "f"), "synced");
+            Assert.NotNull(ArrayCmd("syncrcopy rcgroup1"));
+            File.WriteAllText(Path.Combine(dir, "f"), "later");
+            string sv = "rc" + IdOf("sqldata_sec") + "_ro_" + ts;
+            try
+            {
+                TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "sqldata_sec", "-t", ts, "-w", "1", "-d", "h4db");
+                Assert.Contains(sv + " sqldata_sec yes ", ArrayCmd("showvv"));
+                Assert.Equal("synced", File.ReadAllText(Path.Combine(Content(sv), "h4_" + ts, "f")));
+            }
+            finally
+            {
+                ArrayCmd("removevv " + sv);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void RemoteRunRemovesItsSnapshotsWhenCreategroupsvFails()
+        {
+            string ts = TestEnv.NewTimestamp(), g = "h4f" + ts, output;
+            foreach (string v in new[] { "a", "b", "c", "d" })
+                Assert.NotNull(ArrayCmd("createvv h4" + v + ts + " 100"));
+            Assert.NotNull(ArrayCmd("creatercopygroup " + g));
+            Assert.NotNull(ArrayCmd("admitrcopyvv h4a" + ts + " " + g + " h4b" + ts));
+            Assert.NotNull(ArrayCmd("admitrcopyvv h4c" + ts + " " + g + " h4d" + ts));
+            Assert.NotNull(ArrayCmd("syncrcopy " + g));
+            string first = "rc" + IdOf("h4b" + ts) + "_ro_" + ts, taken = "rc" + IdOf("h4d" + ts) + "_ro_" + ts;
+            Assert.NotNull(ArrayCmd("createvv " + taken + " 100"));
+            Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4b" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
+            Assert.False(Listed(first));
+            Assert.NotNull(ArrayCmd("removevv " + taken));
+            Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4a" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
+        }
+    }
+}
