@@ -132,13 +132,15 @@ namespace RM.Sql
         XmlElement RecordOwner(XmlDocument doc, bool create, bool nbu)
         {
             XmlNode instances = doc.SelectSingleNode("/SQLServerRepository/Server/Instances");
-            XmlElement owner = instances == null ? null : NamedChild(instances, "Instance", _instance);
+            // The readers take the instance name element's text, so it is never left empty.
+            string instance = _instance.Equals("") ? "(local)" : _instance;
+            XmlElement owner = instances == null ? null : NamedChild(instances, "Instance", instance);
             if (owner == null)
             {
                 if (!create || instances == null)
                     return null;
                 owner = AddElement(instances, "Instance", null);
-                AddElement(owner, "Name", _instance);
+                AddElement(owner, "Name", instance);
                 AddElement(owner, "Databases", null);
                 if (!nbu)
                     AddElement(owner, "Snapshots", null);
@@ -684,14 +686,13 @@ namespace RM.Sql
 
         /// <summary>
         /// notOnInServ: the snapshot vvs of the records that the array lacks. notInRepository: the
-        /// array's ..._ro_&lt;ts&gt; snapshots of this server's vvs (those of its records and those
-        /// exported to this host) that no record names. Each null when empty.
+        /// array's ..._ro_&lt;ts&gt; snapshots of this server's vvs (the base vvs its records name) that
+        /// no record names. Each null when empty.
         /// </summary>
         public uint AnalyzeRepository(ref ArrayList notOnInServ, ref ArrayList notInRepository)
         {
             Dictionary<string, string> parents;
-            string exports;
-            if (ArrayVolumes(out parents) != 0 || ArrayCommand("showvlun", out exports) != 0)
+            if (ArrayVolumes(out parents) != 0)
                 return 1;
             XmlDocument doc = LoadRepository(false);
             List<string> recorded = new List<string>(), serverVVs = new List<string>();
@@ -699,8 +700,6 @@ namespace RM.Sql
                 recorded.Add(n.InnerText);
             foreach (XmlNode n in doc.SelectNodes("//Snapshot/RCvv"))
                 serverVVs.Add(n.InnerText);
-            foreach (string line in exports.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                serverVVs.Add(line.Trim().Split(' ', '\t')[0]);
 
             ArrayList missing = new ArrayList(), unknown = new ArrayList();
             foreach (string vv in recorded)
