@@ -1,18 +1,574 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Microsoft.Win32;
+using Microsoft.SqlServer.Management.Smo;
 
 namespace RM.Sql
 {
     /// <summary>
     /// The engine, virtual copies: create, mount, unmount, clean, remove, restore (design §7 items 1, 5, 6, 7).
-    /// Skeleton: written in its engine issue.
+    /// A file is on the array vv exported at the nearest folder above it; a link (reparse point) on the way
+    /// that is no export leaves the array. Each vv of a copy gets the read-only snapshot vv_ro_ts and its
+    /// read-write snapshot vv_rw_ts. The snapshot info, backup and writer documents are written under
+    /// DataFilePath\SERVER\XMLDoc\ (the console keeps reserve copies and copies them back as needed).
     /// </summary>
     public partial class RmSqlOpsNet
     {
-        public uint CreateVirtualCopy(bool disaster, bool copyBackup, ref string timestamp) { throw new NotImplementedException(); }
-        public uint MountVirtualCopy(string host, string timestamp, string mountPoint, bool readWrite) { throw new NotImplementedException(); }
-        public uint UnmountVirtualCopy(string host, string timestamp) { throw new NotImplementedException(); }
-        public uint RemoveVirtualCopy(string timestamp, bool no_notify) { throw new NotImplementedException(); }
-        public uint CleanVirtualCopy(string timestamp) { throw new NotImplementedException(); }
-        public uint Restore(string timestamp, string alterLocation, string backupServer, bool isClustered, bool snap) { throw new NotImplementedException(); }
+        /// <summary>A database file that is on no array vv (RmsShared.CreateVC prints its message).</summary>
+        public const uint VC_NOT_ON_ARRAY = 3271693525;
+        static readonly object VcCreateLock = new object();
+
+        public uint CreateVirtualCopy(bool disaster, bool copyBackup, ref string timestamp)
+        {
+            string ts = timestamp;
+            uint ret = VcGuard("CreateVirtualCopy", delegate { return VcCreate(disaster, copyBackup, ref ts); });
+            timestamp = ts;
+            return ret;
+        }
+
+        public uint MountVirtualCopy(string host, string timestamp, string mountPoint, bool readWrite)
+        {
+            return VcGuard("MountVirtualCopy " + timestamp + " on " + host, delegate { return VcMount(timestamp, mountPoint, readWrite); });
+        }
+
+        public uint UnmountVirtualCopy(string host, string timestamp)
+        {
+            return VcGuard("UnmountVirtualCopy " + timestamp + " on " + host, delegate { return VcUnexport(timestamp, true); });
+        }
+
+        /// <summary>Undoes what a failed mount left (exports, read-write snapshot); the records stay.</summary>
+        public uint CleanVirtualCopy(string timestamp)
+        {
+            return VcGuard("CleanVirtualCopy " + timestamp, delegate { return VcUnexport(timestamp, false); });
+        }
+
+        public uint RemoveVirtualCopy(string timestamp, bool no_notify)
+        {
+            return VcGuard("RemoveVirtualCopy " + timestamp, delegate { return VcRemove(timestamp, no_notify); });
+        }
+
+        /// <summary>
+        /// snap: promote each read-only snapshot back to its vv. backupServer set: the NetBackup media
+        /// restore (RmSqlOpsNet.Backup.cs). Else copy the files of the writer document from where the copy
+        /// is mounted back to their folders, or into alterLocation\database\.
+        /// </summary>
+        public uint Restore(string timestamp, string alterLocation, string backupServer, bool isClustered, bool snap)
+        {
+            if (!String.IsNullOrEmpty(backupServer))
+            {
+                uint media = 1;
+                RestoreFromMedia(timestamp, alterLocation, backupServer, ref media);
+                return media;
+            }
+            return VcGuard("Restore " + timestamp + (snap ? " -snap" : " file copy"), delegate
+            {
+                return snap ? VcPromote(timestamp) : VcCopyBack(timestamp, alterLocation ?? "");
+            });
+        }
+
+        /// <summary>The NetBackup media restore, written with the backups (RmSqlOpsNet.Backup.cs); result stays 1 without it.</summary>
+        partial void RestoreFromMedia(string timestamp, string alterLocation, string backupServer, ref uint result);
+
+        delegate uint VcCall();
+
+        uint VcGuard(string what, VcCall call)
+        {
+            VcLog(what + " for " + _server + " instance [" + _instance + "] database [" + _database + "]");
+            try
+            {
+                uint ret = call();
+                VcLog(what + " returned " + ret);
+                return ret;
+            }
+            catch (Exception e)
+            {
+                VcLog(what + " failed: " + e);
+                return 1;
+            }
+        }
+
+        uint VcCreate(bool disaster, bool copyBackup, ref string timestamp)
+        {
+            List<Database> dbs = new List<Database>();
+            bool local = _instance == "" || String.Compare(_instance, "(local)", true) == 0;
+            Server srv = new Server(local ? _server : _server + "\\" + _instance);
+            if (_database != "")
+            {
+                Database db = srv.Databases[_database];
+                if (db == null)
+                {
+                    VcLog("No database [" + _database + "] on " + srv.Name);
+                    return 1;
+                }
+                dbs.Add(db);
+            }
+            else
+            {
+                // tempdb is made anew at each start of SQL Server and is never copied.
+                for (int i = 0; i < srv.Databases.Count; i++)
+                    if (String.Compare(srv.Databases[i].Name, "tempdb", true) != 0)
+                        dbs.Add(srv.Databases[i]);
+            }
+
+            // Each database file: which vv holds it and its path inside that vv.
+            List<string[]> exports = VcExports();
+            if (exports == null)
+                return 1;
+            XmlDocument writer = new XmlDocument();
+            XmlElement root = writer.CreateElement("WriterDocument");
+            writer.AppendChild(root);
+            List<string> vvs = new List<string>();
+            foreach (Database db in dbs)
+            {
+                XmlElement dbNode = writer.CreateElement("Database");
+                dbNode.SetAttribute("Name", db.Name);
+                dbNode.SetAttribute("Path", db.PrimaryFilePath);
+                root.AppendChild(dbNode);
+                foreach (string file in Directory.GetFiles(VcPath(db.PrimaryFilePath)))
+                {
+                    string inVv;
+                    string vv = VcVolumeOf(file, exports, out inVv);
+                    if (vv == null)
+                    {
+                        VcLog("File " + file + " of database [" + db.Name + "] is on no array volume");
+                        return VC_NOT_ON_ARRAY;
+                    }
+                    if (!vvs.Contains(vv))
+                        vvs.Add(vv);
+                    XmlElement f = writer.CreateElement("File");
+                    f.SetAttribute("Path", Path.GetFullPath(file));
+                    f.SetAttribute("Vv", vv);
+                    f.SetAttribute("VvPath", inVv);
+                    dbNode.AppendChild(f);
+                }
+            }
+            if (vvs.Count == 0)
+            {
+                VcLog("No database files found");
+                return 1;
+            }
+
+            string xmlDoc = VcXmlDoc();
+            lock (VcCreateLock)
+            {
+                // A new timestamp: now, unless a snapshot or a snapshot info already carries it.
+                List<string> names = VcVolumes();
+                if (names == null)
+                    return 1;
+                bool taken;
+                do
+                {
+                    timestamp = DateTime.Now.ToString("yyMMddHHmmss");
+                    string suffix = "_" + timestamp;
+                    taken = File.Exists(xmlDoc + timestamp + "_snapshotinfo.xml") || File.Exists(xmlDoc + "reserve" + Path.DirectorySeparatorChar + timestamp + "_snapshotinfo.xml")
+                        || names.Exists(delegate (string n) { return n.EndsWith(suffix); });
+                    if (taken)
+                        Thread.Sleep(1000);
+                } while (taken);
+
+                // The read-only snapshots of all vvs at one point in time, then a read-write one of each.
+                string group = "creategroupsv -ro";
+                foreach (string vv in vvs)
+                    group += " " + vv + ":" + vv + "_ro_" + timestamp;
+                if (VcArray(group) != 0)
+                    return 1;
+                foreach (string vv in vvs)
+                {
+                    if (VcArray("createsv " + vv + "_rw_" + timestamp + " " + vv + "_ro_" + timestamp) != 0)
+                    {
+                        foreach (string v in vvs)
+                        {
+                            VcArray("removevv " + v + "_rw_" + timestamp);
+                            VcArray("removevv " + v + "_ro_" + timestamp);
+                        }
+                        return 1;
+                    }
+                }
+            }
+
+            // The documents: writer (databases and files), backup (the same with type and remote copy
+            // flag), and the snapshot info naming them and pairing each vv with its snapshots.
+            string store = xmlDoc + "CSWriter_store" + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(store);
+            root.SetAttribute("Timestamp", timestamp);
+            root.SetAttribute("Server", _server);
+            root.SetAttribute("Instance", _instance);
+            XmlDocument backup = new XmlDocument();
+            XmlElement broot = (XmlElement)backup.AppendChild(backup.CreateElement("BackupDocument"));
+            foreach (XmlAttribute a in root.Attributes)
+                broot.SetAttribute(a.Name, a.Value);
+            broot.SetAttribute("BackupType", copyBackup ? "COPY" : "FULL");
+            broot.SetAttribute("RemoteCopy", disaster ? "true" : "false");
+            foreach (XmlNode n in root.ChildNodes)
+                broot.AppendChild(backup.ImportNode(n, true));
+            string backupHome = store + timestamp + "_backup.xml", writerHome = store + timestamp + "_writer.xml";
+            backup.Save(backupHome);
+            writer.Save(writerHome);
+
+            XmlDocument info = new XmlDocument();
+            XmlElement set = info.CreateElement("SnapshotSet");
+            info.AppendChild(info.CreateElement("Snapshotinfo")).AppendChild(set);
+            set.AppendChild(info.CreateElement("BackupDocHome")).InnerText = backupHome;
+            set.AppendChild(info.CreateElement("WriterDocHome")).InnerText = writerHome;
+            foreach (string vv in vvs)
+            {
+                XmlNode s = set.AppendChild(info.CreateElement("Snapshot"));
+                s.AppendChild(info.CreateElement("vvname")).InnerText = vv;
+                s.AppendChild(info.CreateElement("svro")).InnerText = vv + "_ro_" + timestamp;
+                s.AppendChild(info.CreateElement("svrw")).InnerText = vv + "_rw_" + timestamp;
+            }
+            info.Save(xmlDoc + timestamp + "_snapshotinfo.xml");
+            VcLog("Virtual copy " + timestamp + " of " + dbs.Count + " database(s) on " + String.Join(", ", vvs.ToArray()));
+            return 0;
+        }
+
+        uint VcMount(string timestamp, string mountPoint, bool readWrite)
+        {
+            List<string[]> set = VcSnapshotSet(timestamp);
+            List<string[]> exports = VcExports();
+            if (set == null || exports == null)
+                return 1;
+            foreach (string[] s in set)
+            {
+                string at = VcExportOf(exports, s[1], s[2]);
+                if (at != null)
+                {
+                    VcLog("Virtual copy " + timestamp + " is already mounted at " + at);
+                    return 1;
+                }
+            }
+            if (String.IsNullOrEmpty(mountPoint))
+            {
+                string drive = Environment.GetEnvironmentVariable("SystemDrive");
+                mountPoint = (String.IsNullOrEmpty(drive) ? VcSetting("InstallPath") : drive + "\\") + "zentetraSnapshot\\" + _server.ToUpper() + "_" + timestamp;
+            }
+            // One vv shows at the mount point itself, several each in a folder named after its vv.
+            foreach (string[] s in set)
+            {
+                string at = Path.GetFullPath(VcPath(set.Count == 1 ? mountPoint : mountPoint + "\\" + s[0]));
+                Directory.CreateDirectory(Path.GetDirectoryName(at));
+                string sv = s[1];
+                if (readWrite)
+                {
+                    sv = s[2];
+                    if (VcArray("createsv " + sv + " " + s[1]) != 0)
+                        return 1;
+                }
+                if (VcArray("createvlun " + sv + " " + at) != 0)
+                    return 1;
+                VcLog(sv + " mounted at " + at);
+            }
+            return 0;
+        }
+
+        /// <summary>Unexports the snapshots of a copy and removes its read-write snapshots.</summary>
+        uint VcUnexport(string timestamp, bool mustBeMounted)
+        {
+            List<string[]> set = VcSnapshotSet(timestamp);
+            List<string[]> exports = VcExports();
+            List<string> names = VcVolumes();
+            if (set == null || exports == null || names == null)
+                return 1;
+            uint ret = 0;
+            int mounted = 0;
+            foreach (string[] s in set)
+            {
+                foreach (string[] e in exports)
+                {
+                    if (e[0] == s[1] || e[0] == s[2])
+                    {
+                        mounted++;
+                        if (VcArray("removevlun " + e[0] + " " + e[1]) != 0)
+                            ret = 1;
+                    }
+                }
+                if (names.Contains(s[2]) && VcArray("removevv " + s[2]) != 0)
+                    ret = 1;
+            }
+            if (mounted == 0 && mustBeMounted)
+            {
+                VcLog("Virtual copy " + timestamp + " is not mounted");
+                return 1;
+            }
+            return ret;
+        }
+
+        uint VcRemove(string timestamp, bool no_notify)
+        {
+            // The snapshots: those of the reserve snapshot info and those of the record.
+            List<string> ros = new List<string>();
+            List<string[]> set = VcSnapshotSet(timestamp, "reserve");
+            if (set != null)
+                foreach (string[] s in set)
+                    ros.Add(s[1]);
+            bool recorded = false;
+            string repository = VcServerData() + _server.ToUpper() + "_RCSQLServerRepository.xml";
+            if (File.Exists(repository) && VcDigits(timestamp))
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.Load(repository);
+                XmlNodeList records = doc.SelectNodes("//SQLServerRepository//Snapshot[VCTimestamp=" + timestamp + "]");
+                recorded = records.Count > 0;
+                foreach (XmlNode r in records)
+                    foreach (XmlNode n in r.SelectNodes("RCsnapshotvv"))
+                        if (!ros.Contains(n.InnerText))
+                            ros.Add(n.InnerText);
+            }
+            if (set == null && !recorded)
+            {
+                VcLog("No virtual copy " + timestamp);
+                return 1;
+            }
+
+            List<string[]> exports = VcExports();
+            List<string> names = VcVolumes();
+            if (exports == null || names == null)
+                return 1;
+            foreach (string ro in ros)
+            {
+                int at = ro.LastIndexOf("_ro_");
+                string rw = at < 0 ? "" : ro.Substring(0, at) + "_rw_" + ro.Substring(at + 4);
+                string mounted = VcExportOf(exports, ro, rw);
+                if (mounted != null)
+                {
+                    VcLog("Virtual copy " + timestamp + " is mounted at " + mounted + ": unmount it first");
+                    return 1;
+                }
+                foreach (string sv in new string[] { rw, ro })
+                    if (names.Contains(sv) && VcArray("removevv " + sv) != 0)
+                        return 1;
+            }
+            if (recorded)
+            {
+                uint ret = UpdateClean(timestamp, no_notify);
+                if (ret != 0)
+                    return ret;
+            }
+            string reserve = VcXmlDoc() + "reserve" + Path.DirectorySeparatorChar;
+            foreach (string f in new string[] { timestamp + "_snapshotinfo.xml", _server + "_" + timestamp + ".xml",
+                _server.ToUpper() + "_" + timestamp + ".xml", _server.ToUpper() + "_writer_" + timestamp + ".xml" })
+                File.Delete(reserve + f);
+            return 0;
+        }
+
+        uint VcPromote(string timestamp)
+        {
+            List<string[]> set = VcSnapshotSet(timestamp);
+            List<string[]> exports = VcExports();
+            if (set == null || exports == null)
+                return 1;
+            foreach (string[] s in set)
+            {
+                string at = VcExportOf(exports, s[1], s[2]);
+                if (at != null)
+                {
+                    VcLog("Virtual copy " + timestamp + " is mounted at " + at + ": unmount it first");
+                    return 1;
+                }
+            }
+            foreach (string[] s in set)
+                if (VcArray("promotesv " + s[1]) != 0)
+                    return 1;
+            return 0;
+        }
+
+        uint VcCopyBack(string timestamp, string alterLocation)
+        {
+            string writerDoc = VcXmlDoc() + _server.ToUpper() + "_writer_" + timestamp + ".xml";
+            List<string[]> exports = VcExports();
+            if (exports == null)
+                return 1;
+            if (!File.Exists(writerDoc))
+            {
+                VcLog("No writer document " + writerDoc);
+                return 1;
+            }
+            XmlDocument doc = new XmlDocument();
+            doc.Load(writerDoc);
+            int copied = 0;
+            foreach (XmlElement db in doc.SelectNodes("//Database"))
+            {
+                if (_database != "" && String.Compare(db.GetAttribute("Name"), _database, true) != 0)
+                    continue;
+                foreach (XmlElement f in db.SelectNodes("File"))
+                {
+                    string vv = f.GetAttribute("Vv");
+                    string at = VcExportOf(exports, vv + "_ro_" + timestamp, vv + "_rw_" + timestamp);
+                    if (at == null)
+                    {
+                        VcLog("Virtual copy " + timestamp + " of " + vv + " is not mounted");
+                        return 1;
+                    }
+                    string source = Path.Combine(at, VcPath(f.GetAttribute("VvPath")));
+                    string target = alterLocation == "" ? f.GetAttribute("Path")
+                        : Path.Combine(Path.Combine(VcPath(alterLocation), db.GetAttribute("Name")), Path.GetFileName(f.GetAttribute("Path")));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(source, target, true);
+                    VcLog("Restored " + source + " to " + target);
+                    copied++;
+                }
+            }
+            if (copied == 0)
+            {
+                VcLog("No files of database [" + _database + "] in " + writerDoc);
+                return 1;
+            }
+            return 0;
+        }
+
+        /// <summary>(vv, ro, rw) of each vv in the snapshot info of XMLDoc\ (or XMLDoc\reserve\); null when none.</summary>
+        List<string[]> VcSnapshotSet(string timestamp, params string[] folders)
+        {
+            if (folders.Length == 0)
+                folders = new string[] { "", "reserve" };
+            foreach (string folder in folders)
+            {
+                string file = VcXmlDoc() + (folder == "" ? "" : folder + Path.DirectorySeparatorChar) + timestamp + "_snapshotinfo.xml";
+                if (!VcDigits(timestamp) || !File.Exists(file))
+                    continue;
+                XmlDocument doc = new XmlDocument();
+                doc.Load(file);
+                List<string[]> set = new List<string[]>();
+                foreach (XmlNode s in doc.SelectNodes("/Snapshotinfo/SnapshotSet/Snapshot"))
+                {
+                    XmlNode rw = s.SelectSingleNode("svrw");
+                    string ro = s.SelectSingleNode("svro").InnerText;
+                    set.Add(new string[] { s.SelectSingleNode("vvname").InnerText, ro, rw != null ? rw.InnerText : ro.Replace("_ro_", "_rw_") });
+                }
+                return set;
+            }
+            VcLog("No snapshot info for virtual copy [" + timestamp + "]");
+            return null;
+        }
+
+        /// <summary>The array's exports as (vv, host path); null when the array does not answer.</summary>
+        List<string[]> VcExports()
+        {
+            string output;
+            if (VcArray("showvlun", out output) != 0)
+                return null;
+            List<string[]> exports = new List<string[]>();
+            foreach (string line in output.Split('\n'))
+            {
+                string l = line.Trim();
+                int sp = l.IndexOf(' ');
+                if (sp > 0)
+                    exports.Add(new string[] { l.Substring(0, sp), Path.GetFullPath(VcPath(l.Substring(sp + 1).Trim())).TrimEnd(Path.DirectorySeparatorChar) });
+            }
+            return exports;
+        }
+
+        /// <summary>The array's vv names; null when the array does not answer.</summary>
+        List<string> VcVolumes()
+        {
+            string output;
+            if (VcArray("showvv", out output) != 0)
+                return null;
+            List<string> names = new List<string>();
+            string[] lines = output.Split('\n');
+            for (int i = 1; i < lines.Length; i++)
+            {
+                string[] t = lines[i].Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (t.Length > 1)
+                    names.Add(t[1]);
+            }
+            return names;
+        }
+
+        static string VcExportOf(List<string[]> exports, string ro, string rw)
+        {
+            foreach (string[] e in exports)
+                if (e[0] == ro || e[0] == rw)
+                    return e[1];
+            return null;
+        }
+
+        /// <summary>The vv holding a file and the file's path inside it, or null when it is on none.</summary>
+        static string VcVolumeOf(string file, List<string[]> exports, out string inVv)
+        {
+            string p = Path.GetFullPath(VcPath(file));
+            for (string d = p; d != null; d = Path.GetDirectoryName(d))
+            {
+                foreach (string[] e in exports)
+                {
+                    if (e[1] == d)
+                    {
+                        inVv = p.Substring(d.Length).TrimStart(Path.DirectorySeparatorChar);
+                        return e[0];
+                    }
+                }
+                if ((File.GetAttributes(d) & FileAttributes.ReparsePoint) != 0)
+                    break;
+            }
+            inVv = null;
+            return null;
+        }
+
+        int VcArray(string cmd)
+        {
+            string output;
+            return VcArray(cmd, out output);
+        }
+
+        int VcArray(string cmd, out string output)
+        {
+            StringBuilder sout = new StringBuilder(), serr = new StringBuilder();
+            int errLength = 0;
+            int status = new VcdbaUtils.VcdbaUtilsWrapper().ExecCmd2(0, cmd, sout, serr, "", "", ref errLength);
+            output = sout.ToString();
+            if (status != 0)
+                VcLog("array: " + cmd + " failed (" + status + "): " + serr);
+            return status;
+        }
+
+        static bool VcDigits(string timestamp)
+        {
+            if (String.IsNullOrEmpty(timestamp))
+                return false;
+            foreach (char c in timestamp)
+                if (c < '0' || c > '9')
+                    return false;
+            return true;
+        }
+
+        static string VcPath(string path)
+        {
+            return path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+        }
+
+        static string VcSetting(string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL"))
+                return key == null ? "" : (string)key.GetValue(name, "");
+        }
+
+        /// <summary>DataFilePath\SERVER\ (the repository's folder).</summary>
+        string VcServerData()
+        {
+            return VcPath(VcSetting("DataFilePath") + _server.ToUpper() + "\\");
+        }
+
+        /// <summary>DataFilePath\SERVER\XMLDoc\, made when missing.</summary>
+        string VcXmlDoc()
+        {
+            string dir = VcServerData() + "XMLDoc" + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        void VcLog(string text)
+        {
+            try
+            {
+                File.AppendAllText(VcPath(VcSetting("LogFilePath")) + "rmsqlopsnet.log", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + text + Environment.NewLine);
+            }
+            catch (Exception)
+            {
+            }
+        }
     }
 }
