@@ -77,16 +77,16 @@ namespace RM.Sql
 
         uint VcGuard(string what, VcCall call)
         {
-            VcLog(what + " for " + _server + " instance [" + _instance + "] database [" + _database + "]");
+            Log(what);
             try
             {
                 uint ret = call();
-                VcLog(what + " returned " + ret);
+                Log(what + " returned " + ret);
                 return ret;
             }
             catch (Exception e)
             {
-                VcLog(what + " failed: " + e);
+                Log(what + " failed: " + e);
                 return 1;
             }
         }
@@ -101,7 +101,7 @@ namespace RM.Sql
                 Database db = srv.Databases[_database];
                 if (db == null)
                 {
-                    VcLog("No database [" + _database + "] on " + srv.Name);
+                    Log("No database [" + _database + "] on " + srv.Name);
                     return 1;
                 }
                 dbs.Add(db);
@@ -134,7 +134,7 @@ namespace RM.Sql
                     string vv = VcVolumeOf(file, exports, out inVv);
                     if (vv == null)
                     {
-                        VcLog("File " + file + " of database [" + db.Name + "] is on no array volume");
+                        Log("File " + file + " of database [" + db.Name + "] is on no array volume");
                         return VC_NOT_ON_ARRAY;
                     }
                     if (!vvs.Contains(vv))
@@ -148,7 +148,7 @@ namespace RM.Sql
             }
             if (vvs.Count == 0)
             {
-                VcLog("No database files found");
+                Log("No database files found");
                 return 1;
             }
 
@@ -156,8 +156,8 @@ namespace RM.Sql
             lock (VcCreateLock)
             {
                 // A new timestamp: now, unless a snapshot or a snapshot info already carries it.
-                List<string> names = VcVolumes();
-                if (names == null)
+                Dictionary<string, string> names;
+                if (ArrayVolumes(out names) != 0)
                     return 1;
                 bool taken;
                 do
@@ -165,7 +165,7 @@ namespace RM.Sql
                     timestamp = DateTime.Now.ToString("yyMMddHHmmss");
                     string suffix = "_" + timestamp;
                     taken = File.Exists(xmlDoc + timestamp + "_snapshotinfo.xml") || File.Exists(xmlDoc + "reserve" + Path.DirectorySeparatorChar + timestamp + "_snapshotinfo.xml")
-                        || names.Exists(delegate (string n) { return n.EndsWith(suffix); });
+                        || new List<string>(names.Keys).Exists(delegate (string n) { return n.EndsWith(suffix); });
                     if (taken)
                         Thread.Sleep(1000);
                 } while (taken);
@@ -174,16 +174,16 @@ namespace RM.Sql
                 string group = "creategroupsv -ro";
                 foreach (string vv in vvs)
                     group += " " + vv + ":" + vv + "_ro_" + timestamp;
-                if (VcArray(group) != 0)
+                if (ArrayRun(group) != 0)
                     return 1;
                 foreach (string vv in vvs)
                 {
-                    if (VcArray("createsv " + vv + "_rw_" + timestamp + " " + vv + "_ro_" + timestamp) != 0)
+                    if (ArrayRun("createsv " + vv + "_rw_" + timestamp + " " + vv + "_ro_" + timestamp) != 0)
                     {
                         foreach (string v in vvs)
                         {
-                            VcArray("removevv " + v + "_rw_" + timestamp);
-                            VcArray("removevv " + v + "_ro_" + timestamp);
+                            ArrayRun("removevv " + v + "_rw_" + timestamp);
+                            ArrayRun("removevv " + v + "_ro_" + timestamp);
                         }
                         return 1;
                     }
@@ -222,7 +222,7 @@ namespace RM.Sql
                 s.AppendChild(info.CreateElement("svrw")).InnerText = vv + "_rw_" + timestamp;
             }
             info.Save(xmlDoc + timestamp + "_snapshotinfo.xml");
-            VcLog("Virtual copy " + timestamp + " of " + dbs.Count + " database(s) on " + String.Join(", ", vvs.ToArray()));
+            Log("Virtual copy " + timestamp + " of " + dbs.Count + " database(s) on " + String.Join(", ", vvs.ToArray()));
             return 0;
         }
 
@@ -237,14 +237,13 @@ namespace RM.Sql
                 string at = VcExportOf(exports, s[1], s[2]);
                 if (at != null)
                 {
-                    VcLog("Virtual copy " + timestamp + " is already mounted at " + at);
+                    Log("Virtual copy " + timestamp + " is already mounted at " + at);
                     return 1;
                 }
             }
             if (String.IsNullOrEmpty(mountPoint))
             {
-                string drive = Environment.GetEnvironmentVariable("SystemDrive");
-                mountPoint = (String.IsNullOrEmpty(drive) ? VcSetting("InstallPath") : drive + "\\") + "zentetraSnapshot\\" + _server.ToUpper() + "_" + timestamp;
+                mountPoint = DefaultMountPoint(timestamp);
             }
             // One vv shows at the mount point itself, several each in a folder named after its vv.
             foreach (string[] s in set)
@@ -255,12 +254,12 @@ namespace RM.Sql
                 if (readWrite)
                 {
                     sv = s[2];
-                    if (VcArray("createsv " + sv + " " + s[1]) != 0)
+                    if (ArrayRun("createsv " + sv + " " + s[1]) != 0)
                         return 1;
                 }
-                if (VcArray("createvlun " + sv + " " + at) != 0)
+                if (ArrayRun("createvlun " + sv + " " + at) != 0)
                     return 1;
-                VcLog(sv + " mounted at " + at);
+                Log(sv + " mounted at " + at);
             }
             return 0;
         }
@@ -270,8 +269,8 @@ namespace RM.Sql
         {
             List<string[]> set = VcSnapshotSet(timestamp);
             List<string[]> exports = VcExports();
-            List<string> names = VcVolumes();
-            if (set == null || exports == null || names == null)
+            Dictionary<string, string> names;
+            if (set == null || exports == null || ArrayVolumes(out names) != 0)
                 return 1;
             uint ret = 0;
             int mounted = 0;
@@ -282,16 +281,16 @@ namespace RM.Sql
                     if (e[0] == s[1] || e[0] == s[2])
                     {
                         mounted++;
-                        if (VcArray("removevlun " + e[0] + " " + e[1]) != 0)
+                        if (ArrayRun("removevlun " + e[0] + " " + e[1]) != 0)
                             ret = 1;
                     }
                 }
-                if (names.Contains(s[2]) && VcArray("removevv " + s[2]) != 0)
+                if (names.ContainsKey(s[2]) && ArrayRun("removevv " + s[2]) != 0)
                     ret = 1;
             }
             if (mounted == 0 && mustBeMounted)
             {
-                VcLog("Virtual copy " + timestamp + " is not mounted");
+                Log("Virtual copy " + timestamp + " is not mounted");
                 return 1;
             }
             return ret;
@@ -305,28 +304,22 @@ namespace RM.Sql
             if (set != null)
                 foreach (string[] s in set)
                     ros.Add(s[1]);
-            bool recorded = false;
-            string repository = VcServerData() + _server.ToUpper() + "_RCSQLServerRepository.xml";
-            if (File.Exists(repository) && VcDigits(timestamp))
-            {
-                XmlDocument doc = new XmlDocument();
-                doc.Load(repository);
-                XmlNodeList records = doc.SelectNodes("//SQLServerRepository//Snapshot[VCTimestamp=" + timestamp + "]");
-                recorded = records.Count > 0;
-                foreach (XmlNode r in records)
-                    foreach (XmlNode n in r.SelectNodes("RCsnapshotvv"))
-                        if (!ros.Contains(n.InnerText))
-                            ros.Add(n.InnerText);
-            }
+            XmlDocument doc;
+            XmlElement record = FindSnapshot(timestamp, out doc);
+            bool recorded = record != null;
+            if (recorded)
+                foreach (XmlNode n in record.SelectNodes("RCsnapshotvv"))
+                    if (!ros.Contains(n.InnerText))
+                        ros.Add(n.InnerText);
             if (set == null && !recorded)
             {
-                VcLog("No virtual copy " + timestamp);
+                Log("No virtual copy " + timestamp);
                 return 1;
             }
 
             List<string[]> exports = VcExports();
-            List<string> names = VcVolumes();
-            if (exports == null || names == null)
+            Dictionary<string, string> names;
+            if (exports == null || ArrayVolumes(out names) != 0)
                 return 1;
             foreach (string ro in ros)
             {
@@ -335,11 +328,11 @@ namespace RM.Sql
                 string mounted = VcExportOf(exports, ro, rw);
                 if (mounted != null)
                 {
-                    VcLog("Virtual copy " + timestamp + " is mounted at " + mounted + ": unmount it first");
+                    Log("Virtual copy " + timestamp + " is mounted at " + mounted + ": unmount it first");
                     return 1;
                 }
                 foreach (string sv in new string[] { rw, ro })
-                    if (names.Contains(sv) && VcArray("removevv " + sv) != 0)
+                    if (names.ContainsKey(sv) && ArrayRun("removevv " + sv) != 0)
                         return 1;
             }
             if (recorded)
@@ -366,12 +359,12 @@ namespace RM.Sql
                 string at = VcExportOf(exports, s[1], s[2]);
                 if (at != null)
                 {
-                    VcLog("Virtual copy " + timestamp + " is mounted at " + at + ": unmount it first");
+                    Log("Virtual copy " + timestamp + " is mounted at " + at + ": unmount it first");
                     return 1;
                 }
             }
             foreach (string[] s in set)
-                if (VcArray("promotesv " + s[1]) != 0)
+                if (ArrayRun("promotesv " + s[1]) != 0)
                     return 1;
             return 0;
         }
@@ -384,7 +377,7 @@ namespace RM.Sql
                 return 1;
             if (!File.Exists(writerDoc))
             {
-                VcLog("No writer document " + writerDoc);
+                Log("No writer document " + writerDoc);
                 return 1;
             }
             XmlDocument doc = new XmlDocument();
@@ -400,7 +393,7 @@ namespace RM.Sql
                     string at = VcExportOf(exports, vv + "_ro_" + timestamp, vv + "_rw_" + timestamp);
                     if (at == null)
                     {
-                        VcLog("Virtual copy " + timestamp + " of " + vv + " is not mounted");
+                        Log("Virtual copy " + timestamp + " of " + vv + " is not mounted");
                         return 1;
                     }
                     string source = Path.Combine(at, VcPath(f.GetAttribute("VvPath")));
@@ -408,13 +401,13 @@ namespace RM.Sql
                         : Path.Combine(Path.Combine(VcPath(alterLocation), db.GetAttribute("Name")), Path.GetFileName(f.GetAttribute("Path")));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(source, target, true);
-                    VcLog("Restored " + source + " to " + target);
+                    Log("Restored " + source + " to " + target);
                     copied++;
                 }
             }
             if (copied == 0)
             {
-                VcLog("No files of database [" + _database + "] in " + writerDoc);
+                Log("No files of database [" + _database + "] in " + writerDoc);
                 return 1;
             }
             return 0;
@@ -428,7 +421,7 @@ namespace RM.Sql
             foreach (string folder in folders)
             {
                 string file = VcXmlDoc() + (folder == "" ? "" : folder + Path.DirectorySeparatorChar) + timestamp + "_snapshotinfo.xml";
-                if (!VcDigits(timestamp) || !File.Exists(file))
+                if (!IsTimestamp(timestamp) || !File.Exists(file))
                     continue;
                 XmlDocument doc = new XmlDocument();
                 doc.Load(file);
@@ -441,7 +434,7 @@ namespace RM.Sql
                 }
                 return set;
             }
-            VcLog("No snapshot info for virtual copy [" + timestamp + "]");
+            Log("No snapshot info for virtual copy [" + timestamp + "]");
             return null;
         }
 
@@ -449,7 +442,7 @@ namespace RM.Sql
         List<string[]> VcExports()
         {
             string output;
-            if (VcArray("showvlun", out output) != 0)
+            if (ArrayCommand("showvlun", out output) != 0)
                 return null;
             List<string[]> exports = new List<string[]>();
             foreach (string line in output.Split('\n'))
@@ -460,23 +453,6 @@ namespace RM.Sql
                     exports.Add(new string[] { l.Substring(0, sp), Path.GetFullPath(VcPath(l.Substring(sp + 1).Trim())).TrimEnd(Path.DirectorySeparatorChar) });
             }
             return exports;
-        }
-
-        /// <summary>The array's vv names; null when the array does not answer.</summary>
-        List<string> VcVolumes()
-        {
-            string output;
-            if (VcArray("showvv", out output) != 0)
-                return null;
-            List<string> names = new List<string>();
-            string[] lines = output.Split('\n');
-            for (int i = 1; i < lines.Length; i++)
-            {
-                string[] t = lines[i].Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (t.Length > 1)
-                    names.Add(t[1]);
-            }
-            return names;
         }
 
         static string VcExportOf(List<string[]> exports, string ro, string rw)
@@ -508,31 +484,10 @@ namespace RM.Sql
             return null;
         }
 
-        int VcArray(string cmd)
+        uint ArrayRun(string command)
         {
             string output;
-            return VcArray(cmd, out output);
-        }
-
-        int VcArray(string cmd, out string output)
-        {
-            StringBuilder sout = new StringBuilder(), serr = new StringBuilder();
-            int errLength = 0;
-            int status = new VcdbaUtils.VcdbaUtilsWrapper().ExecCmd2(0, cmd, sout, serr, "", "", ref errLength);
-            output = sout.ToString();
-            if (status != 0)
-                VcLog("array: " + cmd + " failed (" + status + "): " + serr);
-            return status;
-        }
-
-        static bool VcDigits(string timestamp)
-        {
-            if (String.IsNullOrEmpty(timestamp))
-                return false;
-            foreach (char c in timestamp)
-                if (c < '0' || c > '9')
-                    return false;
-            return true;
+            return ArrayCommand(command, out output);
         }
 
         static string VcPath(string path)
@@ -540,35 +495,12 @@ namespace RM.Sql
             return path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
         }
 
-        static string VcSetting(string name)
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL"))
-                return key == null ? "" : (string)key.GetValue(name, "");
-        }
-
-        /// <summary>DataFilePath\SERVER\ (the repository's folder).</summary>
-        string VcServerData()
-        {
-            return VcPath(VcSetting("DataFilePath") + _server.ToUpper() + "\\");
-        }
-
         /// <summary>DataFilePath\SERVER\XMLDoc\, made when missing.</summary>
         string VcXmlDoc()
         {
-            string dir = VcServerData() + "XMLDoc" + Path.DirectorySeparatorChar;
+            string dir = Path.Combine(ServerFolder, "XMLDoc") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(dir);
             return dir;
-        }
-
-        void VcLog(string text)
-        {
-            try
-            {
-                File.AppendAllText(VcPath(VcSetting("LogFilePath")) + "rmsqlopsnet.log", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + text + Environment.NewLine);
-            }
-            catch (Exception)
-            {
-            }
         }
     }
 }
