@@ -59,19 +59,22 @@ namespace RM.Sql
         public uint Restore(string timestamp, string alterLocation, string backupServer, bool isClustered, bool snap)
         {
             if (!String.IsNullOrEmpty(backupServer))
-            {
-                uint media = 1;
-                RestoreFromMedia(timestamp, alterLocation, backupServer, ref media);
-                return media;
-            }
+                return RestoreFromMedia(timestamp, alterLocation, backupServer);
             return VcGuard("Restore " + timestamp + (snap ? " -snap" : " file copy"), delegate
             {
                 return snap ? VcPromote(timestamp) : VcCopyBack(timestamp, alterLocation ?? "");
             });
         }
 
-        /// <summary>The NetBackup media restore, written with the backups (RmSqlOpsNet.Backup.cs); result stays 1 without it.</summary>
-        partial void RestoreFromMedia(string timestamp, string alterLocation, string backupServer, ref uint result);
+        /// <summary>
+        /// Placeholder until the backups' part (RmSqlOpsNet.Backup.cs, branch h7) is merged: it defines the
+        /// NetBackup media restore under this name; delete this one then (the build reports the duplicate).
+        /// </summary>
+        uint RestoreFromMedia(string timestamp, string alterLocation, string backupServer)
+        {
+            Log("Restore of " + timestamp + " from NetBackup master " + backupServer + ": not in this build");
+            return 1;
+        }
 
         delegate uint VcCall();
 
