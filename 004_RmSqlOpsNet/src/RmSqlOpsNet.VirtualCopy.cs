@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Threading;
 using System.Xml;
-using Microsoft.Win32;
 using Microsoft.SqlServer.Management.Smo;
 
 namespace RM.Sql
