@@ -1875,8 +1875,9 @@ namespace rmsql.Helper
                 result = p.StandardOutput.ReadToEnd();
 
                 // After a timed WaitForExit the process has exited. With no timeout it may still
-                // be running, and then exitcode keeps its earlier value.
-                if (p.HasExited)
+                // be running, and then exitcode keeps its earlier value. Its output has ended, so it
+                // is exiting: under Mono HasExited can lag behind that, hence the short wait.
+                if (p.HasExited || p.WaitForExit(5000))
                 {
                     exitcode = p.ExitCode;
                     Logger.Write(log, "Exit Code: " + exitcode + " Result: " + result + " \n");
