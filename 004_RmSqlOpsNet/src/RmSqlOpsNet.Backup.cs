@@ -1,14 +1,261 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Microsoft.Win32;
+using Microsoft.SqlServer.Management.Smo;
+using VcdbaUtils;
 
 namespace RM.Sql
 {
     /// <summary>
-    /// The engine, NetBackup backups: CreateBackup (design §7 item 8) and DeleteBackup (item 9).
-    /// Skeleton: written in its engine issue.
+    /// The engine, NetBackup backups (design §7 items 8, 9 DeleteBackup, 7 media restore), through NetBackup's
+    /// tools under its INSTALLDIR. A backup's image carries the keyword NbuBackupName(ts), the same name as its
+    /// progress log <InstallPath>log\NBUlog\<name>.log.
     /// </summary>
     public partial class RmSqlOpsNet
     {
-        public uint CreateBackup(string timestamp, string policy, string schedule, string master) { throw new NotImplementedException(); }
-        public uint DeleteBackup(string timestamp) { throw new NotImplementedException(); }
+        const string NbuKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\VERITAS\NetBackup\CurrentVersion";
+
+        /// <summary>
+        /// Backs up the files of the mounted copy ts: for each database of the copy (this database, or every one
+        /// of the instance) the folder that holds it, as the array shows it at the copy's mount. The include list
+        /// goes where SQLObject.getNBUincludesFile points; the result is bpbackup's status (230, 237, 25...).
+        /// </summary>
+        public uint CreateBackup(string timestamp, string policy, string schedule, string master)
+        {
+            string nbuDir = (string)Registry.GetValue(NbuKey, "INSTALLDIR", null);
+            string type = (string)Registry.GetValue(NbuKey, "Install Type", null);
+            if (nbuDir == null || type == null)
+                return 1;
+            List<string> includes = new List<string>();
+            if (NbuMountedFolders(timestamp, includes) != 0)
+                return 1;
+
+            // SQLObject.getNBUincludesFile and Backup: a client keeps <policy>.inc, a master the policy's includes.
+            string includeFile = type.Contains("Client") ? Path.Combine(nbuDir, "NetBackup", policy + ".inc")
+                : Path.Combine(nbuDir, "NetBackup", "db", "class", policy, "includes");
+            if (Directory.Exists(Path.GetDirectoryName(includeFile)))
+                File.WriteAllLines(includeFile, includes);
+            string log = NbuProgressLog(timestamp);
+            return (uint)NbuRun(Path.Combine(nbuDir, "NetBackup", "bin", "bpbackup.exe"), "-p", policy, "-s", schedule,
+                "-S", master, "-k", NbuBackupName(timestamp), "-L", log, "-w", "-f", includeFile);
+        }
+
+        /// <summary>Expires the NetBackup images of ts's backup records, then drops the records.</summary>
+        public uint DeleteBackup(string timestamp)
+        {
+            XmlDocument doc;
+            List<XmlNode> records = NbuRecords(timestamp, out doc);
+            if (records.Count == 0)
+                return 1;
+            foreach (XmlNode record in records)
+            {
+                string master = NbuField(record, "Master");
+                StringBuilder ids = new StringBuilder();
+                int status = NbuRun(NbuTool("admincmd", "bpimagelist.exe"), ids, "-keyword", NbuField(record, "BackupKeyword"), "-idonly", "-M", master);
+                if (status != 0 && status != 227)
+                    return (uint)status;
+                foreach (string line in ids.ToString().Split('\n').Where(l => l.Contains("ID: ")))
+                {
+                    status = NbuRun(NbuTool("admincmd", "bpexpdate.exe"), "-backupid", line.Substring(line.IndexOf("ID: ") + 4).Trim().Split(' ')[0], "-d", "0", "-force", "-M", master);
+                    if (status != 0)
+                        return (uint)status;
+                }
+            }
+            foreach (XmlNode record in records)
+                record.ParentNode.RemoveChild(record);
+            doc.Save(NbuRepositoryFile());
+            return 0;
+        }
+
+        /// <summary>
+        /// Restore's media branch: puts the files of ts's backups, from master backupServer, into alterLocation,
+        /// under their path below the folders they were backed up from (below their common folder when several).
+        /// 0xC1330017 when alterLocation is no usable folder, 0xC1330016 when one of the files is already there.
+        /// </summary>
+        uint RestoreFromMedia(string timestamp, string alterLocation, string backupServer)
+        {
+            XmlDocument doc;
+            List<XmlNode> records = NbuRecords(timestamp, out doc);
+            if (records.Count == 0)
+                return 1;
+            try
+            {
+                if (alterLocation.Trim() == "" || !Path.IsPathRooted(alterLocation) || File.Exists(alterLocation))
+                    return 0xC1330017;
+                Directory.CreateDirectory(alterLocation);
+            }
+            catch (Exception)
+            {
+                return 0xC1330017;
+            }
+            List<string> dirs = records.SelectMany(r => r.SelectNodes("IncludePath").Cast<XmlNode>())
+                .Select(n => n.Attributes["Dir"].Value.TrimEnd('/', '\\')).Distinct().ToList();
+            if (dirs.Count == 0)
+                return 1;
+            string root = dirs.Count == 1 ? dirs[0] : dirs.Aggregate((a, b) => NbuCommonFolder(a, b));
+            string log = NbuProgressLog(timestamp), rename = log + ".rename";
+            File.WriteAllText(rename, "change " + root + " to " + alterLocation.TrimEnd('/', '\\') + "\n");
+            foreach (XmlNode record in records)
+            {
+                string[] from = { "-S", backupServer, "-k", NbuField(record, "BackupKeyword") };
+                string[] paths = record.SelectNodes("IncludePath").Cast<XmlNode>().Select(n => n.Attributes["Dir"].Value).ToArray();
+                StringBuilder files = new StringBuilder();
+                int status = NbuRun(NbuTool("bplist.exe"), files, from.Concat(new[] { "-R" }).Concat(paths).ToArray());
+                if (status != 0)
+                    return (uint)status;
+                foreach (string file in files.ToString().Split('\n').Select(l => l.Trim()).Where(l => l != ""))
+                    if (File.Exists(alterLocation.TrimEnd('/', '\\') + file.Substring(root.Length)))
+                        return 0xC1330016;
+                status = NbuRun(NbuTool("bprestore.exe"), from.Concat(new[] { "-L", log, "-R", rename, "-w" }).Concat(paths).ToArray());
+                if (status != 0)
+                    return (uint)status;
+            }
+            File.Delete(rename);
+            return 0;
+        }
+
+        /// <summary>The backup's name: its image keyword and its progress log's name.</summary>
+        internal string NbuBackupName(string timestamp)
+        {
+            string instance = _instance.Equals("") || _instance.Equals("(local)") ? "MSSQLSERVER" : _instance;
+            return _server + "_" + instance + "_" + _database + "_" + timestamp;
+        }
+
+        string NbuProgressLog(string timestamp)
+        {
+            string dir = Path.Combine((string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "InstallPath", ""), "log", "NBUlog");
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, NbuBackupName(timestamp) + ".log");
+        }
+
+        static string NbuTool(params string[] path)
+        {
+            string nbuDir = (string)Registry.GetValue(NbuKey, "INSTALLDIR", "");
+            return Path.Combine(nbuDir, "NetBackup", "bin", Path.Combine(path));
+        }
+
+        static int NbuRun(string tool, params string[] args) { return NbuRun(tool, new StringBuilder(), args); }
+
+        /// <summary>Runs a NetBackup tool to its end; its output into output, its exit status returned.</summary>
+        static int NbuRun(string tool, StringBuilder output, params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(tool, string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.CreateNoWindow = true;
+            using (Process p = Process.Start(start))
+            {
+                output.Append(p.StandardOutput.ReadToEnd());
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        static string NbuCommonFolder(string a, string b)
+        {
+            int i = 0, end = 0;
+            for (; i < a.Length && i < b.Length && a[i] == b[i]; i++)
+                if (a[i] == '/' || a[i] == '\\') end = i;
+            return (i == a.Length || a[i] == '/' || a[i] == '\\') && (i == b.Length || b[i] == '/' || b[i] == '\\') ? a.Substring(0, i) : a.Substring(0, end);
+        }
+
+        static string NbuField(XmlNode record, string name)
+        {
+            XmlNode n = record.SelectSingleNode(name);
+            return n == null ? "" : n.InnerText;
+        }
+
+        string NbuRepositoryFile()
+        {
+            string server = _server.ToUpper();
+            return Path.Combine((string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", ""),
+                server, server + "_SQLNBUBackupRepository.xml");
+        }
+
+        /// <summary>ts's backup records (one Snapshots element each) of this instance, and of this database when named.</summary>
+        List<XmlNode> NbuRecords(string timestamp, out XmlDocument doc)
+        {
+            List<XmlNode> records = new List<XmlNode>();
+            doc = new XmlDocument();
+            if (!File.Exists(NbuRepositoryFile()))
+                return records;
+            doc.Load(NbuRepositoryFile());
+            foreach (XmlNode ts in doc.GetElementsByTagName("VCTimestamp"))
+            {
+                XmlNode owner = ts.ParentNode.ParentNode;
+                XmlNode instance = owner.Name == "Database" ? owner.ParentNode.ParentNode : owner;
+                if (ts.InnerText != timestamp || ts.ParentNode.Name != "Snapshots" || instance.Name != "Instance"
+                    || NbuInstance(instance.FirstChild.InnerText) != NbuInstance(_instance)
+                    || (_database != "" && (owner.Name != "Database" || !owner.FirstChild.InnerText.Equals(_database, StringComparison.OrdinalIgnoreCase))))
+                    continue;
+                records.Add(ts.ParentNode);
+            }
+            return records;
+        }
+
+        static string NbuInstance(string name)
+        {
+            return name == "" || name.Equals("(local)", StringComparison.OrdinalIgnoreCase) ? "MSSQLSERVER" : name.ToUpper();
+        }
+
+        /// <summary>
+        /// The folders of the copy's databases where the copy is mounted: the array's export of each snapshot vv
+        /// of the copy's record (or of a read-write snapshot of it), at the database's path below its base vv's
+        /// export. Non-zero when there is no record, the copy is not mounted or holds none of the databases.
+        /// </summary>
+        uint NbuMountedFolders(string timestamp, List<string> folders)
+        {
+            string server = _server.ToUpper(), data = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", "");
+            string file = Path.Combine(data, server, server + "_RCSQLServerRepository.xml");
+            if (!File.Exists(file))
+                return 1;
+            XmlDocument doc = new XmlDocument();
+            doc.Load(file);
+            XmlNode snapshot = doc.SelectSingleNode("//Snapshot[VCTimestamp='" + timestamp + "']");
+            string vluns, vvs;
+            if (snapshot == null || NbuArray("showvlun", out vluns) != 0 || NbuArray("showvv", out vvs) != 0)
+                return 1;
+            Dictionary<string, string> exports = new Dictionary<string, string>(), parents = new Dictionary<string, string>();
+            foreach (string[] l in vluns.Split('\n').Select(l => l.Trim().Split(new[] { ' ' }, 2)).Where(l => l.Length == 2))
+                exports[l[0]] = l[1].Trim();
+            foreach (string[] l in vvs.Split('\n').Skip(1).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(l => l.Length >= 3))
+                parents[l[1]] = l[2];
+
+            string serverName = _instance.Equals("") || _instance.Equals("(local)") ? _server : _server + "\\" + _instance;
+            Server sql = new Server(serverName);
+            List<string> paths = new List<string>();
+            if (_database != "" && sql.Databases[_database] == null)
+                return 1;
+            if (_database != "")
+                paths.Add(sql.Databases[_database].PrimaryFilePath);
+            else
+                for (int i = 0; i < sql.Databases.Count; i++)
+                    paths.Add(sql.Databases[i].PrimaryFilePath);
+
+            foreach (XmlNode ro in snapshot.SelectNodes("RCsnapshotvv"))
+            {
+                string baseVv = ro.PreviousSibling.InnerText, mounted = exports.Keys.FirstOrDefault(v => v == ro.InnerText || (parents.ContainsKey(v) && parents[v] == ro.InnerText));
+                if (mounted == null || !exports.ContainsKey(baseVv))
+                    continue;
+                string production = exports[baseVv].TrimEnd('/', '\\');
+                foreach (string path in paths.Select(p => p.TrimEnd('/', '\\')).Where(p => p.StartsWith(production + "/") || p.StartsWith(production + "\\")))
+                    folders.Add(exports[mounted].TrimEnd('/', '\\') + path.Substring(production.Length));
+            }
+            return folders.Count == 0 ? 1u : 0u;
+        }
+
+        static int NbuArray(string command, out string output)
+        {
+            StringBuilder stdout = new StringBuilder(), stderr = new StringBuilder();
+            int errLength = 0;
+            int status = new VcdbaUtilsWrapper().ExecCmd2(0, command, stdout, stderr, "", "", ref errLength);
+            output = stdout.ToString();
+            return status;
+        }
     }
 }

@@ -112,6 +112,7 @@ namespace NetBackup
 
         static List<string> Operands()
         {
+            if (f.ContainsKey("f") && !File.Exists(f["f"])) throw new UsageException();
             List<string> paths = f.ContainsKey("f") ? File.ReadAllLines(f["f"]).Where(l => l.Trim() != "").ToList() : rest;
             if (paths.Count == 0) throw new UsageException();
             return paths;
@@ -146,14 +147,13 @@ namespace NetBackup
         static int Backup()
         {
             string policy = Required("p"), schedule = Required("s"), master = Opt("S");
-            List<string> paths = Operands();
             if (!MasterKnown(master))
                 return Fail(25, "cannot connect on socket: master server " + master + " is not known");
             if (!File.Exists(Path.Combine(PolicyDir(policy), "info")))
                 return Fail(230, "the specified policy does not exist in the configuration database: " + policy);
             if (!File.Exists(Path.Combine(PolicyDir(policy), "schedule", schedule, "info")))
                 return Fail(237, "the specified schedule does not exist in policy " + policy + ": " + schedule);
-            List<string> files = new List<string>();
+            List<string> paths = Operands(), files = new List<string>();
             int missing = 0;
             foreach (string p in paths)
             {
