@@ -43,8 +43,19 @@ namespace Tests
             return ts;
         }
 
+        /// <summary>Backup's NetBackup step: CreateBackup, then the include list kept for UpdateBackup as Backup keeps it.</summary>
+        static uint Backup(string db, string ts, string policy, string schedule, string master, RmSqlObject agent, SQLObject sql)
+        {
+            uint ret = agent.CreateBackup(TestEnv.Host, "(local)", db, ts, policy, schedule, master);
+            string includes = sql.getNBUincludesFile() + policy + @"\includes";
+            if (ret == 0 && sql.FileExist(includes))
+                XmlRepository.saveXMLPlain(sql.GetXMLPlain(includes), RmsShared.DataFilePath + TestEnv.Host + "_(local)_" + db + "_includes", RmsShared.log);
+            return ret;
+        }
+
         static void Drop(string db, string ts, RmSqlObject agent, SQLObject sql)
         {
+            File.Delete(RmsShared.DataFilePath + TestEnv.Host + "_(local)_" + db + "_includes");
             RmsShared.UnMount(sql, ts, TestEnv.Host, TestEnv.Host, db, "(local)", true);
             agent.RemoveVirtualCopy(TestEnv.Host, "(local)", db, ts, true);
             Directory.Delete(DataRoot + "MSSQLSERVER/" + db, true);
@@ -84,7 +95,7 @@ namespace Tests
             string ts = MountedCopy(db, agent, sql);
             try
             {
-                Assert.Equal(0u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, Schedule, TestEnv.Host));
+                Assert.Equal(0u, Backup(db, ts, Policy, Schedule, TestEnv.Host, agent, sql));
                 string image = Images(Keyword(db, ts)).Single();
                 string mounted = TestEnv.InstallPath + "Mount/" + TestEnv.Host + "_" + ts + "/MSSQLSERVER/" + db;
                 Assert.Equal("data of " + db, File.ReadAllText(image + "/files" + Path.GetFullPath(mounted) + "/" + db + ".mdf"));
@@ -115,11 +126,11 @@ namespace Tests
             string ts = MountedCopy(db, agent, sql);
             try
             {
-                Assert.Equal(230u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, "nosuchpolicy", Schedule, TestEnv.Host));
-                Assert.Equal(237u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, "nosuchschedule", TestEnv.Host));
-                Assert.Equal(25u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, Schedule, "NOSUCHMASTER"));
+                Assert.Equal(230u, Backup(db, ts, "nosuchpolicy", Schedule, TestEnv.Host, agent, sql));
+                Assert.Equal(237u, Backup(db, ts, Policy, "nosuchschedule", TestEnv.Host, agent, sql));
+                Assert.Equal(25u, Backup(db, ts, Policy, Schedule, "NOSUCHMASTER", agent, sql));
                 Assert.Equal(0u, RmsShared.UnMount(sql, ts, TestEnv.Host, TestEnv.Host, db, "(local)", true));
-                Assert.Equal(1u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, Schedule, TestEnv.Host));
+                Assert.Equal(1u, Backup(db, ts, Policy, Schedule, TestEnv.Host, agent, sql));
                 Assert.Empty(Images(Keyword(db, ts)));
             }
             finally
@@ -139,7 +150,7 @@ namespace Tests
             bool dropped = false;
             try
             {
-                Assert.Equal(0u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, Schedule, TestEnv.Host));
+                Assert.Equal(0u, Backup(db, ts, Policy, Schedule, TestEnv.Host, agent, sql));
                 Assert.Equal(0u, agent.UpdateBackup(TestEnv.Host, "(local)", db, ts, TestEnv.Host, Policy, true));
                 Drop(db, ts, agent, sql);
                 dropped = true;
