@@ -64,16 +64,6 @@ namespace RM.Sql
             });
         }
 
-        /// <summary>
-        /// Placeholder until the backups' part (RmSqlOpsNet.Backup.cs, branch h7) is merged: it defines the
-        /// NetBackup media restore under this name; delete this one then (the build reports the duplicate).
-        /// </summary>
-        uint RestoreFromMedia(string timestamp, string alterLocation, string backupServer)
-        {
-            Log("Restore of " + timestamp + " from NetBackup master " + backupServer + ": not in this build");
-            return 1;
-        }
-
         delegate uint VcCall();
 
         uint VcGuard(string what, VcCall call)
