@@ -7,14 +7,13 @@ using System.Text;
 using System.Xml;
 using Microsoft.Win32;
 using Microsoft.SqlServer.Management.Smo;
-using VcdbaUtils;
 
 namespace RM.Sql
 {
     /// <summary>
     /// The engine, NetBackup backups (design §7 items 8, 9 DeleteBackup, 7 media restore), through NetBackup's
-    /// tools under its INSTALLDIR. A backup's image carries the keyword NbuBackupName(ts), the same name as its
-    /// progress log <InstallPath>log\NBUlog\<name>.log.
+    /// tools under its INSTALLDIR. A backup's image carries the keyword BackupKeyword(ts), the name of its
+    /// progress log ProgressLog(ts).
     /// </summary>
     public partial class RmSqlOpsNet
     {
@@ -29,30 +28,33 @@ namespace RM.Sql
         {
             string nbuDir = (string)Registry.GetValue(NbuKey, "INSTALLDIR", null);
             string type = (string)Registry.GetValue(NbuKey, "Install Type", null);
-            if (nbuDir == null || type == null)
-                return 1;
             List<string> includes = new List<string>();
-            if (NbuMountedFolders(timestamp, includes) != 0)
+            if (nbuDir == null || type == null || NbuMountedFolders(timestamp, includes) != 0)
+            {
+                Log("CreateBackup " + timestamp + ": " + (nbuDir == null || type == null ? "NetBackup is not installed" : "no mounted copy of the database(s)"));
                 return 1;
+            }
 
             // SQLObject.getNBUincludesFile and Backup: a client keeps <policy>.inc, a master the policy's includes.
             string includeFile = type.Contains("Client") ? Path.Combine(nbuDir, "NetBackup", policy + ".inc")
                 : Path.Combine(nbuDir, "NetBackup", "db", "class", policy, "includes");
             if (Directory.Exists(Path.GetDirectoryName(includeFile)))
                 File.WriteAllLines(includeFile, includes);
-            string log = NbuProgressLog(timestamp);
-            return (uint)NbuRun(Path.Combine(nbuDir, "NetBackup", "bin", "bpbackup.exe"), "-p", policy, "-s", schedule,
-                "-S", master, "-k", NbuBackupName(timestamp), "-L", log, "-w", "-f", includeFile);
+            return (uint)NbuRun(NbuTool("bpbackup.exe"), "-p", policy, "-s", schedule, "-S", master,
+                "-k", BackupKeyword(timestamp), "-L", NbuProgressLog(timestamp), "-w", "-f", includeFile);
         }
 
         /// <summary>Expires the NetBackup images of ts's backup records, then drops the records.</summary>
         public uint DeleteBackup(string timestamp)
         {
-            XmlDocument doc;
-            List<XmlNode> records = NbuRecords(timestamp, out doc);
+            XmlDocument doc = LoadRepository(true);
+            List<XmlElement> records = NbuRecords(doc, timestamp);
             if (records.Count == 0)
+            {
+                Log("DeleteBackup " + timestamp + ": no backup record");
                 return 1;
-            foreach (XmlNode record in records)
+            }
+            foreach (XmlElement record in records)
             {
                 string master = NbuField(record, "Master");
                 StringBuilder ids = new StringBuilder();
@@ -66,9 +68,10 @@ namespace RM.Sql
                         return (uint)status;
                 }
             }
-            foreach (XmlNode record in records)
+            foreach (XmlElement record in records)
                 record.ParentNode.RemoveChild(record);
-            doc.Save(NbuRepositoryFile());
+            SaveRepository(doc, true);
+            Log("DeleteBackup " + timestamp + ": " + records.Count + " record(s) and their images expired");
             return 0;
         }
 
@@ -79,10 +82,12 @@ namespace RM.Sql
         /// </summary>
         uint RestoreFromMedia(string timestamp, string alterLocation, string backupServer)
         {
-            XmlDocument doc;
-            List<XmlNode> records = NbuRecords(timestamp, out doc);
+            List<XmlElement> records = NbuRecords(LoadRepository(true), timestamp);
             if (records.Count == 0)
+            {
+                Log("Restore " + timestamp + " from NetBackup: no backup record");
                 return 1;
+            }
             try
             {
                 if (alterLocation.Trim() == "" || !Path.IsPathRooted(alterLocation) || File.Exists(alterLocation))
@@ -100,7 +105,7 @@ namespace RM.Sql
             string root = dirs.Count == 1 ? dirs[0] : dirs.Aggregate((a, b) => NbuCommonFolder(a, b));
             string log = NbuProgressLog(timestamp), rename = log + ".rename";
             File.WriteAllText(rename, "change " + root + " to " + alterLocation.TrimEnd('/', '\\') + "\n");
-            foreach (XmlNode record in records)
+            foreach (XmlElement record in records)
             {
                 string[] from = { "-S", backupServer, "-k", NbuField(record, "BackupKeyword") };
                 string[] paths = record.SelectNodes("IncludePath").Cast<XmlNode>().Select(n => n.Attributes["Dir"].Value).ToArray();
@@ -119,18 +124,10 @@ namespace RM.Sql
             return 0;
         }
 
-        /// <summary>The backup's name: its image keyword and its progress log's name.</summary>
-        internal string NbuBackupName(string timestamp)
-        {
-            string instance = _instance.Equals("") || _instance.Equals("(local)") ? "MSSQLSERVER" : _instance;
-            return _server + "_" + instance + "_" + _database + "_" + timestamp;
-        }
-
         string NbuProgressLog(string timestamp)
         {
-            string dir = Path.Combine((string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "InstallPath", ""), "log", "NBUlog");
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, NbuBackupName(timestamp) + ".log");
+            Directory.CreateDirectory(Path.GetDirectoryName(ProgressLog(timestamp)));
+            return ProgressLog(timestamp);
         }
 
         static string NbuTool(params string[] path)
@@ -170,32 +167,15 @@ namespace RM.Sql
             return n == null ? "" : n.InnerText;
         }
 
-        string NbuRepositoryFile()
-        {
-            string server = _server.ToUpper();
-            return Path.Combine((string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", ""),
-                server, server + "_SQLNBUBackupRepository.xml");
-        }
-
         /// <summary>ts's backup records (one Snapshots element each) of this instance, and of this database when named.</summary>
-        List<XmlNode> NbuRecords(string timestamp, out XmlDocument doc)
+        List<XmlElement> NbuRecords(XmlDocument doc, string timestamp)
         {
-            List<XmlNode> records = new List<XmlNode>();
-            doc = new XmlDocument();
-            if (!File.Exists(NbuRepositoryFile()))
-                return records;
-            doc.Load(NbuRepositoryFile());
-            foreach (XmlNode ts in doc.GetElementsByTagName("VCTimestamp"))
+            return BackupRecords(doc, timestamp).Where(r =>
             {
-                XmlNode owner = ts.ParentNode.ParentNode;
-                XmlNode instance = owner.Name == "Database" ? owner.ParentNode.ParentNode : owner;
-                if (ts.InnerText != timestamp || ts.ParentNode.Name != "Snapshots" || instance.Name != "Instance"
-                    || NbuInstance(instance.FirstChild.InnerText) != NbuInstance(_instance)
-                    || (_database != "" && (owner.Name != "Database" || !owner.FirstChild.InnerText.Equals(_database, StringComparison.OrdinalIgnoreCase))))
-                    continue;
-                records.Add(ts.ParentNode);
-            }
-            return records;
+                XmlNode owner = r.ParentNode, instance = owner.Name == "Database" ? owner.ParentNode.ParentNode : owner;
+                return timestamp != "" && instance.Name == "Instance" && NbuInstance(instance.FirstChild.InnerText) == NbuInstance(_instance)
+                    && (_database == "" || (owner.Name == "Database" && owner.FirstChild.InnerText.Equals(_database, StringComparison.OrdinalIgnoreCase)));
+            }).ToList();
         }
 
         static string NbuInstance(string name)
@@ -210,21 +190,14 @@ namespace RM.Sql
         /// </summary>
         uint NbuMountedFolders(string timestamp, List<string> folders)
         {
-            string server = _server.ToUpper(), data = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", "");
-            string file = Path.Combine(data, server, server + "_RCSQLServerRepository.xml");
-            if (!File.Exists(file))
+            XmlDocument doc;
+            XmlElement snapshot = FindSnapshot(timestamp, out doc);
+            string vluns;
+            Dictionary<string, string> exports = new Dictionary<string, string>(), parents;
+            if (snapshot == null || ArrayCommand("showvlun", out vluns) != 0 || ArrayVolumes(out parents) != 0)
                 return 1;
-            XmlDocument doc = new XmlDocument();
-            doc.Load(file);
-            XmlNode snapshot = doc.SelectSingleNode("//Snapshot[VCTimestamp='" + timestamp + "']");
-            string vluns, vvs;
-            if (snapshot == null || NbuArray("showvlun", out vluns) != 0 || NbuArray("showvv", out vvs) != 0)
-                return 1;
-            Dictionary<string, string> exports = new Dictionary<string, string>(), parents = new Dictionary<string, string>();
             foreach (string[] l in vluns.Split('\n').Select(l => l.Trim().Split(new[] { ' ' }, 2)).Where(l => l.Length == 2))
                 exports[l[0]] = l[1].Trim();
-            foreach (string[] l in vvs.Split('\n').Skip(1).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(l => l.Length >= 3))
-                parents[l[1]] = l[2];
 
             string serverName = _instance.Equals("") || _instance.Equals("(local)") ? _server : _server + "\\" + _instance;
             Server sql = new Server(serverName);
@@ -247,15 +220,6 @@ namespace RM.Sql
                     folders.Add(exports[mounted].TrimEnd('/', '\\') + path.Substring(production.Length));
             }
             return folders.Count == 0 ? 1u : 0u;
-        }
-
-        static int NbuArray(string command, out string output)
-        {
-            StringBuilder stdout = new StringBuilder(), stderr = new StringBuilder();
-            int errLength = 0;
-            int status = new VcdbaUtilsWrapper().ExecCmd2(0, command, stdout, stderr, "", "", ref errLength);
-            output = stdout.ToString();
-            return status;
         }
     }
 }
