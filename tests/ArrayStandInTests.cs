@@ -169,12 +169,16 @@ namespace Tests
             string sv = "rc" + IdOf("sqldata_sec") + "_ro_" + ts;
             try
             {
-                TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "sqldata_sec", "-t", ts, "-w", "1", "-d", "h4db");
+                Assert.Equal(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "sqldata_sec", "-t", ts, "-w", "1", "-d", "h4db"));
                 Assert.Contains(sv + " sqldata_sec yes ", ArrayCmd("showvv"));
                 Assert.Equal("synced", File.ReadAllText(Path.Combine(Content(sv), "h4_" + ts, "f")));
+                // The engine recorded the copy (UpdateCreate with the group).
+                string repository = File.ReadAllText(TestEnv.DataPath + TestEnv.Host + "/" + TestEnv.Host + "_RCSQLServerRepository.xml");
+                Assert.Matches("<VCTimestamp>" + ts + "</VCTimestamp>\\s*<RCvv>sqldata_sec</RCvv>\\s*<RCsnapshotvv>" + sv + "</RCsnapshotvv>", repository);
             }
             finally
             {
+                TestEnv.Run(out output, "update", "clean", "-s", TestEnv.Host, "-d", "h4db", "-t", ts);
                 ArrayCmd("removevv " + sv);
                 Directory.Delete(dir, true);
             }
