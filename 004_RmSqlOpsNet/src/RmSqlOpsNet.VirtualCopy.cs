@@ -223,14 +223,11 @@ namespace RM.Sql
             List<string[]> exports = VcExports();
             if (set == null || exports == null)
                 return 1;
-            foreach (string[] s in set)
+            string mounted = VcMountedAt(set, exports);
+            if (mounted != null)
             {
-                string at = VcExportOf(exports, s[1], s[2]);
-                if (at != null)
-                {
-                    Log("Virtual copy " + timestamp + " is already mounted at " + at);
-                    return 1;
-                }
+                Log("Virtual copy " + timestamp + " is already mounted at " + mounted);
+                return 1;
             }
             if (String.IsNullOrEmpty(mountPoint))
             {
@@ -345,14 +342,11 @@ namespace RM.Sql
             List<string[]> exports = VcExports();
             if (set == null || exports == null)
                 return 1;
-            foreach (string[] s in set)
+            string at = VcMountedAt(set, exports);
+            if (at != null)
             {
-                string at = VcExportOf(exports, s[1], s[2]);
-                if (at != null)
-                {
-                    Log("Virtual copy " + timestamp + " is mounted at " + at + ": unmount it first");
-                    return 1;
-                }
+                Log("Virtual copy " + timestamp + " is mounted at " + at + ": unmount it first");
+                return 1;
             }
             foreach (string[] s in set)
                 if (ArrayRun("promotesv " + s[1]) != 0)
@@ -444,6 +438,18 @@ namespace RM.Sql
                     exports.Add(new string[] { l.Substring(0, sp), Path.GetFullPath(VcPath(l.Substring(sp + 1).Trim())).TrimEnd(Path.DirectorySeparatorChar) });
             }
             return exports;
+        }
+
+        /// <summary>Where a snapshot set (base, ro, rw) is exported, or null when none of it is.</summary>
+        static string VcMountedAt(List<string[]> set, List<string[]> exports)
+        {
+            foreach (string[] s in set)
+            {
+                string at = VcExportOf(exports, s[1], s[2]);
+                if (at != null)
+                    return at;
+            }
+            return null;
         }
 
         static string VcExportOf(List<string[]> exports, string ro, string rw)
