@@ -6,4 +6,4 @@ export RMSQL_ROOT INSTALL_PATH
 export MONO_REGISTRY_PATH=$RMSQL_ROOT/registry
 export MONO_IOMAP=all
 export PROCESSOR_ARCHITECTURE=AMD64
-case ":$PATH:" in *":$INSTALL_PATH:"*) ;; *) export PATH=$INSTALL_PATH:$PATH ;; esac
+case ":$PATH:" in *":$INSTALL_PATH:"*) ;; *) export PATH=$RMSQL_ROOT/bin:$INSTALL_PATH:$PATH ;; esac

@@ -38,11 +38,11 @@ namespace Tests
             return dir;
         }
 
-        /// <summary>RmsShared.CreateVC: the copy, the reserve documents and the record; Mono stops it at WindowsIdentity.User (99).</summary>
+        /// <summary>RmsShared.CreateVC: the copy, the reserve documents and the record.</summary>
         static string CreateVC(string database)
         {
             string ts = "";
-            Assert.Equal(99u, RmsShared.CreateVC(TestEnv.Host, database, "(local)", TestEnv.Host, false, false, true, ref ts));
+            Assert.Equal(0u, RmsShared.CreateVC(TestEnv.Host, database, "(local)", TestEnv.Host, false, false, true, ref ts));
             return ts;
         }
 

@@ -35,7 +35,7 @@ namespace Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(dir + db + ".mdf", "data of " + db);
             File.WriteAllText(dir + db + "_log.ldf", "log of " + db);
-            Assert.Equal(99u, RmsShared.CreateVC(TestEnv.Host, db, "(local)", TestEnv.Host, false, false, true, ref ts));
+            Assert.Equal(0u, RmsShared.CreateVC(TestEnv.Host, db, "(local)", TestEnv.Host, false, false, true, ref ts));
             RmsShared.CopySnapshotInfoXml(ts, TestEnv.Host, sql);
             RmsShared.CopyBackupXml(ts, TestEnv.Host, sql);
             Assert.Equal(0u, agent.MountVirtualCopy(TestEnv.Host, "(local)", db, TestEnv.Host, ts, "", false));

@@ -13,6 +13,12 @@ namespace Tests
     {
         public static readonly string Host = System.Net.Dns.GetHostName().ToUpper();
 
+        // The Windows parts Mono lacks (stubs/Windows), as every start of the programs has them.
+        static TestEnv()
+        {
+            WindowsStandIn.Install();
+        }
+
         static RegistryKey Settings
         {
             get { return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL"); }

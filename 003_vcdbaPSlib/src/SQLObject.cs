@@ -111,7 +111,7 @@ namespace vcdbaPSlib
         public void start(String arguments)
         {
             
-            RegistryKey runkey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\REQUEST", true);
+            RegistryKey runkey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST", true);
             if (runkey == null)
             {
                 //write out request details to a registry key
@@ -133,7 +133,7 @@ namespace vcdbaPSlib
             result="";
             exitcode = -1;
 
-            RegistryKey runkey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\REQUEST");
+            RegistryKey runkey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
             if (runkey != null)
             {
                 Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");

@@ -361,11 +361,11 @@ namespace rmsql.Helper
                             string curr = node.FirstChild.Value;
                         	// Ownership is compared without regard to case. The loop stops at the
                         	// first Ownership element, so an Exposure after it is not read.
-                        	if ((String.Compare(curr, curru, true) != 0))
+                        	if ((String.Compare(curr, curro, true) != 0))
                         	{
                                 	vcdbaPSlib.Logger.Write(log, "This Virtual Copy is not owned by you ", 1);
                                 	vcdbaPSlib.Logger.Write(log, "Record [" + curr + "]", 0);
-                                	vcdbaPSlib.Logger.Write(log, "Current [" + curru + "]", 0);
+                                	vcdbaPSlib.Logger.Write(log, "Current [" + curro + "]", 0);
                                 	return "Not Authorized";
                         	}
                         	vcdbaPSlib.Logger.Write(log, "This Virtual Copy is owned by you ", 0);
