@@ -27,7 +27,7 @@ namespace VcdbaUtils
 
 namespace RcUtilWrap
 {
-    public enum TraceLogging { DISABLE = 0, ENABLE = 1 }
+    public enum TraceLogging { DISABLE = 0 }
 
     /// <summary>
     /// Remote Copy groups as the array lists them (showrcopy). One array stands for both sides, so a

@@ -28,7 +28,7 @@ namespace Microsoft.SqlServer.Management.Common
             RegexOptions.IgnoreCase);
 
         public ServerConnection(string serverInstance) { ServerInstance = serverInstance; }
-        public string ServerInstance { get; }
+        internal string ServerInstance { get; }
         public bool LoginSecure { get; set; } = true;
         public string Login { get; set; }
         public string Password { get; set; }
@@ -106,14 +106,14 @@ namespace Microsoft.SqlServer.Management.Smo
             Edition = (string)setup.GetValue("Edition");
         }
 
-        public string VersionString { get; set; }
-        public string Product { get; set; } = "Microsoft SQL Server";
-        public string Edition { get; set; }
-        public string ProductLevel { get; set; } = "RTM";
+        public string VersionString { get; }
+        public string Product { get; } = "Microsoft SQL Server";
+        public string Edition { get; }
+        public string ProductLevel { get; } = "RTM";
         // This machine belongs to no cluster, so no instance of it is a clustered one.
-        public bool IsClustered { get; set; }
-        public string State { get; set; } = "Existing";
-        public Version Version { get; set; }
+        public bool IsClustered { get; }
+        public string State { get; } = "Existing";
+        public Version Version { get; }
     }
 
     public class Database
@@ -132,13 +132,13 @@ namespace Microsoft.SqlServer.Management.Smo
             IsDbOwner = connection.IsSysAdmin || Owner == connection.User;
         }
 
-        public string Name { get; set; }
-        public double Size { get; set; }
-        public bool IsSystemObject { get; set; }
-        public string PrimaryFilePath { get; set; }
-        public string Owner { get; set; }
-        public DatabaseStatus Status { get; set; }
-        public bool IsDbOwner { get; set; }
+        public string Name { get; }
+        public double Size { get; }
+        public bool IsSystemObject { get; }
+        public string PrimaryFilePath { get; }
+        public string Owner { get; }
+        public DatabaseStatus Status { get; }
+        public bool IsDbOwner { get; }
     }
 
     public class DatabaseCollection
