@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Xml;
 using Microsoft.Win32;
 using rmsql.Helper;
 using vcdbaPSlib;
@@ -143,15 +142,13 @@ namespace Tests
             Assert.Equal("instance", RmsShared.GetVCType(xml, S, tsInst));
             Assert.Equal("nothing", RmsShared.GetVCType(xml, S, "1"));
 
-            // MountServer's XPath and ancestor walk (MountServer itself stops at GetLoggedOnUser under Mono).
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xml);
-            XmlNode first = doc.SelectSingleNode("//SQLServerRepository//Snapshot[VCTimestamp=" + tsDb + "]").FirstChild;
-            Assert.Equal("Database", first.ParentNode.ParentNode.ParentNode.Name);
-            Assert.Equal("sales", first.ParentNode.ParentNode.ParentNode.FirstChild.FirstChild.Value);
-            Assert.Equal("(local)", first.ParentNode.ParentNode.ParentNode.ParentNode.ParentNode.FirstChild.FirstChild.Value);
-            first = doc.SelectSingleNode("//SQLServerRepository//Snapshot[VCTimestamp=" + tsInst + "]").FirstChild;
-            Assert.Equal("(local)", first.ParentNode.ParentNode.ParentNode.FirstChild.FirstChild.Value);
+            // MountServer: where the copy is mounted, and its instance and database from the record's place.
+            string inst = "", db = "";
+            int mounted = 0;
+            Assert.Equal(TestEnv.Host, XmlRepository.MountServer(tsDb, S, TestEnv.Host, ref inst, ref db, RmsShared.log, ref mounted));
+            Assert.Equal(new[] { "(local)", "sales" }, new[] { inst, db });
+            Assert.Equal("", XmlRepository.MountServer(tsInst, S, TestEnv.Host, ref inst, ref db, RmsShared.log, ref mounted));
+            Assert.Equal("(local)", inst);
 
             int mounts = 0;
             Assert.Equal(1, XmlRepository.listsnapshot(S, "(local)", "sales", TestEnv.Host, ref oldest, RmsShared.log, ref mounts));
@@ -191,6 +188,7 @@ namespace Tests
             // The other updates of an unknown timestamp fail too.
             Assert.Equal(1u, Agent().UpdateMountUnmount(TestEnv.Host, "(local)", "", ts, TestEnv.Host, "", false, true));
             Assert.Equal(1u, Agent().UpdateCreate(TestEnv.Host, "(local)", "", TestEnv.NewTimestamp(), "", true));
+            File.Delete(Path.Combine(DataPath(), TestEnv.Host, "XMLDoc", "reserve", ts + "_snapshotinfo.xml"));
         }
 
         [Fact]
