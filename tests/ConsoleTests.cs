@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Microsoft.Win32;
 using rmsql;
 using rmsql.Commands;
 using vcdbaPSlib;
@@ -74,13 +75,25 @@ namespace Tests
         [Fact]
         public void BackupStartIsShownByBackupStatusAndLoggedFromStartToEnd()
         {
-            string ts = TestEnv.NewTimestamp(), output;
-            Assert.Equal(0u, TestEnv.Run(out output, "bpstart", "-s", TestEnv.Host, "-d", "db1", "-t", ts));
-            TestEnv.Run(out output, "bkupstatus");
-            Assert.Contains(TestEnv.Host.ToLower() + "->(local)->db1->" + ts, output);
-            string log = File.ReadAllText(TestEnv.LogPath + "rmsql_1.log");
-            Assert.Contains("User original input string: bpstart -s " + TestEnv.Host + " -d db1 -t " + ts, log);
-            Assert.Matches("START of operation[^$]*bpstart -s " + TestEnv.Host + " -d db1 -t " + ts + "[^$]*END of operation. Result: 0", log);
+            string ts = TestEnv.NewTimestamp(), output, key = @"SOFTWARE\ZENTETRA\VCDBA_SQL\BACKUP\" + TestEnv.Host + @"\(LOCAL)@@DB1";
+            try
+            {
+                Assert.Equal(0u, TestEnv.Run(out output, "bpstart", "-s", TestEnv.Host, "-d", "db1", "-t", ts));
+                TestEnv.Run(out output, "bkupstatus");
+                Assert.Contains(TestEnv.Host.ToLower() + "->(local)->db1->" + ts, output);
+                string log = File.ReadAllText(TestEnv.LogPath + "rmsql_1.log");
+                Assert.Contains("User original input string: bpstart -s " + TestEnv.Host + " -d db1 -t " + ts, log);
+                Assert.Matches("START of operation[^$]*bpstart -s " + TestEnv.Host + " -d db1 -t " + ts + "[^$]*END of operation. Result: 0", log);
+            }
+            finally
+            {
+                // The key would refuse a later backup of DB1. Written out first, or Mono saves it again after the delete.
+                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key + @"\" + ts + @"\Status"))
+                    if (k != null)
+                        k.Flush();
+                if (Registry.LocalMachine.OpenSubKey(key) != null)
+                    Registry.LocalMachine.DeleteSubKeyTree(key);
+            }
         }
 
         [Fact]

@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
+using rmsql;
+using rmsql.Commands;
 using rmsql.Helper;
 using vcdbaPSlib;
 using Xunit;
@@ -9,10 +14,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// NetBackup backups (design §6.4, §7 items 7, 8, 9, §8) as the console reaches them: the tools as Backup
-    /// runs them (RmsShared.exec), the agent's RmSqlObject, the console's listbackup/deletebackup and the
-    /// templates as Backup fills them. Under Mono backup and restore stop before (§2), so the tests make the
-    /// calls that come after: a copy made and mounted as Backup's CreateVC and Mount make them, then the engine.
+    /// NetBackup backups as the console reaches them: the tools as Backup runs them (RmsShared.exec), the agent's
+    /// RmSqlObject, the console's listbackup/deletebackup. backup and restore stop at the licence check, so the
+    /// tests begin behind it, with the steps that Backup.Execute and Restore.Execute take after PreRunCheck.
     /// </summary>
     public class NetBackupTests
     {
@@ -43,19 +47,9 @@ namespace Tests
             return ts;
         }
 
-        /// <summary>Backup's NetBackup step: CreateBackup, then the include list kept for UpdateBackup as Backup keeps it.</summary>
-        static uint Backup(string db, string ts, string policy, string schedule, string master, RmSqlObject agent, SQLObject sql)
-        {
-            uint ret = agent.CreateBackup(TestEnv.Host, "(local)", db, ts, policy, schedule, master);
-            string includes = sql.getNBUincludesFile() + policy + @"\includes";
-            if (ret == 0 && sql.FileExist(includes))
-                XmlRepository.saveXMLPlain(sql.GetXMLPlain(includes), RmsShared.DataFilePath + TestEnv.Host + "_(local)_" + db + "_includes", RmsShared.log);
-            return ret;
-        }
-
         static void Drop(string db, string ts, RmSqlObject agent, SQLObject sql)
         {
-            File.Delete(RmsShared.DataFilePath + TestEnv.Host + "_(local)_" + db + "_includes");
+            File.Delete(TestEnv.InstallPath + "log/NBUlog/" + Keyword(db, ts) + ".log");
             RmsShared.UnMount(sql, ts, TestEnv.Host, TestEnv.Host, db, "(local)", true);
             agent.RemoveVirtualCopy(TestEnv.Host, "(local)", db, ts, true);
             Directory.Delete(DataRoot + "MSSQLSERVER/" + db, true);
@@ -85,34 +79,134 @@ namespace Tests
             Assert.Equal(25, RmsShared.exitcode);
         }
 
-        [Fact]
-        public void BackupOfAMountedCopyIsRecordedAndListed()
+        static Dictionary<string, List<string>> Flags(params string[] args)
         {
-            string db = "nb" + TestEnv.NewTimestamp();
+            CommandLine line = new CommandLine();
+            line.Parse(args);
+            return line.Flags;
+        }
+
+        /// <summary>A private method or field of a console command, as its Execute reaches it.</summary>
+        static object Call(object cmd, Type type, string method, params object[] args)
+        {
+            return type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(cmd, args);
+        }
+
+        static FieldInfo Field(object cmd, string name) { return cmd.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance); }
+
+        /// <summary>
+        /// backup -s HOST -d db -p rmsql -u full -M HOST: Backup.Execute's steps after PreRunCheck, then the job that
+        /// NetBackup runs on by itself: bpstart_notify, the backup, bpend_notify whose postbackup records it, unmounts
+        /// and removes the copy and the backup key. Then restore -M's steps and deletebackup.
+        /// </summary>
+        [Fact]
+        public void BackupJobRunsTheNotifyScriptsAndPostbackupRecordsIt()
+        {
             RmSqlObject agent = Agent();
             SQLObject sql = null;
             RmsShared.CreateSQLObject(TestEnv.Host, ref sql);
-            string ts = MountedCopy(db, agent, sql);
+            string db = "nb" + TestEnv.NewTimestamp(), dir = DataRoot + "MSSQLSERVER/" + db + "/", alter = TestEnv.DataPath + "media_" + db;
+            string ts = "", log = RmsShared.log, output, bin = NbuDir + "NetBackup/bin/", saved = TestEnv.DataPath + TestEnv.Host + "/";
+            string includes = RmsShared.DataFilePath + TestEnv.Host + "_(local)_" + db + "_includes", jobKey = @"SOFTWARE\ZENTETRA\VCDBA_SQL\BACKUP\" + TestEnv.Host + @"\(LOCAL)@@" + db.ToUpper();
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + db + ".mdf", "data of " + db);
+            File.WriteAllText(dir + db + "_log.ldf", "log of " + db);
+            Backup backup = new Backup();
             try
             {
-                Assert.Equal(0u, Backup(db, ts, Policy, Schedule, TestEnv.Host, agent, sql));
-                string image = Images(Keyword(db, ts)).Single();
-                string mounted = TestEnv.InstallPath + "Mount/" + TestEnv.Host + "_" + ts + "/MSSQLSERVER/" + db;
-                Assert.Equal("data of " + db, File.ReadAllText(image + "/files" + Path.GetFullPath(mounted) + "/" + db + ".mdf"));
-                // Where Backup reads the include list and names the progress log.
-                Assert.Contains(Path.GetFullPath(mounted), File.ReadAllText(sql.getNBUincludesFile() + Policy + @"\includes"));
-                Assert.Contains("EXIT STATUS 0", File.ReadAllText(TestEnv.InstallPath + "log\\NBUlog\\" + Keyword(db, ts) + ".log"));
+                Assert.Equal(0u, backup.Validate("", Flags("backup", "-s", TestEnv.Host, "-d", db, "-p", Policy, "-u", Schedule, "-M", TestEnv.Host)));
+                Assert.Equal(0u, Call(backup, typeof(Backup), "ValidateNBUInstallation", sql.isNBUinstalled(), TestEnv.Host, TestEnv.Host));
+                Assert.False((bool)Call(null, typeof(Backup), "IsBackupJobRunning", TestEnv.Host, db, "(local)", log));
+                Assert.Equal(0u, RmsShared.CreateVC(TestEnv.Host, db, "(local)", (string)Field(backup, "clusterHostName").GetValue(backup), false, false, false, ref ts));
 
-                Assert.Equal(0u, agent.UpdateBackup(TestEnv.Host, "(local)", db, ts, TestEnv.Host, Policy, true));
-                string output;
+                RegistryKey skey = Registry.LocalMachine.CreateSubKey(jobKey + @"\" + ts);
+                bool mount = false;
+                skey.SetValue("createVC", true);
+                skey.SetValue("retain", false);
+                skey.SetValue("mount", mount);
+                skey.SetValue("policy", Policy);
+                skey.SetValue("nbuserver", TestEnv.Host);
+                skey.SetValue("nbuschedule", Schedule);
+                skey.SetValue("backuphost", TestEnv.Host);
+                Assert.Equal(0u, RmsShared.Mount(sql, ts, TestEnv.Host, TestEnv.Host, "", db, "(local)", RmsShared.DataFilePath, false, ref mount));
+                skey.SetValue("mount", mount);
+                skey.Flush(); // The job's console processes read it; this one stays.
+                skey.Close();
+                RmsShared.CopyWriterXml(ts, TestEnv.Host, sql);
+                RmsShared.CopyRepositoryXml(TestEnv.Host, sql);
+
+                string script = "postbackup -s \"" + TestEnv.Host + "\" -ts \"" + TestEnv.Host + "\" -t " + ts + " -d \"" + db + "\" -r ";
+                XmlRepository.change("newbpend_notify.bat", "bpend_notify.bat", "postbackup -r", script, log);
+                sql.saveXMLPlain(XmlRepository.GetXMLPlain(RmsShared.InstallPath + "bpend_notify.bat", log), sql.getDataPath() + TestEnv.Host + @"\bpend_notify.bat");
+                XmlRepository.change("newbpstart_notify.bat", "bpstart_notify.bat", "2.2.4", "bpstart -s \"" + TestEnv.Host + "\" -t " + ts + " -d \"" + db + "\"", log);
+                sql.saveXMLPlain(XmlRepository.GetXMLPlain(RmsShared.InstallPath + "bpstart_notify.bat", log), sql.getDataPath() + TestEnv.Host + @"\bpstart_notify.bat");
+
+                Assert.Equal(0u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, Schedule, TestEnv.Host));
+                string list = sql.getNBUincludesFile() + Policy + @"\includes";
+                Assert.True(sql.FileExist(list));
+                XmlRepository.saveXMLPlain(sql.GetXMLPlain(list), includes, log);
+
+                // The job runs on by itself: wait (bounded) for the last line of its progress log.
+                string progress = TestEnv.InstallPath + "log\\NBUlog\\" + Keyword(db, ts) + ".log";
+                for (int i = 0; i < 240 && !(File.Exists(progress) && File.ReadAllText(progress).Contains("EXIT STATUS")); i++)
+                    Thread.Sleep(500);
+                string ran = File.ReadAllText(progress);
+                Assert.Contains("bpstart_notify: rmsql.exe bpstart -s \"" + TestEnv.Host + "\" -t " + ts + " -d \"" + db + "\": exit 0", ran);
+                Assert.Matches("ended with status 0[^$]*" + System.Text.RegularExpressions.Regex.Escape("bpend_notify: rmsql.exe " + script + " 0: exit 0") + "[^$]*EXIT STATUS 0", ran);
+
+                string mounted = TestEnv.InstallPath + "Mount/" + TestEnv.Host + "_" + ts + "/MSSQLSERVER/" + db;
+                Assert.Equal("data of " + db, File.ReadAllText(Images(Keyword(db, ts)).Single() + "/files" + Path.GetFullPath(mounted) + "/" + db + ".mdf"));
                 Assert.Equal(0u, TestEnv.Run(out output, "listbackup", "-s", TestEnv.Host, "-t", ts));
                 Assert.Contains("Keyword: [" + Keyword(db, ts) + "]", output);
                 Assert.Contains(Path.GetFullPath(mounted), output);
+                // postbackup's cleanup: the copy unmounted and removed, the key gone, the notify scripts removed.
+                Assert.False(Directory.Exists(mounted));
+                Assert.DoesNotContain("<VCTimestamp>" + ts + "<", File.ReadAllText(saved + TestEnv.Host + "_RCSQLServerRepository.xml"));
+                Assert.False((bool)Call(null, typeof(Backup), "IsBackupJobRunning", TestEnv.Host, db, "(local)", log));
+                Assert.Empty(Directory.GetFiles(saved, "bp*_notify.bat").Concat(Directory.GetFiles(bin, "bp*_notify.*.bat")));
+
+                // restore -M -a alter: Restore.Execute's steps after PreRunCheck (SQLObj start, RestoreFromBackup, close).
+                Func<string, uint> media = to =>
+                {
+                    Restore restore = new Restore();
+                    Assert.Equal(0u, restore.Validate("", Flags("restore", "-s", TestEnv.Host, "-d", db, "-t", ts, "-M", TestEnv.Host, "-a", to.Replace('/', '\\'))));
+                    Field(restore, "SQLObj").SetValue(restore, sql);
+                    sql.start("restore -s " + TestEnv.Host + " -d " + db + " -t " + ts + " -M " + TestEnv.Host + " -a " + to);
+                    uint ret = (uint)Call(restore, typeof(Restore), "RestoreFromBackup");
+                    sql.close();
+                    return ret;
+                };
+                Assert.Equal(0u, media(alter));
+                Assert.Equal("log of " + db, File.ReadAllText(alter + "/" + db + "_log.ldf"));
+                Assert.Equal(0xC1330016, media(alter));
+                Assert.Equal(0xC1330017, media(alter + "/" + db + ".mdf"));
+
                 Assert.Equal(0u, TestEnv.Run(out output, "deletebackup", "-s", TestEnv.Host, "-t", ts));
+                Assert.Empty(Images(Keyword(db, ts)));
+                Assert.DoesNotContain(ts, TestEnv.Run(out output, "listbackup", "-s", TestEnv.Host) == 0 ? output : "");
+                Assert.NotEqual(0u, TestEnv.Run(out output, "deletebackup", "-s", TestEnv.Host, "-t", ts));
             }
             finally
             {
-                Drop(db, ts, agent, sql);
+                // What a failed run may have left: the key, the copy, the images and the files made.
+                if (Registry.LocalMachine.OpenSubKey(jobKey) != null)
+                    Registry.LocalMachine.DeleteSubKeyTree(jobKey);
+                if (ts != "")
+                {
+                    RmsShared.UnMount(sql, ts, TestEnv.Host, TestEnv.Host, db, "(local)", true);
+                    agent.RemoveVirtualCopy(TestEnv.Host, "(local)", db, ts, true);
+                    foreach (string image in Images(Keyword(db, ts)))
+                        Directory.Delete(image, true);
+                    File.Delete(TestEnv.InstallPath + "log/NBUlog/" + Keyword(db, ts) + ".log");
+                }
+                foreach (string f in Directory.GetFiles(saved, "bp*_notify.bat").Concat(Directory.GetFiles(bin, "bp*_notify.*.bat")))
+                    File.Delete(f);
+                File.Delete(TestEnv.InstallPath + "bpstart_notify.bat");
+                File.Delete(TestEnv.InstallPath + "bpend_notify.bat");
+                File.Delete(includes);
+                Directory.Delete(dir, true);
+                if (Directory.Exists(alter))
+                    Directory.Delete(alter, true);
             }
         }
 
@@ -126,71 +220,16 @@ namespace Tests
             string ts = MountedCopy(db, agent, sql);
             try
             {
-                Assert.Equal(230u, Backup(db, ts, "nosuchpolicy", Schedule, TestEnv.Host, agent, sql));
-                Assert.Equal(237u, Backup(db, ts, Policy, "nosuchschedule", TestEnv.Host, agent, sql));
-                Assert.Equal(25u, Backup(db, ts, Policy, Schedule, "NOSUCHMASTER", agent, sql));
+                Assert.Equal(230u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, "nosuchpolicy", Schedule, TestEnv.Host));
+                Assert.Equal(237u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, "nosuchschedule", TestEnv.Host));
+                Assert.Equal(25u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, Schedule, "NOSUCHMASTER"));
                 Assert.Equal(0u, RmsShared.UnMount(sql, ts, TestEnv.Host, TestEnv.Host, db, "(local)", true));
-                Assert.Equal(1u, Backup(db, ts, Policy, Schedule, TestEnv.Host, agent, sql));
+                Assert.Equal(1u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, Policy, Schedule, TestEnv.Host));
                 Assert.Empty(Images(Keyword(db, ts)));
             }
             finally
             {
                 Drop(db, ts, agent, sql);
-            }
-        }
-
-        [Fact]
-        public void MediaRestorePutsTheFilesIntoAFreeFolderAndDeleteBackupExpiresThem()
-        {
-            string db = "nb" + TestEnv.NewTimestamp(), alter = TestEnv.DataPath + "media_" + db, output;
-            RmSqlObject agent = Agent();
-            SQLObject sql = null;
-            RmsShared.CreateSQLObject(TestEnv.Host, ref sql);
-            string ts = MountedCopy(db, agent, sql);
-            bool dropped = false;
-            try
-            {
-                Assert.Equal(0u, Backup(db, ts, Policy, Schedule, TestEnv.Host, agent, sql));
-                Assert.Equal(0u, agent.UpdateBackup(TestEnv.Host, "(local)", db, ts, TestEnv.Host, Policy, true));
-                Drop(db, ts, agent, sql);
-                dropped = true;
-
-                Assert.Equal(0u, agent.Restore(TestEnv.Host, "(local)", db, ts, alter, TestEnv.Host, false, false));
-                Assert.Equal("log of " + db, File.ReadAllText(alter + "/" + db + "_log.ldf"));
-                Assert.Equal(0xC1330016, agent.Restore(TestEnv.Host, "(local)", db, ts, alter, TestEnv.Host, false, false));
-                Assert.Equal(0xC1330017, agent.Restore(TestEnv.Host, "(local)", db, ts, alter + "/" + db + ".mdf", TestEnv.Host, false, false));
-
-                Assert.Equal(0u, TestEnv.Run(out output, "deletebackup", "-s", TestEnv.Host, "-t", ts));
-                Assert.Empty(Images(Keyword(db, ts)));
-                Assert.DoesNotContain(ts, TestEnv.Run(out output, "listbackup", "-s", TestEnv.Host) == 0 ? output : "");
-                Assert.NotEqual(0u, TestEnv.Run(out output, "deletebackup", "-s", TestEnv.Host, "-t", ts));
-            }
-            finally
-            {
-                if (!dropped)
-                    Drop(db, ts, agent, sql);
-                if (Directory.Exists(alter))
-                    Directory.Delete(alter, true);
-            }
-        }
-
-        [Fact]
-        public void NotifyTemplatesBecomeTheScriptsBackupFillsIn()
-        {
-            string ts = TestEnv.NewTimestamp(), log = TestEnv.LogPath + "rmsql.log";
-            string start = "bpstart -s \"" + TestEnv.Host + "\" -t " + ts + " -d \"db1\"";
-            string end = "postbackup -s \"" + TestEnv.Host + "\" -ts \"" + TestEnv.Host + "\" -t " + ts + " -d \"db1\" -r ";
-            try
-            {
-                XmlRepository.change("newbpstart_notify.bat", "bpstart_notify.bat", "2.2.4", start, log);
-                XmlRepository.change("newbpend_notify.bat", "bpend_notify.bat", "postbackup -r", end, log);
-                Assert.Contains("rmsql.exe " + start + "\n", File.ReadAllText(TestEnv.InstallPath + "bpstart_notify.bat"));
-                Assert.Contains("rmsql.exe " + end + " %5\n", File.ReadAllText(TestEnv.InstallPath + "bpend_notify.bat"));
-            }
-            finally
-            {
-                File.Delete(TestEnv.InstallPath + "bpstart_notify.bat");
-                File.Delete(TestEnv.InstallPath + "bpend_notify.bat");
             }
         }
     }

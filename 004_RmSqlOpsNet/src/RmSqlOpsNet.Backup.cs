@@ -11,7 +11,7 @@ using Microsoft.SqlServer.Management.Smo;
 namespace RM.Sql
 {
     /// <summary>
-    /// The engine, NetBackup backups (design §7 items 8, 9 DeleteBackup, 7 media restore), through NetBackup's
+    /// The engine, NetBackup backups (backup, its notify scripts, DeleteBackup, the media restore), through NetBackup's
     /// tools under its INSTALLDIR. A backup's image carries the keyword BackupKeyword(ts), the name of its
     /// progress log ProgressLog(ts).
     /// </summary>
@@ -40,8 +40,38 @@ namespace RM.Sql
                 : Path.Combine(nbuDir, "NetBackup", "db", "class", policy, "includes");
             if (Directory.Exists(Path.GetDirectoryName(includeFile)))
                 File.WriteAllLines(includeFile, includes);
-            return (uint)NbuRun(NbuTool("bpbackup.exe"), "-p", policy, "-s", schedule, "-S", master,
-                "-k", BackupKeyword(timestamp), "-L", NbuProgressLog(timestamp), "-w", "-f", includeFile);
+
+            // The notify scripts that Backup filled in go where NetBackup runs them for this policy and schedule.
+            // bpbackup only queues the job (Backup tells the user that it has started), so they stay until
+            // PostBackup, run from bpend_notify, removes them; a refused request takes them back at once.
+            List<string> notify = new List<string>();
+            foreach (string script in NotifyScripts)
+            {
+                string saved = Path.Combine(ServerFolder, script + ".bat");
+                if (!File.Exists(saved))
+                    continue;
+                notify.Add(NbuTool(script + "." + policy + "." + schedule + ".bat"));
+                File.Copy(saved, notify[notify.Count - 1], true);
+            }
+            int status = NbuRun(NbuTool("bpbackup.exe"), "-p", policy, "-s", schedule, "-S", master,
+                "-k", BackupKeyword(timestamp), "-L", NbuProgressLog(timestamp), "-f", includeFile);
+            if (status != 0)
+                notify.ForEach(File.Delete);
+            return (uint)status;
+        }
+
+        static readonly string[] NotifyScripts = { "bpstart_notify", "bpend_notify" };
+
+        /// <summary>Removes the notify scripts that NetBackup keeps for the backup of ts (those naming -t ts).</summary>
+        static void NbuRemoveNotifyScripts(string timestamp)
+        {
+            string bin = Path.GetDirectoryName(NbuTool("bpbackup.exe"));
+            if (!Directory.Exists(bin))
+                return;
+            foreach (string script in NotifyScripts)
+                foreach (string file in Directory.GetFiles(bin, script + ".*.bat"))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(File.ReadAllText(file), " -t " + timestamp + @"(\s|$)"))
+                        File.Delete(file);
         }
 
         /// <summary>Expires the NetBackup images of ts's backup records, then drops the records.</summary>

@@ -499,15 +499,16 @@ namespace RM.Sql
 
         /// <summary>
         /// End of a backup run: the status into its progress log, the notify scripts removed from
-        /// &lt;DataFilePath&gt;S, and when the status is not 0 the run's backup record dropped.
+        /// &lt;DataFilePath&gt;S and from NetBackup, and when the status is not 0 the run's backup record dropped.
         /// </summary>
         public uint PostBackup(string timestamp, string backupStatus)
         {
             string progress = ProgressLog(timestamp);
             Directory.CreateDirectory(Path.GetDirectoryName(progress));
             File.AppendAllText(progress, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " Backup of [" + timestamp + "] ended with status " + backupStatus + Environment.NewLine);
-            foreach (string script in new string[] { "bpstart_notify.bat", "bpend_notify.bat" })
-                File.Delete(Path.Combine(ServerFolder, script));
+            foreach (string script in NotifyScripts)
+                File.Delete(Path.Combine(ServerFolder, script + ".bat"));
+            NbuRemoveNotifyScripts(timestamp);
             if (backupStatus != "0" && File.Exists(RepositoryFile(true)))
             {
                 XmlDocument doc = LoadRepository(true);

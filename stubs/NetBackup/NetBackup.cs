@@ -1,20 +1,27 @@
-// Stands in for Veritas NetBackup's command-line tools on this host (design §6.4): bpbackup, bpplsched,
-// bpclntcmd, bprestore, bplist, bpimagelist and bpexpdate, with the options the project uses. One program:
+// Stands in for Veritas NetBackup's command-line tools on this host, and its client's backup jobs:
+// bpbackup, bpplsched, bpclntcmd, bprestore, bplist, bpimagelist and bpexpdate, with the options the project uses. One program:
 // the tool is the name it is started under (stubs/NetBackup/install.sh copies it where NetBackup keeps each
 // tool). INSTALLDIR and the master servers come from HKLM\SOFTWARE\VERITAS\NetBackup\CurrentVersion
 // (INSTALLDIR; Config\Server, names separated by commas). Plain files under <INSTALLDIR>NetBackup/db/:
 //   class/<policy>/info, class/<policy>/schedule/<schedule>/info   policies and their schedules
 //   images/<client>_<ctime>/info (keyword, policy, schedule, client, ctime), list (the backed-up files),
 //   files/<path of each file>                                      the images
+//   jobs/<client>_<ticks>                  a backup job (policy, schedule, keyword, log, file=... lines)
 // Exit codes are NetBackup's status codes: 0 done, 1 partly done, 5 restore failed, 25 cannot connect to
 // the master (not a known one), 71 none of the listed files exist, 144 invalid usage, 227 nothing found,
-// 230 unknown policy, 237 unknown schedule. Backups and restores run to their end (as with -w); -L appends
-// to a progress log that ends with the EXIT STATUS line.
+// 73 bpstart_notify failed, 230 unknown policy, 237 unknown schedule. Restores run to their end (as with -w);
+// a backup without -w is queued and runs on by itself a few seconds later (a background process of this
+// program), as a NetBackup client runs it: <INSTALLDIR>NetBackup/bin/bpstart_notify.<policy>.<schedule>.bat,
+// the backup, bpend_notify.<policy>.<schedule>.bat with the status. -L appends to a progress log that ends
+// with the EXIT STATUS line.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace NetBackup
@@ -24,6 +31,7 @@ namespace NetBackup
         const string Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\VERITAS\NetBackup\CurrentVersion";
         const string Version = "8.1";
         static string db, progressLog;
+        static bool queued;
         static Dictionary<string, string> f;
         static List<string> rest = new List<string>();
 
@@ -39,8 +47,11 @@ namespace NetBackup
             int status;
             try
             {
+                if (tool == "bpbackup" && args.Length == 2 && args[0] == "-job")
+                    tool = "job";
                 switch (tool)
                 {
+                    case "job": status = Job(args[1], false); break;
                     case "bpbackup": Parse(args, "p s S k L f", "w"); status = Backup(); break;
                     case "bprestore": Parse(args, "S k L R f", "w"); status = RestoreFiles(); break;
                     case "bplist": Parse(args, "S k", "R"); status = List(); break;
@@ -55,7 +66,8 @@ namespace NetBackup
             {
                 status = Fail(144, "invalid command usage: " + tool + " " + string.Join(" ", args));
             }
-            Log("EXIT STATUS " + status);
+            if (!queued)
+                Log("EXIT STATUS " + status);
             return status;
         }
 
@@ -143,7 +155,8 @@ namespace NetBackup
                 .OrderBy(i => long.Parse(Info(i)["ctime"])).ToList();
         }
 
-        // bpbackup -p policy -s schedule [-S master] [-k keyword] [-L log] [-w] -f listfile | paths
+        // bpbackup -p policy -s schedule [-S master] [-k keyword] [-L log] [-w] -f listfile | paths: the request
+        // is checked and its job written under db/jobs/; with -w the job runs now, else it is queued.
         static int Backup()
         {
             string policy = Required("p"), schedule = Required("s"), master = Opt("S");
@@ -153,7 +166,51 @@ namespace NetBackup
                 return Fail(230, "the specified policy does not exist in the configuration database: " + policy);
             if (!File.Exists(Path.Combine(PolicyDir(policy), "schedule", schedule, "info")))
                 return Fail(237, "the specified schedule does not exist in policy " + policy + ": " + schedule);
-            List<string> paths = Operands(), files = new List<string>();
+            List<string> paths = Operands();
+            string job = Path.Combine(db, "jobs", System.Net.Dns.GetHostName().ToUpper() + "_" + DateTime.UtcNow.Ticks);
+            Directory.CreateDirectory(Path.GetDirectoryName(job));
+            File.WriteAllLines(job, new[] { "policy=" + policy, "schedule=" + schedule, "keyword=" + (Opt("k") ?? ""),
+                "log=" + (progressLog ?? "") }.Concat(paths.Select(p => "file=" + p)));
+            if (f.ContainsKey("w"))
+                return Job(job, true);
+
+            // The job outlives this request: a process of its own, in a session of its own, its output to nowhere.
+            ProcessStartInfo start = new ProcessStartInfo("/bin/sh", "-c 'setsid mono \"$0\" -job \"$1\" </dev/null >/dev/null 2>&1 &' \"" +
+                Assembly.GetEntryAssembly().Location + "\" \"" + job + "\"");
+            start.UseShellExecute = false;
+            using (Process p = Process.Start(start))
+                p.WaitForExit();
+            Log("backup of policy " + policy + " schedule " + schedule + " queued");
+            Console.WriteLine("backup job " + Path.GetFileName(job) + " queued");
+            queued = true;
+            return 0;
+        }
+
+        // A backup job (queued ones start a few seconds after the request), as the client runs it: bpstart_notify,
+        // the backup unless that failed (73), bpend_notify with the status; then its job file is removed.
+        static int Job(string job, bool now)
+        {
+            Dictionary<string, string> info = new Dictionary<string, string>();
+            List<string> paths = new List<string>();
+            foreach (string[] l in File.ReadAllLines(job).Select(l => l.Split(new[] { '=' }, 2)))
+                if (l[0] == "file") paths.Add(l[1]); else info[l[0]] = l[1];
+            progressLog = info["log"] == "" ? null : info["log"];
+            if (!now)
+                Thread.Sleep(3000);
+            string client = System.Net.Dns.GetHostName().ToUpper(), policy = info["policy"], schedule = info["schedule"];
+            string type = File.ReadAllLines(Path.Combine(PolicyDir(policy), "schedule", schedule, "info"))
+                .Where(l => l.StartsWith("Type: ")).Select(l => l.Substring(6).Split(' ')[0]).FirstOrDefault() ?? "FULL";
+            int status = Notify("bpstart_notify", policy, schedule, client, policy, schedule, type) != 0
+                ? Fail(73, "bpstart_notify failed") : Store(paths, info["keyword"], policy, schedule, client);
+            Notify("bpend_notify", policy, schedule, client, policy, schedule, type, status.ToString());
+            File.Delete(job);
+            return status;
+        }
+
+        // Backs the files under the paths up into a new image: 1 when some were missing, 71 when all were.
+        static int Store(List<string> paths, string keyword, string policy, string schedule, string client)
+        {
+            List<string> files = new List<string>();
             int missing = 0;
             foreach (string p in paths)
             {
@@ -169,7 +226,6 @@ namespace NetBackup
             }
             if (files.Count == 0)
                 return Fail(71, "none of the files in the file list exist");
-            string client = System.Net.Dns.GetHostName().ToUpper();
             long ctime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             while (Directory.Exists(Path.Combine(db, "images", client + "_" + ctime))) ctime++;
             string image = Path.Combine(db, "images", client + "_" + ctime);
@@ -181,10 +237,46 @@ namespace NetBackup
                 Log("backed up " + file);
             }
             File.WriteAllLines(Path.Combine(image, "list"), files);
-            File.WriteAllText(Path.Combine(image, "info"), "keyword=" + (Opt("k") ?? "") + "\npolicy=" + policy +
+            File.WriteAllText(Path.Combine(image, "info"), "keyword=" + keyword + "\npolicy=" + policy +
                 "\nschedule=" + schedule + "\nclient=" + client + "\nctime=" + ctime + "\n");
             Console.WriteLine("Backup id " + client + "_" + ctime + ": " + files.Count + " files");
             return missing == 0 ? 0 : 1;
+        }
+
+        // Runs <INSTALLDIR>NetBackup/bin/<name>.<policy>.<schedule>.bat, when there is one, as cmd runs such a
+        // script: "@echo off" and "rem" lines skipped, %1...%9 replaced by the arguments, each other line started
+        // as a program (found on PATH) with its arguments, one after the other. Returns the last one's status.
+        static int Notify(string name, string policy, string schedule, params string[] args)
+        {
+            string script = Path.Combine(Path.GetDirectoryName(db), "bin", name + "." + policy + "." + schedule + ".bat");
+            if (!File.Exists(script))
+                return 0;
+            int status = 0;
+            foreach (string text in File.ReadAllLines(script))
+            {
+                string line = text.Trim().TrimStart('@');
+                if (line == "" || Regex.IsMatch(line, @"^(echo\s+(off|on)|rem)(\s|$)", RegexOptions.IgnoreCase))
+                    continue;
+                line = Regex.Replace(line, "%([1-9])", m => m.Groups[1].Value[0] - '0' <= args.Length ? args[m.Groups[1].Value[0] - '1'] : "");
+                Match program = Regex.Match(line, "^(\"[^\"]*\"|\\S+)\\s*(.*)$");
+                ProcessStartInfo start = new ProcessStartInfo(program.Groups[1].Value.Trim('"'), program.Groups[2].Value);
+                start.UseShellExecute = false;
+                try
+                {
+                    using (Process p = Process.Start(start))
+                    {
+                        p.WaitForExit();
+                        status = p.ExitCode;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    status = 9009;
+                    Log(name + ": " + ex.Message);
+                }
+                Log(name + ": " + line + ": exit " + status);
+            }
+            return status;
         }
 
         // bprestore [-S master] [-k keyword] [-L log] [-R renamefile] [-w] -f listfile | paths: the newest
