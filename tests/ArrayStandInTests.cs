@@ -127,9 +127,10 @@ namespace Tests
             RcUtilWrapper w = new RcUtilWrapper(0, "", "");
             Assert.True(w.SearchRCGroupNameByVVMember("sqldata", 0, ref group));
             Assert.Equal("rcgroup1", group);
-            Assert.True(w.SearchRCGroupNameByVVMember("sqldata_sec", 1, ref group));
+            // remoterun asks on the secondary with the primary vv that create -rc sends.
+            Assert.True(w.SearchRCGroupNameByVVMember("sqldata", 1, ref group));
             Assert.Equal("rcgroup1", group);
-            Assert.False(w.SearchRCGroupNameByVVMember("sqldata_sec", 0, ref group));
+            Assert.False(w.SearchRCGroupNameByVVMember("sqldata_sec", 1, ref group));
             Assert.True(w.ValidateVvBasedVolByRCGroup("rcgroup1", new ArrayList { "sqldata" }));
             Assert.False(w.ValidateVvBasedVolByRCGroup("rcgroup1", new ArrayList { "sqldata_sec" }));
             Assert.False(w.ValidateVvBasedVolByRCGroup("nogroup", new ArrayList { "sqldata" }));
@@ -157,29 +158,73 @@ namespace Tests
             Assert.Null(ArrayCmd("removevv " + s));
         }
 
+        /// <summary>
+        /// create -s HOST -d db -rc HOST -w 1 behind the Remote Copy licence: RmsShared.CreateVC, then the
+        /// steps Create.Execute takes after it (the group of the first base vv, the sync of base:ro
+        /// pairs, the primary's record dropped, the documents handed to the secondary's reserve and
+        /// deleted here, the remoterun request sent), then the remoterun that the agent starts.
+        /// </summary>
         [Fact]
-        public void RemoteRunSnapshotsTheSyncedSecondaryVv()
+        public void CreateRcHandsTheCopyToRemoteRunOnTheSecondary()
         {
-            string ts = TestEnv.NewTimestamp(), output;
-            string dir = Path.Combine(Content("sqldata"), "h4_" + ts);
+            string database = "h14rc" + TestEnv.NewTimestamp(), virtualserver = TestEnv.Host, instance = "(local)", waittime = "1";
+            string timestamp = "", sv = "", output;
+            string dir = (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot") + "MSSQLSERVER/" + database + "/";
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "f"), "synced");
-            Assert.NotNull(ArrayCmd("syncrcopy rcgroup1"));
-            File.WriteAllText(Path.Combine(dir, "f"), "later");
-            string sv = "rc" + IdOf("sqldata_sec") + "_ro_" + ts;
+            File.WriteAllText(dir + database + ".mdf", "data of " + database);
+            RcUtilWrapper localrcutil = new RcUtilWrapper(0, "", "");
+            localrcutil.ReloadRCGroupInformation();
             try
             {
-                Assert.Equal(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "sqldata_sec", "-t", ts, "-w", "1", "-d", "h4db"));
-                Assert.Contains(sv + " sqldata_sec yes ", ArrayCmd("showvv"));
-                Assert.Equal("synced", File.ReadAllText(Path.Combine(Content(sv), "h4_" + ts, "f")));
-                // The engine recorded the copy (UpdateCreate with the group).
-                string repository = File.ReadAllText(TestEnv.DataPath + TestEnv.Host + "/" + TestEnv.Host + "_RCSQLServerRepository.xml");
-                Assert.Matches("<VCTimestamp>" + ts + "</VCTimestamp>\\s*<RCvv>sqldata_sec</RCvv>\\s*<RCsnapshotvv>" + sv + "</RCsnapshotvv>", repository);
+                Assert.Equal(0u, RmsShared.CreateVC(virtualserver, database, instance, virtualserver, false, true, true, ref timestamp));
+                File.WriteAllText(dir + database + ".mdf", "changed");
+
+                ArrayList base_vv = new ArrayList(), ro = new ArrayList(), rw = new ArrayList();
+                string RC_groupName = "";
+                string snapshotinfo = RmsShared.DataFilePath + virtualserver + @"\XMLDoc\reserve\" + timestamp + "_snapshotinfo.xml";
+                Assert.Equal((int)rmsql.ReturnCode.OK, XmlRepository.getbaseVVsROsRWs(snapshotinfo, ref base_vv, ref ro, ref rw, RmsShared.log));
+                Assert.True(localrcutil.SearchRCGroupNameByVVMember((string)base_vv[0], 0, ref RC_groupName));
+                Assert.True(localrcutil.ValidateVvBasedVolByRCGroup(RC_groupName, base_vv));
+                string sync = "syncrcopy " + RC_groupName + " ";
+                for (int i = 0; i < ro.Count; i++)
+                    sync = sync + base_vv[i] + ":" + (string)ro[i] + " ";
+                local.PipeExecute(sync);
+                Assert.Equal(0, local.getExitcode());
+                RmSqlObject rmsql_Source = null;
+                RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmsql_Source);
+                Assert.Equal(0u, rmsql_Source.UpdateClean(virtualserver, instance, database, timestamp, true));
+
+                // The three documents to the secondary's reserve, then deleted here: with one machine as
+                // both, that deletes the copies just saved.
+                string reserve = RmsShared.DataFilePath + virtualserver + @"\XMLDoc\reserve\", remote = rc.getDataPath() + virtualserver.ToUpper() + @"\XMLDoc\reserve\";
+                string[] docs = { virtualserver + "_" + timestamp + ".xml", timestamp + "_snapshotinfo.xml", virtualserver + "_writer_" + timestamp + ".xml" };
+                rc.verifyDir(remote);
+                foreach (string doc in docs)
+                    rc.saveXMLPlain(XmlRepository.GetXMLPlain(reserve + doc, RmsShared.log), remote + doc);
+                foreach (string doc in docs)
+                    if (File.Exists(reserve + doc)) File.Delete(reserve + doc);
+                Assert.False(File.Exists(remote + docs[1]));
+
+                // The request as Create builds it for -d and -w (default instance, no policy removal).
+                string cmd = "remoterun -rcvv \"" + (string)base_vv[0] + "\" -t \"" + timestamp + "\" -s \"" + virtualserver
+                    + "\" -ps \"" + System.Net.Dns.GetHostName() + "\"" + " -d \"" + database + "\"" + " -w " + waittime;
+                rc.backExecute("rmsql.exe", cmd);
+
+                // remoterun runs on by itself: its snapshot of the secondary vv and its record.
+                sv = "rc" + IdOf("sqldata_sec") + "_ro_" + timestamp;
+                string repository = TestEnv.DataPath + virtualserver + "/" + virtualserver + "_RCSQLServerRepository.xml";
+                for (int i = 0; i < 120 && !File.ReadAllText(repository).Contains("<RCsnapshotvv>" + sv + "</RCsnapshotvv>"); i++)
+                    System.Threading.Thread.Sleep(500);
+                Assert.Matches("<VCTimestamp>" + timestamp + "</VCTimestamp>\\s*<RCvv>sqldata_sec</RCvv>\\s*<RCsnapshotvv>" + sv + "</RCsnapshotvv>", File.ReadAllText(repository));
+                Assert.Equal("data of " + database, File.ReadAllText(Path.Combine(Content(sv), "MSSQLSERVER", database, database + ".mdf")));
+                Assert.Equal(0u, TestEnv.Run(out output, "display", "-s", virtualserver, "-rc", virtualserver));
+                Assert.Matches(timestamp + @"\s+" + virtualserver + @"\s+\(local\)\s+" + database, output);
             }
             finally
             {
-                TestEnv.Run(out output, "update", "clean", "-s", TestEnv.Host, "-d", "h4db", "-t", ts);
-                ArrayCmd("removevv " + sv);
+                TestEnv.Run(out output, "update", "clean", "-s", virtualserver, "-d", database, "-t", timestamp);
+                if (sv != "") ArrayCmd("removevv " + sv);
+                ArrayCmd("removevv sqldata_ro_" + timestamp);
                 Directory.Delete(dir, true);
             }
         }
@@ -196,10 +241,12 @@ namespace Tests
             Assert.NotNull(ArrayCmd("syncrcopy " + g));
             string first = "rc" + IdOf("h4b" + ts) + "_ro_" + ts, taken = "rc" + IdOf("h4d" + ts) + "_ro_" + ts;
             Assert.NotNull(ArrayCmd("createvv " + taken + " 100"));
-            Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4b" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
+            Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4a" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
             Assert.False(Listed(first));
             Assert.NotNull(ArrayCmd("removevv " + taken));
-            Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4a" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
+            // Named by its secondary vv, which create -rc never sends, the group is not found.
+            Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4b" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
+            Assert.Contains("Couldn't find RC group", output);
         }
     }
 }

@@ -326,6 +326,7 @@ namespace Tests
         {
             string ts = TestEnv.NewTimestamp(), server = "H5AN" + ts, vv = "h5an" + ts, output;
             string ts2 = TestEnv.NewTimestamp(), ts3 = TestEnv.NewTimestamp();
+            bool made = false;
             Array("createvv " + vv + " 16");
             try
             {
@@ -339,9 +340,24 @@ namespace Tests
                 Assert.Matches(@"in the repository but not in the InServ:\s+\[" + vv + "_ro_" + ts3 + @"\]", output);
                 Assert.Matches(@"in the InServ but not in the repository:\s+\[" + vv + "_ro_" + ts2 + @"\]", output);
                 Assert.DoesNotContain("In-Sync", output);
+
+                // This host's databases are on sqldata: a snapshot of it made by hand is listed, though
+                // no record names sqldata.
+                Array("createsv -ro sqldata_ro_" + ts2 + " sqldata");
+                if (!File.Exists(Repo(TestEnv.Host)))
+                {
+                    made = true;
+                    Directory.CreateDirectory(Path.GetDirectoryName(Repo(TestEnv.Host)));
+                    File.WriteAllText(Repo(TestEnv.Host), "<SQLServerRepository/>");
+                }
+                Assert.Equal(0u, TestEnv.Run(out output, "analyze", "-s", TestEnv.Host));
+                Assert.Matches(@"in the InServ but not in the repository:\s+(\[.*\]\s+)*\[sqldata_ro_" + ts2 + @"\]", output);
             }
             finally
             {
+                Array("removevv sqldata_ro_" + ts2);
+                if (made)
+                    File.Delete(Repo(TestEnv.Host));
                 Array("removevv " + vv + "_ro_" + ts2);
                 Array("removevv " + vv + "_ro_" + ts);
                 Array("removevv " + vv);

@@ -1,12 +1,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
 using Microsoft.Win32;
+using Microsoft.SqlServer.Management.Smo;
 
 namespace RM.Sql
 {
@@ -686,16 +688,18 @@ namespace RM.Sql
 
         /// <summary>
         /// notOnInServ: the snapshot vvs of the records that the array lacks. notInRepository: the
-        /// array's ..._ro_&lt;ts&gt; snapshots of this server's vvs (the base vvs its records name) that
-        /// no record names. Each null when empty.
+        /// array's ..._ro_&lt;ts&gt; snapshots of this server's vvs that no record names; this server's vvs
+        /// are those exported at the folders of its databases and those its records name. Each null
+        /// when empty.
         /// </summary>
         public uint AnalyzeRepository(ref ArrayList notOnInServ, ref ArrayList notInRepository)
         {
             Dictionary<string, string> parents;
-            if (ArrayVolumes(out parents) != 0)
+            List<string[]> exports = VcExports();
+            if (ArrayVolumes(out parents) != 0 || exports == null)
                 return 1;
             XmlDocument doc = LoadRepository(false);
-            List<string> recorded = new List<string>(), serverVVs = new List<string>();
+            List<string> recorded = new List<string>(), serverVVs = DatabaseVolumes(exports);
             foreach (XmlNode n in doc.SelectNodes("//Snapshot/RCsnapshotvv"))
                 recorded.Add(n.InnerText);
             foreach (XmlNode n in doc.SelectNodes("//Snapshot/RCvv"))
@@ -715,6 +719,37 @@ namespace RM.Sql
             notInRepository = unknown.Count == 0 ? null : unknown;
             Log("AnalyzeRepository: " + missing.Count + " not on the array, " + unknown.Count + " not in the repository");
             return 0;
+        }
+
+        /// <summary>
+        /// The vvs exported at the folders of this server's databases, in each of its instances that
+        /// SQL Server lists; an instance that does not answer adds none.
+        /// </summary>
+        List<string> DatabaseVolumes(List<string[]> exports)
+        {
+            List<string> vvs = new List<string>();
+            foreach (DataRow row in SmoApplication.EnumAvailableSqlServers(false).Rows)
+            {
+                string name = (string)row["Name"];
+                if (String.Compare(name.Split('\\')[0], _server, true) != 0)
+                    continue;
+                try
+                {
+                    Server srv = new Server(name);
+                    for (int i = 0; i < srv.Databases.Count; i++)
+                    {
+                        string inVv;
+                        string vv = VcVolumeOf(srv.Databases[i].PrimaryFilePath, exports, out inVv);
+                        if (vv != null && !vvs.Contains(vv))
+                            vvs.Add(vv);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log("AnalyzeRepository: the databases of " + name + ": " + e.Message);
+                }
+            }
+            return vvs;
         }
 
         //

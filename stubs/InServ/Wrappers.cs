@@ -79,11 +79,15 @@ namespace RcUtilWrap
             return true;
         }
 
-        /// <summary>The group holding vv on the given side (0 primary, 1 secondary).</summary>
+        /// <summary>
+        /// The group holding vv. Side 0 is asked on the primary about one of its vvs; side 1 is asked on
+        /// the secondary by remoterun about the primary vv that create -rc sends as -rcvv. Either way
+        /// vv is a primary vv of the group.
+        /// </summary>
         public bool SearchRCGroupNameByVVMember(string vv, int side, ref string group)
         {
             if (pairs == null) ReloadRCGroupInformation();
-            string[] p = pairs.FirstOrDefault(x => x[side == 0 ? 1 : 2] == vv);
+            string[] p = pairs.FirstOrDefault(x => x[1] == vv);
             group = p == null ? "" : p[0];
             return p != null;
         }
