@@ -9,8 +9,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The engine's bookkeeping (design §7 items 2-4, 9-15) through RmSqlObject over the agent and
-    /// the console. Records are made for servers of their own (H5...) so the tests stay apart.
+    /// The engine's bookkeeping (records, backups, policy, repository, analyze, events, service
+    /// state) through RmSqlObject over the agent and the console. Records are made for servers of their own (H5...) so the tests stay apart.
     /// </summary>
     public class EngineRecordsTests
     {

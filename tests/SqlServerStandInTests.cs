@@ -8,8 +8,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The SQL Server and cluster stand-ins as the console's own helpers meet them. ValidateServer
-    /// stops under Mono (design §2), so the tests call the helpers that follow it.
+    /// The SQL Server and cluster stand-ins as the console's own helpers meet them.
     /// </summary>
     public class SqlServerStandInTests
     {
@@ -49,15 +48,7 @@ namespace Tests
             File.WriteAllBytes(dbFolder + "/db1.mdf", new byte[1048576]);
             File.WriteAllBytes(dbFolder + "/db1_log.ldf", new byte[524288]);
             Directory.CreateDirectory(dir);
-            // The file as SMOGenerateSQLTree first lays it out, with the user named in its header:
-            // Mono lacks the WindowsIdentity.User that the method's own header asks for (§2).
             XmlDocument doc = new XmlDocument();
-            doc.AppendChild(doc.CreateProcessingInstruction("xml", "version='1.0' encoding='UTF-8'"));
-            doc.AppendChild(doc.CreateElement("SQLServerInfo"));
-            doc.DocumentElement.AppendChild(doc.CreateComment("SQL Server Info file created by RMSQL"));
-            doc.DocumentElement.AppendChild(Smo.CreateOutputFileHeader(Log, doc, "4.0.0", "", Environment.UserName, ""));
-            doc.DocumentElement.AppendChild(doc.CreateElement("Servers"));
-            doc.Save(file);
             try
             {
                 Assert.True(Smo.SMOGenerateSQLTree(Log, TestEnv.Host, "(local)", false, dir, "", ""));

@@ -8,7 +8,7 @@ using Microsoft.SqlServer.Management.Smo;
 namespace RM.Sql
 {
     /// <summary>
-    /// The engine, virtual copies: create, mount, unmount, clean, remove, restore (design §7 items 1, 5, 6, 7).
+    /// The engine, virtual copies: create, mount, unmount, clean, remove, restore.
     /// A file is on the array vv exported at the nearest folder above it; a link (reparse point) on the way
     /// that is no export leaves the array. Each vv of a copy gets the read-only snapshot vv_ro_ts and its
     /// read-write snapshot vv_rw_ts. The snapshot info, backup and writer documents are written under

@@ -27,7 +27,7 @@ namespace RM.Sql
         readonly string _instance;
         readonly string _database;
 
-        // Settings (design §3), read once per call object.
+        // The product's settings (HKLM\SOFTWARE\ZENTETRA\VCDBA_SQL), read once per call object.
         readonly string _installPath;
         readonly string _dataPath;
         readonly string _logPath;
@@ -80,7 +80,7 @@ namespace RM.Sql
             return Path.Combine(ServerFolder, ServerName + "_" + (nbu ? NBURepositoryName : RCRepositoryName));
         }
 
-        /// <summary>&lt;DataFilePath&gt;S\XMLDoc\reserve\&lt;ts&gt;_snapshotinfo.xml (design §5).</summary>
+        /// <summary>&lt;DataFilePath&gt;S\XMLDoc\reserve\&lt;ts&gt;_snapshotinfo.xml.</summary>
         string ReserveSnapshotInfo(string timestamp)
         {
             return Path.Combine(ServerFolder, "XMLDoc", "reserve", timestamp + "_snapshotinfo.xml");
@@ -185,7 +185,7 @@ namespace RM.Sql
             return true;
         }
 
-        /// <summary>The (base vv, read-only snapshot vv) pairs of a snapshot info document (design §5).</summary>
+        /// <summary>The (base vv, read-only snapshot vv) pairs of a snapshot info document.</summary>
         static List<string[]> SnapshotInfoVolumes(string snapshotInfoFile)
         {
             List<string[]> volumes = new List<string[]>();
@@ -243,7 +243,7 @@ namespace RM.Sql
             catch (Exception) { }
         }
 
-        /// <summary>Raises the event of a call (design §7.14) unless no_notify.</summary>
+        /// <summary>Raises the event of a call (a line in the console's event file) unless no_notify.</summary>
         void RaiseEvent(string eventName, bool no_notify)
         {
             if (!no_notify)
@@ -276,7 +276,7 @@ namespace RM.Sql
         }
 
         //
-        // Virtual copy records (design §7 items 2-4)
+        // Virtual copy records: create, clean, mount and unmount
         //
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace RM.Sql
         }
 
         //
-        // Backup records (design §7 item 9)
+        // Backup records
         //
 
         /// <summary>The NetBackup records (one Snapshots element a backup) of timestamp, all when "".</summary>
@@ -525,7 +525,7 @@ namespace RM.Sql
         }
 
         //
-        // Policy (design §7 item 10): <DataFilePath>S\S_<INSTANCE>_Policy.xml and ..._Policy.INST.xml
+        // Policy: <DataFilePath>S\S_<INSTANCE>_Policy.xml and ..._Policy.INST.xml
         //
 
         string PolicyFile(bool instanceLevel)
@@ -589,7 +589,7 @@ namespace RM.Sql
         }
 
         //
-        // Repository location (design §7 items 11, 13)
+        // Repository location: path, move, migrate
         //
 
         public uint GetRepositoryPath(ref string repositoryPath)
@@ -684,7 +684,7 @@ namespace RM.Sql
         }
 
         //
-        // Analyze (design §7 item 12)
+        // Analyze: the repository against the array
         //
 
         /// <summary>
@@ -754,7 +754,7 @@ namespace RM.Sql
         }
 
         //
-        // Service state (design §7 item 15)
+        // Service state
         //
 
         /// <summary>0 when &lt;InstallPath&gt;&lt;name&gt;.lock names a live process, else 1.</summary>
