@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The storage array stand-in as the first commit's callers reach it (issue 4).</summary>
+    /// <summary>The storage array stand-in as the first commit's callers reach it.</summary>
     public class ArrayStandInTests
     {
         readonly LocalObject local = null;
@@ -247,6 +247,29 @@ namespace Tests
             // Named by its secondary vv, which create -rc never sends, the group is not found.
             Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4b" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
             Assert.Contains("Couldn't find RC group", output);
+        }
+
+        [Fact]
+        public void RemoteRunClearsTheLockAnInterruptedRunLeftAndReleasesItsOwnOnce()
+        {
+            string ts = TestEnv.NewTimestamp(), g = "h4i" + ts, output, lockKey = @"SOFTWARE\ZENTETRA\VCDBA_SQL\RC\" + TestEnv.Host + "_(LOCAL)_H4DB";
+            Assert.NotNull(ArrayCmd("createvv h4p" + ts + " 100"));
+            Assert.NotNull(ArrayCmd("createvv h4s" + ts + " 100"));
+            Assert.NotNull(ArrayCmd("creatercopygroup " + g));
+            Assert.NotNull(ArrayCmd("admitrcopyvv h4p" + ts + " " + g + " h4s" + ts));
+            Assert.NotNull(ArrayCmd("syncrcopy " + g));
+            RmsShared.SetRCOn(TestEnv.Host, "", "h4db", "000000000000");
+            try
+            {
+                Assert.Equal(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4p" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
+                Assert.DoesNotContain("RC crash", output);
+                Assert.Null(Registry.LocalMachine.OpenSubKey(lockKey));
+            }
+            finally
+            {
+                TestEnv.Run(out output, "update", "clean", "-s", TestEnv.Host, "-d", "h4db", "-t", ts);
+                ArrayCmd("removevv rc" + IdOf("h4s" + ts) + "_ro_" + ts);
+            }
         }
     }
 }

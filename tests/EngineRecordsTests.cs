@@ -10,7 +10,8 @@ namespace Tests
 {
     /// <summary>
     /// The engine's bookkeeping (records, backups, policy, repository, analyze, events, service
-    /// state) through RmSqlObject over the agent and the console. Records are made for servers of their own (H5...) so the tests stay apart.
+    /// state) through RmSqlObject over the agent and the console. Records are made for servers of
+    /// their own (H5...) so the tests stay apart.
     /// </summary>
     public class EngineRecordsTests
     {

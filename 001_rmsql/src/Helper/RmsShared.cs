@@ -988,7 +988,7 @@ namespace rmsql.Helper
                 rcServer = server.ToUpper() + "_" + instance.ToUpper() + "_" + database.ToUpper();
             }
 
-            RegistryKey rc = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\RC\\\\" + rcServer);
+            RegistryKey rc = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer);
             if (rc == null)
             {
                 Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer);
@@ -1000,7 +1000,7 @@ namespace rmsql.Helper
             {
                 //opened rc key exits, normally it should be deleted after last VC operation, from Set OFF
                 Logger.Write(log, "RC information didn't cleanup properly last time");
-                Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer);
+                Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer);
                 Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer);
                 rc = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer + "\\" + timestamp);
                 rc.SetValue("Status", "In Process");
@@ -1028,7 +1028,7 @@ namespace rmsql.Helper
 
             Logger.Write(log, "key : " + rcServer);
 
-            RegistryKey rc = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\ZENTETRA\\\\VCDBA_SQL\\\\RC\\\\" + rcServer + "\\" + timestamp);
+            RegistryKey rc = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer + "\\" + timestamp);
             if (rc == null)
             {
                 Logger.Write(log, "RC information can not be located");
