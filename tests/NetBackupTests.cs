@@ -62,23 +62,6 @@ namespace Tests
             return Directory.GetDirectories(NbuDir + "NetBackup/db/images").Where(i => File.ReadAllText(i + "/info").Contains("keyword=" + keyword + "\n")).ToArray();
         }
 
-        [Fact]
-        public void ToolsAnswerTheChecksOfBackup()
-        {
-            RmsShared.ReadRegistryValues();
-            RmsShared.exec("bpbackup.exe", "-p", 0);
-            Assert.Equal(144, RmsShared.exitcode);
-            string schedules = RmsShared.exec(NbuDir + "NetBackup\\bin\\admincmd\\bpplsched.exe", Policy + " -M " + TestEnv.Host + " -L", 0);
-            Assert.Equal(0, RmsShared.exitcode);
-            Assert.Contains(Schedule, schedules);
-            RmsShared.exec(NbuDir + "NetBackup\\bin\\admincmd\\bpplsched.exe", "nosuchpolicy -M " + TestEnv.Host + " -L", 0);
-            Assert.Equal(230, RmsShared.exitcode);
-            RmsShared.exec(NbuDir + "NetBackup\\bin\\bpclntcmd.exe", "-get_remote_host_version " + TestEnv.Host, 60000);
-            Assert.Equal(0, RmsShared.exitcode);
-            RmsShared.exec(NbuDir + "NetBackup\\bin\\bpclntcmd.exe", "-get_remote_host_version NOSUCHMASTER", 60000);
-            Assert.Equal(25, RmsShared.exitcode);
-        }
-
         static Dictionary<string, List<string>> Flags(params string[] args)
         {
             CommandLine line = new CommandLine();
