@@ -33,7 +33,7 @@ namespace Tests
         }
 
         /// <summary>A database of the default instance, its copy made and mounted at the default folder as Backup does.</summary>
-        static string MountedCopy(string db, RmSqlObject agent, SQLObject sql)
+        static string MountedCopy(string db, SQLObject sql)
         {
             string dir = DataRoot + "MSSQLSERVER/" + db + "/", ts = "";
             Directory.CreateDirectory(dir);
@@ -42,16 +42,16 @@ namespace Tests
             Assert.Equal(0u, RmsShared.CreateVC(TestEnv.Host, db, "(local)", TestEnv.Host, false, false, true, ref ts));
             RmsShared.CopySnapshotInfoXml(ts, TestEnv.Host, sql);
             RmsShared.CopyBackupXml(ts, TestEnv.Host, sql);
-            Assert.Equal(0u, agent.MountVirtualCopy(TestEnv.Host, "(local)", db, TestEnv.Host, ts, "", false));
-            Assert.Equal(0u, agent.UpdateMountUnmount(TestEnv.Host, "(local)", db, ts, TestEnv.Host, "", false, true));
+            bool mounted = false;
+            Assert.Equal(0u, RmsShared.Mount(sql, ts, TestEnv.Host, TestEnv.Host, "", db, "(local)", RmsShared.DataFilePath, false, ref mounted));
             return ts;
         }
 
-        static void Drop(string db, string ts, RmSqlObject agent, SQLObject sql)
+        static void Drop(string db, string ts, SQLObject sql)
         {
             File.Delete(TestEnv.InstallPath + "log/NBUlog/" + Keyword(db, ts) + ".log");
             RmsShared.UnMount(sql, ts, TestEnv.Host, TestEnv.Host, db, "(local)", true);
-            agent.RemoveVirtualCopy(TestEnv.Host, "(local)", db, ts, true);
+            RmsShared.RemoveClean(ts, TestEnv.Host, db, "(local)", true);
             Directory.Delete(DataRoot + "MSSQLSERVER/" + db, true);
         }
 
@@ -200,7 +200,7 @@ namespace Tests
             RmSqlObject agent = Agent();
             SQLObject sql = null;
             RmsShared.CreateSQLObject(TestEnv.Host, ref sql);
-            string ts = MountedCopy(db, agent, sql);
+            string ts = MountedCopy(db, sql);
             try
             {
                 Assert.Equal(230u, agent.CreateBackup(TestEnv.Host, "(local)", db, ts, "nosuchpolicy", Schedule, TestEnv.Host));
@@ -212,7 +212,7 @@ namespace Tests
             }
             finally
             {
-                Drop(db, ts, agent, sql);
+                Drop(db, ts, sql);
             }
         }
     }
