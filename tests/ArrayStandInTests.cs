@@ -100,9 +100,7 @@ namespace Tests
         {
             string database = "h14rc" + TestEnv.NewTimestamp(), virtualserver = TestEnv.Host, instance = "(local)", waittime = "1";
             string timestamp = "", sv = "", output;
-            string dir = (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot") + "MSSQLSERVER/" + database + "/";
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + database + ".mdf", "data of " + database);
+            string dir = TestEnv.NewDatabase("MSSQLSERVER", database);
             RcUtilWrapper localrcutil = new RcUtilWrapper(0, "", "");
             localrcutil.ReloadRCGroupInformation();
             try

@@ -19,20 +19,9 @@ namespace Tests
     public class EngineVirtualCopyTests
     {
         static string Host { get { return TestEnv.Host; } }
-        static string DataRoot { get { return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot"); } }
         static string Vv(string name) { return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\StandIn\InServ").GetValue("StatePath") + "/vv/" + name; }
         static string XmlDoc { get { return TestEnv.DataPath + Host + "/XMLDoc/"; } }
         static string Repository { get { return TestEnv.DataPath + Host + "/" + Host + "_RCSQLServerRepository.xml"; } }
-
-        /// <summary>A database of an instance: its folder with a data and a log file.</summary>
-        static string NewDatabase(string instance, string name)
-        {
-            string dir = DataRoot + instance + "/" + name + "/";
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + name + ".mdf", "data of " + name);
-            File.WriteAllText(dir + name + "_log.ldf", "log of " + name);
-            return dir;
-        }
 
         /// <summary>The job's SQL object, started as each command starts it right after PreRunCheck.</summary>
         static SQLObject Start(string server, string arguments)
@@ -154,7 +143,7 @@ namespace Tests
         [Fact]
         public void CreateMountUnmountRestoreRemoveADatabaseCopy()
         {
-            string db = "vc" + TestEnv.NewTimestamp(), dir = NewDatabase("MSSQLSERVER", db), alter = TestEnv.DataPath + "alter_" + db, ts = "";
+            string db = "vc" + TestEnv.NewTimestamp(), dir = TestEnv.NewDatabase("MSSQLSERVER", db), alter = TestEnv.DataPath + "alter_" + db, ts = "";
             bool mounted = false;
             try
             {
@@ -205,7 +194,7 @@ namespace Tests
         [Fact]
         public void InstanceCopyAndVolumeRestore()
         {
-            string db = "vc" + TestEnv.NewTimestamp(), dir = NewDatabase("MSSQLSERVER", db), ts = "";
+            string db = "vc" + TestEnv.NewTimestamp(), dir = TestEnv.NewDatabase("MSSQLSERVER", db), ts = "";
             try
             {
                 Assert.Equal(0u, Create("(local)", "", ref ts));
@@ -227,7 +216,7 @@ namespace Tests
         public void CreateInANamedInstanceRemovesTheOldestCopyOverThePolicy()
         {
             string db = "vc" + TestEnv.NewTimestamp(), output, ts1 = "", ts2 = "";
-            NewDatabase("INST1", db);
+            TestEnv.NewDatabase("INST1", db);
             string policy = TestEnv.DataPath + Host + "/" + Host + "_INST1_Policy";
             try
             {
@@ -243,7 +232,7 @@ namespace Tests
             }
             finally
             {
-                Directory.Delete(DataRoot + "INST1", true);
+                Directory.Delete(TestEnv.DataRoot + "INST1", true);
                 File.Delete(policy + ".xml");
                 File.Delete(policy + ".INST.xml");
             }
@@ -252,7 +241,7 @@ namespace Tests
         [Fact]
         public void DatabaseNotOnTheArrayFails()
         {
-            string db = "vc" + TestEnv.NewTimestamp(), outside = TestEnv.DataPath + "outside_" + db, link = DataRoot + "MSSQLSERVER/" + db, ts = "";
+            string db = "vc" + TestEnv.NewTimestamp(), outside = TestEnv.DataPath + "outside_" + db, link = TestEnv.DataRoot + "MSSQLSERVER/" + db, ts = "";
             Directory.CreateDirectory(outside);
             File.WriteAllText(outside + "/" + db + ".mdf", "data");
             System.Diagnostics.Process.Start("ln", "-s " + outside + " " + link).WaitForExit();
@@ -275,7 +264,7 @@ namespace Tests
         [Fact]
         public void MountUnmountRestoreAndRemoveErrors()
         {
-            string db = "vc" + TestEnv.NewTimestamp(), dir = NewDatabase("MSSQLSERVER", db), taken = TestEnv.DataPath + "taken_" + db, ts = "";
+            string db = "vc" + TestEnv.NewTimestamp(), dir = TestEnv.NewDatabase("MSSQLSERVER", db), taken = TestEnv.DataPath + "taken_" + db, ts = "";
             bool mounted = true;
             try
             {

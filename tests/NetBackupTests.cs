@@ -22,7 +22,6 @@ namespace Tests
     {
         const string Policy = "rmsql", Schedule = "full";
         static string NbuDir { get { return (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\VERITAS\NetBackup\CurrentVersion", "INSTALLDIR", null); } }
-        static string DataRoot { get { return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot"); } }
 
         static RmSqlObject Agent()
         {
@@ -35,10 +34,8 @@ namespace Tests
         /// <summary>A database of the default instance, its copy made and mounted at the default folder as Backup does.</summary>
         static string MountedCopy(string db, SQLObject sql)
         {
-            string dir = DataRoot + "MSSQLSERVER/" + db + "/", ts = "";
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + db + ".mdf", "data of " + db);
-            File.WriteAllText(dir + db + "_log.ldf", "log of " + db);
+            string ts = "";
+            TestEnv.NewDatabase("MSSQLSERVER", db);
             Assert.Equal(0u, RmsShared.CreateVC(TestEnv.Host, db, "(local)", TestEnv.Host, false, false, true, ref ts));
             RmsShared.CopySnapshotInfoXml(ts, TestEnv.Host, sql);
             RmsShared.CopyBackupXml(ts, TestEnv.Host, sql);
@@ -52,7 +49,7 @@ namespace Tests
             File.Delete(TestEnv.InstallPath + "log/NBUlog/" + Keyword(db, ts) + ".log");
             RmsShared.UnMount(sql, ts, TestEnv.Host, TestEnv.Host, db, "(local)", true);
             RmsShared.RemoveClean(ts, TestEnv.Host, db, "(local)", true);
-            Directory.Delete(DataRoot + "MSSQLSERVER/" + db, true);
+            Directory.Delete(TestEnv.DataRoot + "MSSQLSERVER/" + db, true);
         }
 
         static string Keyword(string db, string ts) { return TestEnv.Host + "_MSSQLSERVER_" + db + "_" + ts; }
@@ -88,12 +85,9 @@ namespace Tests
             RmSqlObject agent = Agent();
             SQLObject sql = null;
             RmsShared.CreateSQLObject(TestEnv.Host, ref sql);
-            string db = "nb" + TestEnv.NewTimestamp(), dir = DataRoot + "MSSQLSERVER/" + db + "/", alter = TestEnv.DataPath + "media_" + db;
+            string db = "nb" + TestEnv.NewTimestamp(), dir = TestEnv.NewDatabase("MSSQLSERVER", db), alter = TestEnv.DataPath + "media_" + db;
             string ts = "", log = RmsShared.log, output, bin = NbuDir + "NetBackup/bin/", saved = TestEnv.DataPath + TestEnv.Host + "/";
             string includes = RmsShared.DataFilePath + TestEnv.Host + "_(local)_" + db + "_includes", jobKey = @"SOFTWARE\ZENTETRA\VCDBA_SQL\BACKUP\" + TestEnv.Host + @"\(LOCAL)@@" + db.ToUpper();
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + db + ".mdf", "data of " + db);
-            File.WriteAllText(dir + db + "_log.ldf", "log of " + db);
             Backup backup = new Backup();
             try
             {

@@ -13,22 +13,11 @@ namespace Tests
     /// </summary>
     public class ServerCommandsTests
     {
-        static string DataRoot
-        {
-            get { return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot"); }
-        }
-
-        static RegistryKey Settings
-        {
-            get { return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL"); }
-        }
-
         /// <summary>A database of the default instance and its virtual copy made by RmsShared.CreateVC.</summary>
         static string CopyOfNewDatabase(string db)
         {
-            string dir = DataRoot + "MSSQLSERVER/" + db + "/", ts = "";
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + db + ".mdf", "data of " + db);
+            string ts = "";
+            TestEnv.NewDatabase("MSSQLSERVER", db);
             Assert.Equal(0u, RmsShared.CreateVC(TestEnv.Host, db, "(local)", TestEnv.Host, false, false, true, ref ts));
             return ts;
         }
@@ -48,7 +37,7 @@ namespace Tests
             finally
             {
                 RmsShared.RemoveClean(ts, TestEnv.Host, db, "(local)", true);
-                Directory.Delete(DataRoot + "MSSQLSERVER/" + db, true);
+                Directory.Delete(TestEnv.DataRoot + "MSSQLSERVER/" + db, true);
             }
         }
 
@@ -73,21 +62,21 @@ namespace Tests
             finally
             {
                 Console.SetIn(oldIn);
-                Directory.Delete(DataRoot + "MSSQLSERVER/" + db, true);
+                Directory.Delete(TestEnv.DataRoot + "MSSQLSERVER/" + db, true);
             }
         }
 
         [Fact]
         public void XmlNamesEveryDatabaseOfTheDefaultInstance()
         {
-            string db = DataRoot + "MSSQLSERVER/xml" + TestEnv.NewTimestamp(), output;
+            string db = TestEnv.DataRoot + "MSSQLSERVER/xml" + TestEnv.NewTimestamp(), output;
             Directory.CreateDirectory(db);
             try
             {
                 Assert.Equal(0u, TestEnv.Run(out output, "xml", "-s", TestEnv.Host));
                 string xml = File.ReadAllText(TestEnv.DataPath + "SQLServerInfo.xml");
                 Assert.Contains("<Name>(local)</Name>", xml);
-                foreach (string database in Directory.GetDirectories(DataRoot + "MSSQLSERVER"))
+                foreach (string database in Directory.GetDirectories(TestEnv.DataRoot + "MSSQLSERVER"))
                     Assert.Contains("<Name>" + Path.GetFileName(database) + "</Name>", xml);
             }
             finally
@@ -99,18 +88,18 @@ namespace Tests
         [Fact]
         public void PortConfigChangesThePortAndBack()
         {
-            string old = (string)Settings.GetValue("PortNo"), output;
+            string old = (string)TestEnv.Settings.GetValue("PortNo"), output;
             try
             {
                 Assert.Equal(0u, TestEnv.Run(out output, "portconfig", "-s", TestEnv.Host, "-n", "9933"));
-                Assert.Equal("9933", Settings.GetValue("PortNo"));
+                Assert.Equal("9933", TestEnv.Settings.GetValue("PortNo"));
                 Assert.Equal(1u, TestEnv.Run(out output, "portconfig", "-s", TestEnv.Host, "-n", "80"));
             }
             finally
             {
                 Assert.Equal(0u, TestEnv.Run(out output, "portconfig", "-s", TestEnv.Host, "-n", old));
             }
-            Assert.Equal(old, Settings.GetValue("PortNo"));
+            Assert.Equal(old, TestEnv.Settings.GetValue("PortNo"));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Xml;
-using Microsoft.Win32;
 using rmsql.Helper;
 using Xunit;
 
@@ -14,15 +13,10 @@ namespace Tests
     {
         static readonly string Log = TestEnv.LogPath + "rmsql.log";
 
-        static string DataRoot
-        {
-            get { return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot"); }
-        }
-
         [Fact]
         public void ListHostNamesEveryInstance()
         {
-            string inst = DataRoot + "INST1";
+            string inst = TestEnv.DataRoot + "INST1";
             Directory.CreateDirectory(inst);
             try
             {
@@ -43,7 +37,7 @@ namespace Tests
         {
             string ts = TestEnv.NewTimestamp();
             string inst = "TREE" + ts, dir = TestEnv.DataPath + "SqlTree_" + ts + "/", file = dir + "SQLServerInfo.xml";
-            string dbFolder = DataRoot + inst + "/db1";
+            string dbFolder = TestEnv.DataRoot + inst + "/db1";
             Directory.CreateDirectory(dbFolder);
             File.WriteAllBytes(dbFolder + "/db1.mdf", new byte[1048576]);
             File.WriteAllBytes(dbFolder + "/db1_log.ldf", new byte[524288]);
@@ -57,10 +51,10 @@ namespace Tests
                 doc.Load(file);
                 string server = "//Servers/Server[Name='" + TestEnv.Host + "']/Instances/Instance";
                 XmlNodeList local = doc.SelectNodes(server + "[Name='(local)']/Databases/Database");
-                Assert.Equal(Directory.GetDirectories(DataRoot + "MSSQLSERVER").Length, local.Count);
+                Assert.Equal(Directory.GetDirectories(TestEnv.DataRoot + "MSSQLSERVER").Length, local.Count);
                 XmlNode master = doc.SelectSingleNode(server + "[Name='(local)']/Databases/Database[Name='master']");
                 Assert.Equal("True", master["IsSystemObject"].InnerText);
-                Assert.Equal(DataRoot + "MSSQLSERVER/master", master["PrimaryFilePath"].InnerText);
+                Assert.Equal(TestEnv.DataRoot + "MSSQLSERVER/master", master["PrimaryFilePath"].InnerText);
 
                 XmlNodeList own = doc.SelectNodes(server + "[Name='" + inst + "']/Databases/Database");
                 Assert.Equal(1, own.Count);
@@ -70,7 +64,7 @@ namespace Tests
             }
             finally
             {
-                Directory.Delete(DataRoot + inst, true);
+                Directory.Delete(TestEnv.DataRoot + inst, true);
                 Directory.Delete(dir, true);
             }
         }

@@ -19,9 +19,25 @@ namespace Tests
             WindowsStandIn.Install();
         }
 
-        static RegistryKey Settings
+        public static RegistryKey Settings
         {
             get { return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL"); }
+        }
+
+        /// <summary>The SQL Server stand-in's data root: one folder an instance.</summary>
+        public static string DataRoot
+        {
+            get { return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MSSQLServer\Setup").GetValue("SQLDataRoot"); }
+        }
+
+        /// <summary>A database of an instance of the SQL Server stand-in: its folder with a data and a log file.</summary>
+        public static string NewDatabase(string instance, string name)
+        {
+            string dir = DataRoot + instance + "/" + name + "/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + name + ".mdf", "data of " + name);
+            File.WriteAllText(dir + name + "_log.ldf", "log of " + name);
+            return dir;
         }
 
         public static string DataPath { get { return (string)Settings.GetValue("DataFilePath"); } }
