@@ -67,6 +67,11 @@ namespace Tests
             string version = "";
             Assert.True(InServ.InserveLevelcheck(sql, ref version));
             Assert.Equal("2.3.1", version);
+            // A newer level with a two-digit part passes too.
+            string system = Path.Combine(Content(".."), "system"), text = File.ReadAllText(system);
+            File.WriteAllText(system, text.Replace("Version=2.3.1", "Version=2.10.0"));
+            try { Assert.True(InServ.InserveLevelcheck(sql, ref version)); }
+            finally { File.WriteAllText(system, text); }
             Assert.False(InServ.checklicense(local, "Recovery Manager for SQL"));
             Assert.False(InServ.checklicense(local, "Remote Copy"));
             Assert.NotEqual(0, local.localrcwrapper.CheckRCLicense());
@@ -159,7 +164,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RemoteRunRemovesItsSnapshotsWhenCreategroupsvFails()
+        public void RemoteRunFailuresLeaveNoSnapshot()
         {
             string ts = TestEnv.NewTimestamp(), g = "h4f" + ts, output;
             foreach (string v in new[] { "a", "b", "c", "d" })
@@ -176,6 +181,9 @@ namespace Tests
             // Named by its secondary vv, which create -rc never sends, the group is not found.
             Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4b" + ts, "-t", ts, "-w", "1", "-d", "h4db"));
             Assert.Contains("Couldn't find RC group", output);
+            // A wait time that is no number fails the run before any snapshot is made.
+            Assert.NotEqual(0u, TestEnv.Run(out output, "remoterun", "-s", TestEnv.Host, "-ps", TestEnv.Host, "-rcvv", "h4a" + ts, "-t", ts, "-w", "x", "-d", "h4db"));
+            Assert.False(Listed(first));
         }
 
         [Fact]

@@ -177,6 +177,30 @@ namespace Tests
         }
 
         [Fact]
+        public void RepeatedTimestampKeepsEachSnapshotsExposure()
+        {
+            // Database a holds ts twice, the first mounted at H1; database b holds ts mounted at H2.
+            string ts = TestEnv.NewTimestamp(), S = "H5T" + ts;
+            Func<string, string> snap = exposure => "<Snapshot><VCTimestamp>" + ts + "</VCTimestamp><RCvv>vv</RCvv><RCsnapshotvv>vv_ro_" + ts
+                + "</RCsnapshotvv>" + exposure + "</Snapshot>";
+            Func<string, string, string> db = (name, snaps) => "<Database><Name>" + name + "</Name><Snapshots>" + snaps + "</Snapshots></Database>";
+            string xml = "<SQLServerRepository><Server><Name>" + S + "</Name><Instances><Instance><Name>(local)</Name><Databases>"
+                + db("a", snap("<Exposure MountPoint=\"/m1\">H1</Exposure>") + snap("")) + db("b", snap("<Exposure MountPoint=\"/m2\">H2</Exposure>"))
+                + "</Databases></Instance></Instances></Server></SQLServerRepository>";
+            Directory.CreateDirectory(Path.GetDirectoryName(Repo(S)));
+            File.WriteAllText(Repo(S), xml);
+
+            string oldest = "";
+            int mounts = 0;
+            Assert.Equal(1, XmlRepository.listsnapshot(S, "(local)", "a", TestEnv.Host, ref oldest, RmsShared.log, ref mounts));
+            Assert.Equal(1, mounts);
+            string detail = Printed(() => typeof(rmsql.Commands.Display).GetMethod("rcdisplay_t", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { xml, S, "", "(local)", ts, RmsShared.log }));
+            Assert.Contains("Exposure: H2 [/m2]", detail);
+            Drop(S);
+        }
+
+        [Fact]
         public void UpdateCleanRemovesTheRecordAndFailsForAnUnknownOne()
         {
             string ts = TestEnv.NewTimestamp(), output;
@@ -210,6 +234,34 @@ namespace Tests
         {
             Assert.Equal(0u, Agent().CheckServiceState(TestEnv.Host, "", "", "RMSQLAgent"));
             Assert.Equal(1u, Agent().CheckServiceState(TestEnv.Host, "", "", "H5NoSuchService"));
+        }
+
+        /// <summary>The agent, paused by mono-service (SIGUSR1), stops listening until it is continued (SIGUSR2).</summary>
+        [Fact]
+        public void AgentPausedListensAgainWhenContinued()
+        {
+            string pid = File.ReadAllText(TestEnv.InstallPath + "RMSQLAgent.lock").Trim();
+            int port = int.Parse((string)TestEnv.Settings.GetValue("PortNo"));
+            Func<bool, bool> listensWithin = expected =>
+            {
+                for (int i = 0; i < 60; i++, System.Threading.Thread.Sleep(250))
+                {
+                    try { new System.Net.Sockets.TcpClient("127.0.0.1", port).Close(); if (expected) return true; }
+                    catch (System.Net.Sockets.SocketException) { if (!expected) return true; }
+                }
+                return false;
+            };
+            System.Diagnostics.Process.Start("kill", "-USR1 " + pid).WaitForExit();
+            try
+            {
+                Assert.True(listensWithin(false));
+            }
+            finally
+            {
+                System.Threading.Thread.Sleep(6000);   // mono-service takes no continue while OnPause runs (5 s)
+                System.Diagnostics.Process.Start("kill", "-USR2 " + pid).WaitForExit();
+                Assert.True(listensWithin(true));
+            }
         }
 
         [Fact]

@@ -209,5 +209,13 @@ namespace Tests
                 Drop(db, ts, sql);
             }
         }
+
+        [Fact]
+        public void ExecWithATimeoutReadsALongOutput()
+        {
+            // As ValidateNBUInstallation runs bpclntcmd: an output larger than the pipe holds.
+            Assert.Equal(30000, RmsShared.exec("seq", "30000", 60000).Split('\n').Length - 1);
+            Assert.Equal(0, RmsShared.getexit());
+        }
     }
 }

@@ -94,6 +94,10 @@ namespace Tests
                 Assert.Equal(0u, TestEnv.Run(out output, "portconfig", "-s", TestEnv.Host, "-n", "9933"));
                 Assert.Equal("9933", TestEnv.Settings.GetValue("PortNo"));
                 Assert.Equal(1u, TestEnv.Run(out output, "portconfig", "-s", TestEnv.Host, "-n", "80"));
+                // Settings without a PortNo: both sides take 9932 (PreRunCheck's port check).
+                using (RegistryKey settings = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL", true))
+                    settings.DeleteValue("PortNo");
+                Assert.True(RmsShared.checkport(TestEnv.Host));
             }
             finally
             {
@@ -112,6 +116,15 @@ namespace Tests
                 Assert.Equal(0u, TestEnv.Run(out output, "timeconfig", "-s", TestEnv.Host));
                 Assert.Contains("promote time out is 10 seconds", output);
                 Assert.Contains("backup time out is 12 minutes", output);
+                // Values never written show the defaults.
+                using (RegistryKey settings = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL", true))
+                {
+                    settings.DeleteValue("PromoteTimeout");
+                    settings.DeleteValue("BackupTimeout");
+                }
+                Assert.Equal(0u, TestEnv.Run(out output, "timeconfig", "-s", TestEnv.Host));
+                Assert.Contains("promote time out is 30 seconds", output);
+                Assert.Contains("backup time out is 5 minutes", output);
             }
             finally
             {

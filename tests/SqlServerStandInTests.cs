@@ -94,6 +94,14 @@ namespace Tests
         }
 
         [Fact]
+        public void SqlLoginIsUsedInsteadOfTheWindowsAccount()
+        {
+            // The stand-in has no SQL logins: a given one must be refused, not replaced by the caller's account.
+            Assert.False(Smo.SMOSqlAccessCheck(Log, TestEnv.Host, "", "", "sa", "pw"));
+            Assert.False(Smo.SMOGenerateSQLTree(Log, TestEnv.Host, "(local)", false, TestEnv.DataPath, "sa", "pw"));
+        }
+
+        [Fact]
         public void SqlAccessCheckFailsForAMissingInstance()
         {
             Assert.False(Smo.SMOSqlAccessCheck(Log, TestEnv.Host, "NOSUCHINST", "master", "", ""));

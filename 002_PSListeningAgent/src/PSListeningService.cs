@@ -80,7 +80,7 @@ namespace PSListeningAgent
 		{
 			this.CanPauseAndContinue = true;
 			this.CanHandleSessionChangeEvent = false;
-			this.ServiceName = "ZENTETRA PS Agent";
+			this.ServiceName = "RMSQLAgent";
 		}
 		/// <summary>
 		/// The main entry point for the process
@@ -107,7 +107,7 @@ namespace PSListeningAgent
 			this.CanPauseAndContinue = true;
 			this.CanShutdown = true;
 			this.CanHandleSessionChangeEvent = false;
-			this.ServiceName = "ZENTETRA PS Agent";
+			this.ServiceName = "RMSQLAgent";
 		}
 		/// <summary>	
 		/// Set things in motion so your service can do its work.
@@ -121,6 +121,8 @@ namespace PSListeningAgent
 
 			if (workerThread == null   ||   (( workerThread.ThreadState & (ThreadState.Unstarted | ThreadState.Stopped)) != 0))
 			{
+				stop.Reset();	// a worker stopped by StopWorker starts again, listening
+				paused = false;
 				workerThread = new Thread(new ThreadStart(this.ServiceWorkerMethod));
 				workerThread.Start();
 			}
@@ -137,7 +139,14 @@ namespace PSListeningAgent
 		protected override void OnStop()
 		{
 			vcdbaPSlib.Logger.Write("Got a stop command, requesting additional time...");
-			RequestAdditionalTime(5000);
+			try
+			{
+				RequestAdditionalTime(5000);
+			}
+			catch (InvalidOperationException)
+			{
+				// no stop is pending (the StopWorker command): there is no time to ask for
+			}
 			// ask production logic to wind down
 			if (workerThread != null   &&  workerThread.IsAlive)
 			{
@@ -163,13 +172,13 @@ namespace PSListeningAgent
 		{
 			if (workerThread != null   &&  workerThread.IsAlive   &&   ((workerThread.ThreadState & (ThreadState.SuspendRequested | ThreadState.Suspended)) == 0))
 			{
-				pause.Reset();
+				pause.Set();
 				Thread.Sleep(5000);
 			}
 		}
 		protected override void OnContinue()
 		{
-			if (workerThread != null   &&   ((workerThread.ThreadState & (ThreadState.SuspendRequested | ThreadState.Suspended)) != 0))
+			if (workerThread != null   &&   paused)
 			{
 				pause.Set();
 			}
@@ -192,6 +201,7 @@ namespace PSListeningAgent
 		// http://support.microsoft.com/default.aspx?scid=kb;EN-US;317173
 		private static ManualResetEvent pause = new ManualResetEvent(false);
 		private static ManualResetEvent stop = new ManualResetEvent(false);
+		private static volatile bool paused = false;	// set by the worker while its channel does not listen
 		public void ServiceWorkerMethod()
 		{
 			TcpServerChannel   tcpChannel = null;
@@ -204,6 +214,7 @@ namespace PSListeningAgent
 				if (key != null)
 				{
 					string sPortNo = key.GetValue("PortNo", "9932").ToString();
+					key.Close();
 					tcpPort = int.Parse(sPortNo);
 				}
 				Logger.Write("Using Port: " + tcpPort);
@@ -241,7 +252,11 @@ namespace PSListeningAgent
 						// this is the only way out (from the stop-wait state)
 						break;
 					}
-					Logger.Write("Pause done - exiting the thread.");
+					// a pause stops the channel listening, the next signal (continue) starts it again
+					pause.Reset();
+					paused = !paused;
+					if (paused) tcpChannel.StopListening(null); else tcpChannel.StartListening(null);
+					Logger.Write(paused ? "Paused - not listening." : "Continued - listening again.");
 				}
 			}
 			catch(Exception ex)
@@ -307,7 +322,7 @@ namespace PSListeningAgent
             // RMListeningAgent
             // 
             this.RMListeningAgent.Description = "Recovery Manager Listening Agent";
-            this.RMListeningAgent.ServiceName = "RMListeningAgent";
+            this.RMListeningAgent.ServiceName = "RMSQLAgent";
             // 
             // ProjectInstaller
             // 

@@ -1,6 +1,7 @@
 // Stand-in for the Windows parts that Mono lacks on this machine: the remote registry service
-// (RegistryKey.OpenRemoteBaseKey), the account's security identifier (WindowsIdentity.User) and
-// drive letters ("c:\" names the root of the file system). Install() patches them into the running
+// (RegistryKey.OpenRemoteBaseKey), the account's security identifier (WindowsIdentity.User),
+// drive letters ("c:\" names the root of the file system), and the service manager's extra time for a
+// pending stop (ServiceBase.RequestAdditionalTime). Install() patches them into the running
 // Mono with Harmony. As a program, "WindowsStandIn.exe <program.exe> [args]" installs them, then runs
 // the program's Main in the same process and exits with its code.
 using System;
@@ -8,6 +9,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Principal;
+using System.ServiceProcess;
 using System.Text;
 using HarmonyLib;
 using Microsoft.Win32;
@@ -43,6 +45,8 @@ public static class WindowsStandIn
                 new HarmonyMethod(typeof(WindowsStandIn), "User"));
             harmony.Patch(AccessTools.Method(typeof(Path), "InsecureGetFullPath"),
                 new HarmonyMethod(typeof(WindowsStandIn), "GetFullPath"));
+            harmony.Patch(AccessTools.Method(typeof(ServiceBase), "RequestAdditionalTime"),
+                new HarmonyMethod(typeof(WindowsStandIn), "RequestAdditionalTime"));
             installed = true;
         }
     }
@@ -64,6 +68,12 @@ public static class WindowsStandIn
         long uid = __instance.Token.ToInt64();
         __result = new SecurityIdentifier(string.Format("S-1-5-21-{0}-{1}-{2}-{3}",
             BitConverter.ToUInt32(hash, 0), BitConverter.ToUInt32(hash, 4), BitConverter.ToUInt32(hash, 8), 1000 + uid));
+        return false;
+    }
+
+    // The service manager: mono-service sets no time limit on a stop, so the time asked for is granted.
+    static bool RequestAdditionalTime()
+    {
         return false;
     }
 

@@ -257,9 +257,8 @@ namespace rmsql.Commands
             // nbuscript is the text that XmlRepository.change looks for in the template. script is
             // the full postbackup command line put in its place.
             nbuscript = "postbackup -r";
-            // The -ts passed to postbackup is always the local host name, never the -ts target
-            // given on the command line.
-            script = "postbackup -s \"" + virtualserver + "\" -ts \"" + Dns.GetHostName().ToUpper() + "\" -t " + timestamp;
+            // The -ts passed to postbackup is the target server where the copy is mounted.
+            script = "postbackup -s \"" + virtualserver + "\" -ts \"" + targetserver + "\" -t " + timestamp;
               
             if (!database.Equals(""))
             {

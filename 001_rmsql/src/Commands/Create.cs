@@ -269,7 +269,17 @@ namespace rmsql.Commands
                 }
                 Logger.Write(log, "key : " + key, (int)Verbosity.DEBUG);
                 // Search for specific base volume 
-                rk = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, secondaryserver).OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + key);
+                try
+                {
+                    using (RegistryKey remoteBase = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, secondaryserver))
+                        rk = remoteBase.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + key);
+                }
+                catch (Exception e)
+                {
+                    Logger.Write(log, "Cannot read the registry of target server [" + secondaryserver + "]: " + e.Message, (int)Verbosity.ERROR);
+                    sqlobj_Source.close();
+                    return (uint)ReturnCode.ERR_RC;
+                }
                 if (rk == null)
                 {
                     Logger.Write(log, "No registry lock. Proceed.", (int)Verbosity.DEBUG);
@@ -284,6 +294,7 @@ namespace rmsql.Commands
                     {
                         Logger.Write(log, "Another RC job is currently running at Target server [" + secondaryserver + "] for Database [" + database + "]", (int)Verbosity.ERROR);
                     }
+                    rk.Close();
                     sqlobj_Source.close();
                     return (uint)ReturnCode.ERR_RC;
                 }
@@ -380,6 +391,7 @@ namespace rmsql.Commands
                         {
                             Logger.Write(log, "The volumes in the Remote Copy group are not updated",
                                 (int)Verbosity.NOTIFY);
+                            RmsShared.RemoveClean(timestamp, virtualserver, database, instance, no_notify);
                             sqlobj_Source.close();
                             return (uint)ReturnCode.ERR_RC;
                         }
@@ -433,6 +445,7 @@ namespace rmsql.Commands
                         if (ret != 0)
                         {
                             Logger.Write(log, "Error during updating the Repository\n", (int)Verbosity.NOTIFY);
+                            rmsql_Source.RemoveVirtualCopy(virtualserver, instance, database, timestamp, no_notify);
                             sqlobj_Source.close();
                             return ret;
                         }
@@ -509,6 +522,8 @@ namespace rmsql.Commands
                                 Console.WriteLine("-You have invalid protocol setting or the agent is not started. \nMake sure all the hosts using the same port and protocol. Then restart the service to resolve this issue.");
                             }
                             Logger.Write(log, "Cannot connect ", (int)Verbosity.NOTIFY);
+                            // The record was dropped above: the engine removes the snapshots from the reserve documents.
+                            rmsql_Source.RemoveVirtualCopy(virtualserver, instance, database, timestamp, no_notify);
                             sqlobj_Source.close();
                             return (uint)ReturnCode.ERR_RC;
                         }

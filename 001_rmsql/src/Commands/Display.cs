@@ -502,6 +502,7 @@ namespace rmsql.Commands
                                                             // the current snapshot's volume entries.
                                                             number_of_exposure = 0;
                                                             j_index = 0;
+                                                            store_at_db.Clear();
 
                                                             // The match is an exact, case-sensitive string
                                                             // comparison against the -t value.
@@ -599,6 +600,7 @@ namespace rmsql.Commands
 
                                             number_of_exposure = 0;
                                             j_index = 0;
+                                            store_at_db.Clear();
 
                                             if (timestamp.Equals(timestamp_to_search))
                                             {

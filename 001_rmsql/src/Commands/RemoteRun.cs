@@ -296,6 +296,7 @@ namespace rmsql.Commands
             catch (Exception e)
             {
                 Logger.Write(log, e.Message, LogLevel.INFO);
+                rtn = RmsCliConsts.CMD_ERROR;
             }
             // On the group-not-found path, sqlobj was already closed once before reaching here.
             sqlobj.close();

@@ -130,12 +130,12 @@ namespace rmsql.Commands
                 Logger.Write(log, "Updated the PromoteTimeout for server " + virtualserver + " to " + promoteTimeout + " seconds. \n", LogLevel.INFO);
             }
 
-            // The values are only shown when neither flag was given. GetValue returns null for a
-            // missing value, so ToString would throw if either value was never written.
+            // The values are only shown when neither flag was given. A value never written shows
+            // its default (30 seconds, 5 minutes).
             if (backupTimeout == 0 && promoteTimeout == 0)
             {
-                Logger.Write(log, "-The promote time out is " + RMSqlRoot.GetValue("PromoteTimeout").ToString() + " seconds. \n", LogLevel.INFO);
-                Logger.Write(log, "-The backup time out is " + RMSqlRoot.GetValue("BackupTimeout").ToString() + " minutes. \n", LogLevel.INFO);
+                Logger.Write(log, "-The promote time out is " + RMSqlRoot.GetValue("PromoteTimeout", 30).ToString() + " seconds. \n", LogLevel.INFO);
+                Logger.Write(log, "-The backup time out is " + RMSqlRoot.GetValue("BackupTimeout", 5).ToString() + " minutes. \n", LogLevel.INFO);
             }
             // Only the subkey is closed; the remote base key stays open.
             RMSqlRoot.Close();

@@ -107,9 +107,9 @@ namespace rmsql.Helper
           }
           Logger.Write(RmsShared.log, "version: " + version);
 
-          // Ordinal-culture string comparison, not numeric: "2.10.0" ranks below "2.2.3", and an
-          // empty version fails.
-          if (version.CompareTo("2.2.3") >= 0)
+          // Compared as a version number, so "2.10.0" ranks above "2.2.3"; an empty version fails.
+          Version level;
+          if (Version.TryParse(version, out level) && level >= new Version(2, 2, 3))
           {
               Logger.Write(RmsShared.log, "PASSED!!\n",Logger.ERROR);
               return true;

@@ -1139,7 +1139,7 @@ namespace rmsql.Helper
             if (rkLocal == null)
                 localvalue = "9932";
             else
-                localvalue = rkLocal.GetValue("PortNo").ToString();
+                localvalue = rkLocal.GetValue("PortNo", "9932").ToString();
             if (rkLocal != null)
                 rkLocal.Close();
             Logger.Write(log, "Local Port " + localvalue + " found...");
@@ -1150,14 +1150,14 @@ namespace rmsql.Helper
                 remotevalue = "9932";
             else
             {
-                remotevalue = remote_key.GetValue("PortNo").ToString();
+                remotevalue = remote_key.GetValue("PortNo", "9932").ToString();
             }
             if (remote_key != null)
                 remote_key.Close();
             Logger.Write(log, "Remote Port " + remotevalue + " found...");
 
             // This is a string comparison, so both sides must be stored in the same form. If the
-            // key is missing on one side, 9932 is assumed.
+            // key or its PortNo value is missing on one side, 9932 is assumed.
             if (localvalue.Equals(remotevalue))
                 return true;
 
@@ -1515,7 +1515,7 @@ namespace rmsql.Helper
 
                     string path = "";
                     SecurityIdentifier userSID = MyUser.User;
-                    Logger.Write(log, "security id:" + userSID.AccountDomainSid.Value);
+                    Logger.Write(log, "security id:" + userSID.AccountDomainSid);   // null for a well-known account
                     string userIDvalue = userSID.Value;
 
                     path = virtualserver.ToUpper() + "_RCSQLServerRepository.xml";
@@ -1532,9 +1532,8 @@ namespace rmsql.Helper
                         xmldoc.Load(path);
                         string SearchString = "";
 
-                        // The timestamp is placed in the XPath without quotes, so it is compared
-                        // as a number or expression rather than as a literal string.
-                        SearchString = "//SQLServerRepository//Snapshot[VCTimestamp=" + timestamp + "]";
+                        // The timestamp is quoted in the XPath, so it is compared as a literal string.
+                        SearchString = "//SQLServerRepository//Snapshot[VCTimestamp='" + timestamp + "']";
                         Logger.Write(log, "SearchString: " + SearchString);
                         XmlNode findNode = xmldoc.SelectSingleNode(SearchString);
                         if (findNode != null)
@@ -1857,6 +1856,9 @@ namespace rmsql.Helper
             p.StartInfo.RedirectStandardOutput = true;
 
             p.Start();
+            // The output is read while the process runs, so a long output cannot fill the pipe
+            // and keep the process from exiting.
+            System.Threading.Tasks.Task<string> output = p.StandardOutput.ReadToEndAsync();
 
             // A timeout of zero or less waits for no exit. The output is read to the end, which
             // blocks until the process closes its output.
@@ -1869,10 +1871,11 @@ namespace rmsql.Helper
                 // exitcode is shared static state. getexit reports the result of the last exec,
                 // and 1 means a timeout.
                 exitcode = 1;
+                p.Kill();
             }
             else
             {
-                result = p.StandardOutput.ReadToEnd();
+                result = output.Result;
 
                 // After a timed WaitForExit the process has exited. With no timeout it may still
                 // be running, and then exitcode keeps its earlier value. Its output has ended, so it
@@ -1883,6 +1886,7 @@ namespace rmsql.Helper
                     Logger.Write(log, "Exit Code: " + exitcode + " Result: " + result + " \n");
                 }
             }
+            p.Close();
             return result;
         } // exec
     } // class RmsShared

@@ -43,11 +43,11 @@ namespace rmsql.Helper
 
             ServerConnection conn = new ServerConnection(SQLServerName);
 
-            // An empty uid keeps the connection's default login. When uid is given, LoginSecure,
-            // Login and Password are all set together.
+            // An empty uid keeps the connection's default login (Windows authentication). When uid
+            // is given, the SQL login uid with its password is used instead.
             if (!uid.Equals(""))
             {
-                conn.LoginSecure = true;
+                conn.LoginSecure = false;
                 conn.Login = uid;
                 conn.Password = pwd;
             }
@@ -360,7 +360,7 @@ namespace rmsql.Helper
 
                 if (!uid.Equals(""))
                 {
-                    conn.LoginSecure = true;
+                    conn.LoginSecure = false;
                     conn.Login = uid;
                     conn.Password = pwd;
                 }

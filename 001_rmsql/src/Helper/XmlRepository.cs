@@ -225,6 +225,7 @@ namespace rmsql.Helper
                     if (node.Name.Equals("Snapshot"))
                     {
                         XmlNode node2 = node.FirstChild;
+                        string exposuretmp = "";
                         do
                         {
                             if (node2.Name.Equals("VCTimestamp"))
@@ -232,8 +233,7 @@ namespace rmsql.Helper
                                 vcdbaPSlib.Logger.Write(log, "\ntime Find " + node2.FirstChild.Value, 0);
                                     // Only a value different from the one seen just before is
                                     // counted, so this removes adjacent repeats, not all repeats.
-                                    // VCTimestamp and Exposure share vctimestamptmp, so an
-                                    // Exposure value also resets the comparison.
+                                    // An Exposure is compared within its own snapshot only.
                                     if (!vctimestamptmp.Equals(node2.FirstChild.Value))
                                     {
                                         vctimestamptmp = node2.FirstChild.Value;
@@ -244,9 +244,9 @@ namespace rmsql.Helper
                             if (node2.Name.Equals("Exposure"))
                             {
                                 vcdbaPSlib.Logger.Write(log, "\ntime Find " + node2.FirstChild.Value, 0);
-                                if (!vctimestamptmp.Equals(node2.FirstChild.Value))
+                                if (!exposuretmp.Equals(node2.FirstChild.Value))
                                 {
-                                    vctimestamptmp = node2.FirstChild.Value;
+                                    exposuretmp = node2.FirstChild.Value;
                                     mc++;
                                 }
                             }
