@@ -124,6 +124,27 @@ namespace Tests
         }
 
         [Fact]
+        public void AgentExecuteReportsItsOwnRunAndEndsThoughStandardErrorIsFull()
+        {
+            LocalObject local = null;
+            SQLObject sql = null;
+            rmsql.Helper.RmsShared.ReadRegistryValues();
+            rmsql.Helper.RmsShared.CreateLocalObject(ref local);
+            rmsql.Helper.RmsShared.CreateSQLObject(TestEnv.Host, ref sql);
+            // The output ends a second before the exit.
+            Assert.Equal("out\n", local.Execute("sh", "-c \"echo out; exec >&-; sleep 1; exit 3\""));
+            Assert.Equal(3, local.getExitcode());
+            // A tool that does not start: neither the earlier run's output nor a success.
+            sql.Execute("sh", "-c \"echo earlier\"");
+            Assert.Equal("", sql.Execute("nosuchtool", ""));
+            Assert.NotEqual(0, sql.getexit());
+            System.Threading.Tasks.Task run = System.Threading.Tasks.Task.Run(() => sql.CreateCLIProcess_wmic("-c \"head -c 200000 /dev/zero >&2; echo done\"", "sh"));
+            Assert.True(run.Wait(30000));
+            Assert.Equal("done\n", File.ReadAllText(@"C:\Robin.txt"));
+            File.Delete(@"C:\Robin.txt");
+        }
+
+        [Fact]
         public void ReportToolLeavesOneReportFileThatTheAgentHandsOver()
         {
             SQLObject sql = null;

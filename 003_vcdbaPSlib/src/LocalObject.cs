@@ -105,6 +105,7 @@ namespace vcdbaPSlib
                 startinfo = myProcess.StartInfo;
 
                 result = myProcess.StandardOutput.ReadToEnd();
+                myProcess.WaitForExit();
 
                 if (myProcess.HasExited == true)
                 {

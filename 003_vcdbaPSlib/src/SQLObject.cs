@@ -280,7 +280,7 @@ namespace vcdbaPSlib
             Logger.Write(remotelog, "Checking if the backup job is running", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL\\Backup";
             string RegName = "VCTimestamp";
-            string TimeStamp = (String)Registry.GetValue(RegKeyPath, RegName, "-1");
+            string TimeStamp = (String)Registry.GetValue(RegKeyPath, RegName, "-1") ?? "-1"; // null when the key is missing
             //if the timestamp is -1, it mean the registry key doesn't exist so the job is not running
             if (TimeStamp.Equals("-1"))
                 return false;
@@ -440,6 +440,8 @@ namespace vcdbaPSlib
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                result = "";
+                exitcode = -1;
             }
 
             Console.WriteLine(exitcode.ToString());
@@ -503,6 +505,7 @@ namespace vcdbaPSlib
                 vcdba.StartInfo.RedirectStandardOutput = true;
                 vcdba.StartInfo.RedirectStandardError = true;
                 vcdba.Start();
+                vcdba.BeginErrorReadLine(); // drained while the output is read, so a full error pipe cannot stop the child
                 StreamReader reader = vcdba.StandardOutput;
                 string line = reader.ReadToEnd();
                 FileStream cmdfs = new FileStream("C:\\Robin.txt", FileMode.Create, FileAccess.ReadWrite);
