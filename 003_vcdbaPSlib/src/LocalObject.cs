@@ -113,11 +113,14 @@ namespace vcdbaPSlib
                     exittime = myProcess.ExitTime;
                     processtime = myProcess.TotalProcessorTime;
                 }
+                myProcess.Close();
 
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
+                result = "";
+                exitcode = -1;
             }
             Console.WriteLine(LocalObject.exitcode.ToString());
             

@@ -145,6 +145,7 @@ namespace vcdbaPSlib
                 myProcess.StartInfo.CreateNoWindow = true;
                 myProcess.StartInfo.RedirectStandardOutput = false;
                 myProcess.Start();
+                myProcess.Close(); // the handle only: the command runs on
             }
             catch (Exception exception)
             {
@@ -161,8 +162,14 @@ namespace vcdbaPSlib
         {
             FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite);
             StreamWriter sw = new StreamWriter(fs);
-            sw.Write(content);
-            sw.Close();
+            try
+            {
+                sw.Write(content);
+            }
+            finally
+            {
+                sw.Close();
+            }
         }
 
         /// <summary>
@@ -199,12 +206,15 @@ namespace vcdbaPSlib
                     exittime = myProcess.ExitTime;
                     processtime = myProcess.TotalProcessorTime;
                 }
+                myProcess.Close();
 
 
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
+                result = "";
+                exitcode = -1;
             }
             Logger.Write(result);
 
@@ -228,10 +238,10 @@ namespace vcdbaPSlib
         public String getDataPath()
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager data path");
-            string DataPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", "");
+            string DataPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "DataFilePath", "") ?? "";
             if (DataPath.Equals(""))
             {
-                string InstallPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "InstallPath", "");
+                string InstallPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "InstallPath", "") ?? "";
                 if (!InstallPath.Equals(""))
                 {
                     DataPath = InstallPath + "Data\\";

@@ -209,6 +209,7 @@ namespace vcdbaPSlib
             {
                 Directory.CreateDirectory(DataPath);
             }
+            runkey.Close();
             
             return DataPath;
         }
@@ -233,6 +234,7 @@ namespace vcdbaPSlib
                     Console.WriteLine(ex.ToString());
                     return 1;
                 }
+                runkey.Close();
             }
             return 0;
         }
@@ -357,8 +359,14 @@ namespace vcdbaPSlib
             FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite);
             //Write to file and Close the file stream            
             StreamWriter sw = new StreamWriter(fs);
-            sw.Write(content);
-            sw.Close();
+            try
+            {
+                sw.Write(content);
+            }
+            finally
+            {
+                sw.Close();
+            }
         }
 
         public string GetXMLPlain(string filename)
@@ -427,7 +435,8 @@ namespace vcdbaPSlib
 
                 result = vcdba.StandardOutput.ReadToEnd();
 
-                //wait for exit #rebuild index #update statistics hangs on the whole system if wait for exit
+                //wait for exit only after the output is read to the end: before it, a long output (#rebuild index #update statistics) fills the pipe and hangs
+                vcdba.WaitForExit();
 
                 if (vcdba.HasExited)
                 {
@@ -436,6 +445,7 @@ namespace vcdbaPSlib
                     processtime = vcdba.TotalProcessorTime;
 
                 }
+                vcdba.Close();
             }
             catch (Exception e)
             {
@@ -486,6 +496,7 @@ namespace vcdbaPSlib
                 //which will wait till write() will flush the content the the writing end.
                 //it will hold until someone consumes the content in the buffer on reading end.
                 vcdba.WaitForExit();
+                vcdba.Close();
             }
             catch (Exception e)
             {
@@ -513,6 +524,8 @@ namespace vcdbaPSlib
                 StreamWriter sw = new StreamWriter(cmdfs);
                 sw.Write(line);
                 sw.Close();
+                vcdba.WaitForExit(); // the error stream's reader ends too before the close
+                vcdba.Close();
                 Logger.Write("Exit wmic CreateCLIProcess");
             }
             catch (Exception e)
