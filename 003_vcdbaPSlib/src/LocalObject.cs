@@ -105,6 +105,7 @@ namespace vcdbaPSlib
                 startinfo = myProcess.StartInfo;
 
                 result = myProcess.StandardOutput.ReadToEnd();
+                myProcess.WaitForExit();
 
                 if (myProcess.HasExited == true)
                 {
@@ -112,11 +113,14 @@ namespace vcdbaPSlib
                     exittime = myProcess.ExitTime;
                     processtime = myProcess.TotalProcessorTime;
                 }
+                myProcess.Close();
 
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
+                result = "";
+                exitcode = -1;
             }
             Console.WriteLine(LocalObject.exitcode.ToString());
             

@@ -209,6 +209,7 @@ namespace vcdbaPSlib
             {
                 Directory.CreateDirectory(DataPath);
             }
+            runkey.Close();
             
             return DataPath;
         }
@@ -233,6 +234,7 @@ namespace vcdbaPSlib
                     Console.WriteLine(ex.ToString());
                     return 1;
                 }
+                runkey.Close();
             }
             return 0;
         }
@@ -280,7 +282,7 @@ namespace vcdbaPSlib
             Logger.Write(remotelog, "Checking if the backup job is running", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL\\Backup";
             string RegName = "VCTimestamp";
-            string TimeStamp = (String)Registry.GetValue(RegKeyPath, RegName, "-1");
+            string TimeStamp = (String)Registry.GetValue(RegKeyPath, RegName, "-1") ?? "-1"; // null when the key is missing
             //if the timestamp is -1, it mean the registry key doesn't exist so the job is not running
             if (TimeStamp.Equals("-1"))
                 return false;
@@ -357,8 +359,14 @@ namespace vcdbaPSlib
             FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite);
             //Write to file and Close the file stream            
             StreamWriter sw = new StreamWriter(fs);
-            sw.Write(content);
-            sw.Close();
+            try
+            {
+                sw.Write(content);
+            }
+            finally
+            {
+                sw.Close();
+            }
         }
 
         public string GetXMLPlain(string filename)
@@ -427,7 +435,8 @@ namespace vcdbaPSlib
 
                 result = vcdba.StandardOutput.ReadToEnd();
 
-                //wait for exit #rebuild index #update statistics hangs on the whole system if wait for exit
+                //wait for exit only after the output is read to the end: before it, a long output (#rebuild index #update statistics) fills the pipe and hangs
+                vcdba.WaitForExit();
 
                 if (vcdba.HasExited)
                 {
@@ -436,10 +445,13 @@ namespace vcdbaPSlib
                     processtime = vcdba.TotalProcessorTime;
 
                 }
+                vcdba.Close();
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                result = "";
+                exitcode = -1;
             }
 
             Console.WriteLine(exitcode.ToString());
@@ -484,6 +496,7 @@ namespace vcdbaPSlib
                 //which will wait till write() will flush the content the the writing end.
                 //it will hold until someone consumes the content in the buffer on reading end.
                 vcdba.WaitForExit();
+                vcdba.Close();
             }
             catch (Exception e)
             {
@@ -503,6 +516,7 @@ namespace vcdbaPSlib
                 vcdba.StartInfo.RedirectStandardOutput = true;
                 vcdba.StartInfo.RedirectStandardError = true;
                 vcdba.Start();
+                vcdba.BeginErrorReadLine(); // drained while the output is read, so a full error pipe cannot stop the child
                 StreamReader reader = vcdba.StandardOutput;
                 string line = reader.ReadToEnd();
                 FileStream cmdfs = new FileStream("C:\\Robin.txt", FileMode.Create, FileAccess.ReadWrite);
@@ -510,6 +524,8 @@ namespace vcdbaPSlib
                 StreamWriter sw = new StreamWriter(cmdfs);
                 sw.Write(line);
                 sw.Close();
+                vcdba.WaitForExit(); // the error stream's reader ends too before the close
+                vcdba.Close();
                 Logger.Write("Exit wmic CreateCLIProcess");
             }
             catch (Exception e)
