@@ -137,6 +137,7 @@ namespace rmsql.Commands
             //Pre Run check
             if (RmsShared.PreRunCheck(lobj, targetserver, virtualserver, instance, database, validatetimestamp)==false || (InServ.Inservecheck(sqlobj, lobj) == false))
             {
+                sqlobj.close();
                 return (uint)1;
             }
 
@@ -165,6 +166,7 @@ namespace rmsql.Commands
             if (IsBackupJobRunning(virtualserver, database, instance, log))
             {
                 Logger.Write(log, "-There is a backup job running at the current database.\n", Logger.WARN);
+                sqlobj.close();
                 return (uint)1;
             }
 
@@ -180,7 +182,10 @@ namespace rmsql.Commands
                     // using the local host name rather than the -ts target.
                     ret = RmsShared.ApplyPolicy(virtualserver, instance, database, Dns.GetHostName().ToUpper(), ref msg, ref expireVC_result);
                     if (ret > 0)
+                    {
+                        sqlobj.close();
                         return ret;
+                    }
                 }
 
                 //virtual copy
@@ -201,6 +206,7 @@ namespace rmsql.Commands
                 Logger.Write(log, "Create all the Backup registry information", Logger.INFO);
                 skey = Registry.LocalMachine.CreateSubKey(basereg + virtualserver.ToUpper());
             }
+            skey.Close();
 
             // The per-run key is BACKUP\<SERVER>\<INSTANCE>@@<DATABASE>\<timestamp>; server,
             // instance and database are upper-cased but the timestamp is used as given. With the
@@ -218,6 +224,7 @@ namespace rmsql.Commands
             else
             {
                 Logger.Write(log, "Backup process in progress for timestamp [" + timestamp + "] \n", Logger.WARN);
+                skey.Close();
                 sqlobj.close(); 
                 return 1;
             }
@@ -240,6 +247,7 @@ namespace rmsql.Commands
                 {
                     Logger.Write(log, "Error during mounting Virtual Copy " + timestamp + "\n", Logger.WARN);
                     RmsShared.backupcleanup(sqlobj, timestamp, virtualserver, targetserver, database, instance, false, no_notify);
+                    skey.Close();
                     sqlobj.close();
                     return ret;
                 }
@@ -423,6 +431,7 @@ namespace rmsql.Commands
             }
             if (skey != null)
             {
+                skey.Close();
                 return true;
             }
             else

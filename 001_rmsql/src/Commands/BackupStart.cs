@@ -64,14 +64,17 @@ namespace rmsql.Commands
                 // write access to HKLM.
                 RegistryKey createbpinfo = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + virtualserver.ToUpper() +"\\"+ instance.ToUpper() + "@@" + database.ToUpper() + "\\" + timestamp + "\\Status");
                 createbpinfo.SetValue("status", "Started");
+                createbpinfo.Close();
             }
             else
             {
                 // An existing Status key is deleted and created again, so any other values under
                 // it are dropped and only "status" remains.
+                regkey.Close();
                 Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + virtualserver.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + timestamp + "\\Status");
                 RegistryKey createbpinfo = Registry.LocalMachine.CreateSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\BACKUP\\" + virtualserver.ToUpper() + "\\" + instance.ToUpper() + "@@" + database.ToUpper() + "\\" + timestamp + "\\Status");
                 createbpinfo.SetValue("status", "Started");
+                createbpinfo.Close();
             }
             return (uint)ErrorCode.SUCCESS;
         }

@@ -131,6 +131,7 @@ namespace rmsql.Commands
 				}
                         instancekey.Close();			
 			}
+			virtualserverkey.Close();
         	}
         	else 
 		{
@@ -156,6 +157,7 @@ namespace rmsql.Commands
 
                         	}
 			} 
+			timestampkey.Close();
 		}
 		else
 		{

@@ -59,13 +59,14 @@ namespace rmsql.Commands
           RegistryKey regKey = RemoteServer.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
           if (regKey != null)
           {
+            regKey.Close();
             // DeleteSubKey fails if the key has subkeys, so only a leaf request key can be removed
             // here.
             RemoteServer.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
-            regKey.Close();
 
           }
-          Logger.Write(RmsShared.log, "Removed job request from server " + virtualserver, Logger.ERROR);
+          RemoteServer.Close();
+          Logger.Write(RmsShared.log, "Removed job request from server " + virtualserver, Logger.HIGHLIGHT);
 
           return retValue;
       }

@@ -96,12 +96,13 @@ namespace rmsql.Commands
             // Opens the key for writing even when the command only reads the port. OpenSubKey
             // returns null when the key is absent, which is taken to mean the product is not
             // installed there.
-            RegistryKey rk = RegistryKey.OpenRemoteBaseKey(
-                                    RegistryHive.LocalMachine, this.virtualserver).
-                                    OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL", true);
+            RegistryKey remote = RegistryKey.OpenRemoteBaseKey(
+                                    RegistryHive.LocalMachine, this.virtualserver);
+            RegistryKey rk = remote.OpenSubKey(@"SOFTWARE\ZENTETRA\VCDBA_SQL", true);
 
             if (rk == null)
             {
+                remote.Close();
                 Logger.Write(log, "Failed to change the port. Recovery Manager for SQL is not installed on server ["+ virtualserver +"]\n", (int) Logger.Level.Error);
                 return RmsShared.NOT_OK;
             }
@@ -116,9 +117,8 @@ namespace rmsql.Commands
             {
                 Logger.Write(log, "Current port number is: " + rk.GetValue("PortNo"), (int)Logger.Level.Normal);
             }
-            // Close is reached only on the success path; the early return above happens before any
-            // key is open.
             rk.Close();
+            remote.Close();
 
             return RmsShared.OK;
         }

@@ -264,6 +264,7 @@ namespace rmsql.Commands
                                     }
                                 }
                                 RmsShared.SetRCOff(virtualserver, instance, database, timestamp, "1");
+                                sqlobj.close();
                                 return RmsCliConsts.CMD_ERROR;                            
                             }
                         }

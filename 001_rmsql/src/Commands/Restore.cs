@@ -114,8 +114,7 @@ namespace rmsql.Commands
 
         /// <summary>
         /// Runs the restore. The order is validate server, check timestamp, pre-run checks,
-        /// connect, then branch; the volume and file copy paths release SQLObj before their failure
-        /// returns, but not on every early exit.
+        /// connect, then branch; every return after SQLObj is created releases it first.
         /// </summary>
         public uint Execute(string subCmd, Dictionary<string, List<string>> flags, string arguments)
         {
@@ -177,11 +176,11 @@ namespace rmsql.Commands
                 bCheckDBExistFlag = true;
 
 
-            // bCheckDBExistFlag is set only for a database-level file copy restore. This returns
-            // without closing SQLObj.
+            // bCheckDBExistFlag is set only for a database-level file copy restore.
             if (!RmsShared.PreRunCheck(localObj, targetserver, virtualserver, instance, database, bCheckDBExistFlag) ||
                 !InServ.Inservecheck(SQLObj, localObj))
             {
+                SQLObj.close();
                 return 1;
             }
 
@@ -309,11 +308,17 @@ namespace rmsql.Commands
                 {
                     l_ret = RmsShared.ValidateServer(virtualserver);
                     if (l_ret != 0)
+                    {
+                        SQLObj.close();
                         return l_ret;
+                    }
 
                     l_ret = Smo.ValidateSqlConfig(virtualserver, instance, database, log);
                     if (l_ret != 0)
+                    {
+                        SQLObj.close();
                         return l_ret;
+                    }
 
 
                   

@@ -111,6 +111,7 @@ namespace rmsql.Commands
             if (RMSqlRoot == null)
             {
                 Logger.Write(log, "Could not open the RM SQL registry key, please check the installation ", LogLevel.INFO);
+                rootRegistryKey.Close();
                 return RmsCliConsts.CMD_ERROR;
             }
 
@@ -137,8 +138,8 @@ namespace rmsql.Commands
                 Logger.Write(log, "-The promote time out is " + RMSqlRoot.GetValue("PromoteTimeout").ToString() + " seconds. \n", LogLevel.INFO);
                 Logger.Write(log, "-The backup time out is " + RMSqlRoot.GetValue("BackupTimeout").ToString() + " minutes. \n", LogLevel.INFO);
             }
-            // Only the subkey is closed; the remote base key stays open.
             RMSqlRoot.Close();
+            rootRegistryKey.Close();
             return RmsCliConsts.SUCCESS;
 
         }

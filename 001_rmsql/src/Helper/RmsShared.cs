@@ -478,6 +478,8 @@ namespace rmsql.Helper
                 RegistryKey rk = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, serverName);
                 RegistryKey remote_key = rk.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL");
                 String result = remote_key.GetValue("Version").ToString();
+                remote_key.Close();
+                rk.Close();
                 // The remote version must equal the local Version exactly. Because of that,
                 // ReadRegistryValues must have run first.
                 if (!result.Equals(Version))
@@ -1036,6 +1038,7 @@ namespace rmsql.Helper
             }
             else
             {
+                rc.Close();
                 Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer + "\\" + timestamp);
                 Registry.LocalMachine.DeleteSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\RC\\" + rcServer);
                 Logger.Write(log, "Set RC Off done");
@@ -1096,8 +1099,10 @@ namespace rmsql.Helper
             {
                 RegistryKey rk = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, targetserver);
                 RegistryKey remote_key = rk.OpenSubKey("SOFTWARE\\ZENTETRA\\VCDBA_SQL\\REQUEST");
+                rk.Close();
                 if (remote_key != null)
                 {
+                    remote_key.Close();
                     Logger.Write(log, "Job Running Checking...FAILED!!\n", 1);
                     Logger.Write(log, "Another RM job(s) is currently running at " + targetserver, 1);
                     return false;
