@@ -165,12 +165,12 @@ namespace rmsql
             Type classType = Type.GetType(cmdString);
 
             // A mapped name with no class behind it is reported on the console and in the log, and
-            // the exit status is still success.
+            // the exit status is an error.
             if (classType == null)
             {
-                Console.WriteLine("Fatal Error! Class implementation [{0}[ not found for command [{1}]", cmdLine.Cmd, cmdString);
-                Logger.Write(log, "Fatal Error! Class implementation " + cmdLine.Cmd + " not found for command " + cmdString, (short) Logger.LogMsg.BOLD);
-                return (uint)ErrorCode.SUCCESS;
+                Console.WriteLine("Fatal Error! Class implementation [{0}] not found for command [{1}]", cmdString, cmdLine.Cmd);
+                Logger.Write(log, "Fatal Error! Class implementation " + cmdString + " not found for command " + cmdLine.Cmd, (short) Logger.LogMsg.BOLD);
+                return RmsCliConsts.CMD_ERROR;
             }
             // Instantiate class to get method
             rmsql.Commands.ICmd classObj = (rmsql.Commands.ICmd)Activator.CreateInstance(classType);

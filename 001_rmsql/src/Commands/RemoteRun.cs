@@ -273,8 +273,8 @@ namespace rmsql.Commands
                         RmsShared.CreateRmSqlObject(System.Net.Dns.GetHostName().ToUpper(), ref rmSqlObject);
                         rtn = rmSqlObject.UpdateCreate(virtualserver, instance, database, timestamp, rcgroup, no_notify);
                                           
-                        // A failed repository update is only logged. rtn is replaced when pruning
-                        // runs, so with -r the return code reflects pruning alone.
+                        // A failed repository update is logged and its code kept; with -r the pruning
+                        // result is returned only when the update succeeded.
                         if (rtn != RmsCliConsts.SUCCESS)
                         {
                             Logger.Write(log, "Error during updating the Repository\n", LogLevel.INFO);
@@ -284,7 +284,9 @@ namespace rmsql.Commands
                         if (shouldRemoveVC)
                         {
                             Logger.Write(log, "\nThe number of Virtual Copies exceed the limit specified in the policy. The oldest Virtual Copy will be removed.\n", LogLevel.INFO);
-                            rtn = RmsShared.ApplyPolicyAndRemoveVCs(virtualserver, instance, database, no_notify);
+                            uint policyrtn = RmsShared.ApplyPolicyAndRemoveVCs(virtualserver, instance, database, no_notify);
+                            if (rtn == RmsCliConsts.SUCCESS)
+                                rtn = policyrtn;
                         }
                         
                         // SetRCOff is called again after the catch block, so on this path the lock

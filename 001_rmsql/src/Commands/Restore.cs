@@ -73,6 +73,7 @@ namespace rmsql.Commands
                 policyname = flags["p"][0];
 
             snaprestore = flags.ContainsKey("snap");
+            no_notify = flags.ContainsKey("non");
             if (flags.ContainsKey("a"))
                 alterLocation = flags["a"][0];
 

@@ -53,8 +53,8 @@ namespace rmsql.Helper
 
           Logger.Write(RmsShared.log, " remote serial number: " + nRem);
 
-          // If neither output has a "Number" field, both serials stay empty and the check passes.
-          if (nLoc.Equals(nRem))
+          // An empty serial (no "Number" field in the output) fails the check.
+          if (!nLoc.Equals("") && nLoc.Equals(nRem))
           {
               Logger.Write(RmsShared.log, "PASSED!!\n");
               return true;

@@ -608,9 +608,9 @@ namespace rmsql.Helper
                 if (ret != 0)
                 {
                     Logger.Write(log, "Error during updating the Repository\n", 1);
-                    return ret;
                 }
-                Logger.Write(log, "Virtual Copy [" + timestamp + "] unmounted successfully\n", 1);
+                else
+                    Logger.Write(log, "Virtual Copy [" + timestamp + "] unmounted successfully\n", 1);
             }
             else
             {

@@ -12,7 +12,7 @@ namespace rmsql.Helper
         /// <summary>
         /// Collects the vvname, svro and svrw values of every Snapshot under SnapshotSet into the
         /// three lists. Returns 0 on success and 1 when the file or the SnapshotSet node is
-        /// missing.
+        /// missing or the SnapshotSet is empty.
         /// </summary>
         public static int getbaseVVsROsRWs(string snapshotinfo, ref ArrayList basevvs, ref ArrayList ROvvs, ref ArrayList RWvvs, string log)
         {
@@ -28,10 +28,8 @@ namespace rmsql.Helper
                 string searchString = "//Snapshotinfo/SnapshotSet";
                 vcdbaPSlib.Logger.Write(log, "SearchString: " + searchString, 0);
                 XmlNode snapshotRootNode = doc.SelectSingleNode(searchString);
-                if (snapshotRootNode != null)
+                if (snapshotRootNode != null && snapshotRootNode.FirstChild != null)
                 {
-                    // An empty SnapshotSet makes FirstChild null, and the do loop then throws on
-                    // its first Name access.
                     snapshotRootNode = snapshotRootNode.FirstChild;
                     do
                     {
@@ -123,7 +121,8 @@ namespace rmsql.Helper
             {
 
                 node = node.FirstChild;
-                vcdbaPSlib.Logger.Write(log, "\nFind : " + node.Name, 0);
+                if (node != null)
+                    vcdbaPSlib.Logger.Write(log, "\nFind : " + node.Name, 0);
                 // Each instance element's first child carries the instance name as text, compared
                 // without regard to case.
                 while (node != null && !node.FirstChild.FirstChild.Value.ToUpper().Equals(instance.ToUpper()))
