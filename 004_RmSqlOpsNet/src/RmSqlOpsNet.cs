@@ -259,7 +259,7 @@ namespace RM.Sql
         /// </summary>
         public string BackupKeyword(string timestamp)
         {
-            string inst = (_instance.Equals("") || _instance.Equals("(local)")) ? "MSSQLSERVER" : _instance;
+            string inst = (_instance.Equals("") || String.Compare(_instance, "(local)", true) == 0) ? "MSSQLSERVER" : _instance;
             return _server + "_" + inst + "_" + _database + "_" + timestamp;
         }
 

@@ -381,9 +381,8 @@ namespace rmsql.Commands
                 }
 
                 string backupname = virtualserver+"_";
-                // Unlike the script building above, this check is case-sensitive, so "(LOCAL)"
-                // passes through as the instance name.
-                if (instance.Equals("") || instance.Equals("(local)"))
+                // As in the script building above, "(local)" in any case is the default instance.
+                if (instance.Equals("") || string.Compare(instance, "(local)", true) == 0)
                     backupname+="MSSQLSERVER";
                 else
                     backupname += instance;
