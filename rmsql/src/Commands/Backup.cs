@@ -138,7 +138,7 @@ namespace rmsql.Commands
             if (RmsShared.PreRunCheck(lobj, targetserver, virtualserver, instance, database, validatetimestamp)==false || (InServ.Inservecheck(sqlobj, lobj) == false))
             {
                 sqlobj.close();
-                return (uint)1;
+                return 1;
             }
 
             // validate NBU installation and configuration
@@ -167,7 +167,7 @@ namespace rmsql.Commands
             {
                 Logger.Write(log, "-There is a backup job running at the current database.\n", Logger.WARN);
                 sqlobj.close();
-                return (uint)1;
+                return 1;
             }
 
             //create VC

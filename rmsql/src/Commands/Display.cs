@@ -209,22 +209,22 @@ namespace rmsql.Commands
             string base_string = "\r\n{0,-14}{1,-16}{2,-16}{3,-16}{4,-17}\r\n";
 
             string_to_log = string.Format(base_string,
-                                      ((String)"Timestamp"),
-                                      ((String)"SQL Server"),
-                                      ((String)"SQL Instance"),
-                                      ((String)"Database"),
-                                      ((String)"Mounted Status"));
+                                      "Timestamp",
+                                      "SQL Server",
+                                      "SQL Instance",
+                                      "Database",
+                                      "Mounted Status");
 
             Logger.Write(log, string_to_log, (short) Logger.LogMsg.BOLD);
 
             string row = "{0,-14}{1,-16}{2,-16}{3,-16}{4,-17}\r\n";
 
             string_to_log = String.Format(row,
-                                       ((String)"------------"),
-                                       ((String)"--------------"),
-                                       ((String)"------------"),
-                                       ((String)"---------"),
-                                       ((String)"--------------"));
+                                       "------------",
+                                       "--------------",
+                                       "------------",
+                                       "---------",
+                                       "--------------");
             Logger.Write(log, string_to_log, (short) Logger.LogMsg.BOLD);
 
             
@@ -320,11 +320,11 @@ namespace rmsql.Commands
 
                                                             //Use timestamp, serverName, instance, database and status in order to print
                                                             string_to_log = String.Format(row,
-                                                                            ((String)timestamp),
-                                                                            ((String)server),
-                                                                            ((String)instance),
-                                                                            ((String)database),
-                                                                            ((String)status));
+                                                                            timestamp,
+                                                                            server,
+                                                                            instance,
+                                                                            database,
+                                                                            status);
                                                             
                                                             Logger.Write(log, string_to_log, (short) Logger.LogMsg.BOLD);
 
@@ -380,11 +380,11 @@ namespace rmsql.Commands
                                             } while (node2 != null);
 
                                             string_to_log = String.Format(row,
-                                                                           ((String)timestamp),
-                                                                           ((String)server),
-                                                                           ((String)instance),
-                                                                           ((String)"All"),
-                                                                           ((String)status));
+                                                                           timestamp,
+                                                                           server,
+                                                                           instance,
+                                                                           "All",
+                                                                           status);
                                             Logger.Write(log, string_to_log, (short) Logger.LogMsg.BOLD);
                                             status = "Available";
                                         }
