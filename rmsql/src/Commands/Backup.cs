@@ -153,8 +153,7 @@ namespace rmsql.Commands
             //timestamp validation
             if (!timestamp.Equals(""))
             {
-                bool check = true;
-                ret = RmsShared.ValidateTimestamp(virtualserver, database, timestamp, check);
+                ret = RmsShared.ValidateTimestamp(virtualserver, database, timestamp, true);
                 if (ret != 0)
                 {
                     sqlobj.close();
@@ -376,8 +375,7 @@ namespace rmsql.Commands
                 if(sqlobj.FileExist(nbuscript)==true)
                 {
                     xmlView = sqlobj.GetXMLPlain(nbuscript);
-                    string xmlView1 = xmlView;
-                    XmlRepository.saveXMLPlain(xmlView1, RmsShared.DataFilePath + virtualserver.ToUpper() + "_" + instance + "_" + database + "_includes",log);
+                    XmlRepository.saveXMLPlain(xmlView, RmsShared.DataFilePath + virtualserver.ToUpper() + "_" + instance + "_" + database + "_includes",log);
                 }
 
                 string backupname = virtualserver+"_";
