@@ -87,7 +87,7 @@ namespace rmsql.Commands
 
         public uint Execute(string subCmd, Dictionary<string, List<string>> flags, string arguments)
         {
-            bool validatetimestamp = true;
+            bool securitycheck = true;
             LocalObject lobj = null;
             SQLObject sqlobj = null;
             vcdbaPSlib.RmSqlObject rmsqlobj = null;
@@ -130,12 +130,12 @@ namespace rmsql.Commands
 
             Logger.Write(log, "<<Backup function called>>", Logger.INFO);
 
-            // When an existing timestamp is given, PreRunCheck skips its own timestamp validation.
-            // ValidateTimestamp is run further down instead.
+            // When an existing timestamp is given, PreRunCheck skips its SQL Server security check.
+            // The timestamp itself is checked by ValidateTimestamp further down.
             if (!timestamp.Equals(""))
-                validatetimestamp = false;
+                securitycheck = false;
             //Pre Run check
-            if (RmsShared.PreRunCheck(lobj, targetserver, virtualserver, instance, database, validatetimestamp)==false || (InServ.Inservecheck(sqlobj, lobj) == false))
+            if (RmsShared.PreRunCheck(lobj, targetserver, virtualserver, instance, database, securitycheck)==false || (InServ.Inservecheck(sqlobj, lobj) == false))
             {
                 sqlobj.close();
                 return 1;

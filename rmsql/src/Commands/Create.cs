@@ -149,7 +149,7 @@ namespace rmsql.Commands
             RcUtilWrap.RcUtilWrapper localrcutil = new RcUtilWrap.RcUtilWrapper(0, "", "");
             localrcutil.ReloadRCGroupInformation();
 
-            bool verbose = true;    // Verbose is always true; To shut off pass as argument and pass accordingly to PreRunCheck() function
+            bool securitycheck = true;    // The security check is always on; To shut off pass as argument and pass accordingly to PreRunCheck() function
 
             ret = RmsShared.ValidateServer(virtualserver);
             if (ret != 0)
@@ -221,7 +221,7 @@ namespace rmsql.Commands
                 Logger.Write(log, "Database name is not provided\n",(int)Verbosity.DEBUG);
             }
 
-            if (!RmsShared.PreRunCheck(local, virtualserver, virtualserver, instance, database, verbose) ||
+            if (!RmsShared.PreRunCheck(local, virtualserver, virtualserver, instance, database, securitycheck) ||
                  !Helper.InServ.Inservecheck(sqlobj_Source, local))
             {
                 return (uint)ReturnCode.ERR_RC;
