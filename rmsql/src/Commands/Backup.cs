@@ -176,10 +176,10 @@ namespace rmsql.Commands
                 if (retain)
                 {
                     bool expireVC_result = false;
-                    string msg = "";
+                    string oldest = "";
                     // With -r the retention policy is applied before the new copy is created,
                     // using the local host name rather than the -ts target.
-                    ret = RmsShared.ApplyPolicy(virtualserver, instance, database, Dns.GetHostName().ToUpper(), ref msg, ref expireVC_result);
+                    ret = RmsShared.ApplyPolicy(virtualserver, instance, database, Dns.GetHostName().ToUpper(), ref oldest, ref expireVC_result);
                     if (ret > 0)
                     {
                         sqlobj.close();

@@ -135,7 +135,7 @@ namespace rmsql.Commands
         {
             Logger.Write(log, "<<Create function called>>",(int)Verbosity.DEBUG);
 
-            string target = "";
+            string oldest = "";
             RCObject remote = null;
             LocalObject local = null;
             SQLObject sqlobj_Source = null;
@@ -306,7 +306,7 @@ namespace rmsql.Commands
             Logger.Write(log, "Checking Virtual Copy policy on server [" + localserver + "]...\n", (int)Verbosity.NOTIFY);
             // bRemoveBackup reports that the policy limit is exceeded. The oldest copy is then
             // removed locally after creation, or by the remote run through -r.
-            ret = RmsShared.ApplyPolicy(virtualserver, instance, database, localserver, ref target, ref bRemoveBackup);
+            ret = RmsShared.ApplyPolicy(virtualserver, instance, database, localserver, ref oldest, ref bRemoveBackup);
             if (ret != 0)
             {
                 sqlobj_Source.close();
