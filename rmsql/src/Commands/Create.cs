@@ -141,7 +141,7 @@ namespace rmsql.Commands
             SQLObject sqlobj_Source = null;
             RmSqlObject rmsql_Source = null;
             uint ret = 0;
-            string localserver = "";
+            string policyserver = "";
             bool bRemoveBackup = false;
             string timestamp = "";
             // The remote copy group data is reloaded here so the group lookup and volume check
@@ -237,8 +237,8 @@ namespace rmsql.Commands
             {
                 // Without -rc, the retention policy is read from this host; with -rc it is read
                 // from the secondary server.
-                localserver = System.Net.Dns.GetHostName().ToUpper();
-                Logger.Write(log, "Checking policy for local server: " + localserver, (int)Verbosity.DEBUG);
+                policyserver = System.Net.Dns.GetHostName().ToUpper();
+                Logger.Write(log, "Checking policy for local server: " + policyserver, (int)Verbosity.DEBUG);
             }
             else
             {
@@ -300,13 +300,13 @@ namespace rmsql.Commands
                 }
 
                 Logger.Write(log, "Check RC Policy...", (int)Verbosity.DEBUG);
-                localserver = secondaryserver;
-                Logger.Write(log, "Checking policy for secondary server: " + localserver, (int)Verbosity.DEBUG);
+                policyserver = secondaryserver;
+                Logger.Write(log, "Checking policy for secondary server: " + policyserver, (int)Verbosity.DEBUG);
             }
-            Logger.Write(log, "Checking Virtual Copy policy on server [" + localserver + "]...\n", (int)Verbosity.NOTIFY);
+            Logger.Write(log, "Checking Virtual Copy policy on server [" + policyserver + "]...\n", (int)Verbosity.NOTIFY);
             // bRemoveBackup reports that the policy limit is exceeded. The oldest copy is then
             // removed locally after creation, or by the remote run through -r.
-            ret = RmsShared.ApplyPolicy(virtualserver, instance, database, localserver, ref oldest, ref bRemoveBackup);
+            ret = RmsShared.ApplyPolicy(virtualserver, instance, database, policyserver, ref oldest, ref bRemoveBackup);
             if (ret != 0)
             {
                 sqlobj_Source.close();
