@@ -85,9 +85,9 @@ namespace rmsql.Commands
 
             // Repository path is DataFilePath + server + "\" + server + "_" + rcrepository;
             // without that file nothing is analysed.
-            string virtServer = RmsShared.DataFilePath + virtualserver + "\\" + 
+            string repositoryFile = RmsShared.DataFilePath + virtualserver + "\\" + 
                                 virtualserver + "_" + RmsShared.rcrepository;
-            if (!System.IO.File.Exists(virtServer))
+            if (!System.IO.File.Exists(repositoryFile))
             {
               Logger.Write(log, "Failed to analyze because repository for server " + virtualserver +
                                 " does not exist.\n", Logger.ERROR);
