@@ -42,7 +42,7 @@ namespace rmsql.Commands
         private string timestamp = "";
         private string log;
 
-        #region ISqlCmd Members
+        #region ICmd Members
 
         /// <summary>
         /// Never rejects input: the flag table is not checked here, so unknown flags pass and every
