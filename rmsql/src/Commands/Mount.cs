@@ -86,8 +86,8 @@ namespace rmsql.Commands
             uint ret = 0;
             VcdbaUtils.VcdbaUtilsWrapper vcdbautilwrap = new VcdbaUtils.VcdbaUtilsWrapper();
             bool mountResult = false;
-            // Prechecks run quietly for mount, unlike create.
-            bool verbose = false;
+            // The SQL Server security check is skipped for mount, unlike create.
+            bool securityCheck = false;
 
             ret = RmsShared.ValidateServer(virtualserver);
             if (ret != 0)
@@ -106,7 +106,7 @@ namespace rmsql.Commands
             
             RmsShared.CreateSQLObject(targetserver, ref sqlobj_Target);
 
-            if (!RmsShared.PreRunCheck(local, targetserver, virtualserver, instance, database, verbose) ||
+            if (!RmsShared.PreRunCheck(local, targetserver, virtualserver, instance, database, securityCheck) ||
                 !Helper.InServ.Inservecheck(sqlobj_Target, local))
             {
                 return (uint)ReturnCode.ERR_RC;

@@ -62,16 +62,15 @@ namespace rmsql.Commands
             LocalObject localObj = null;
 			SQLObject SQLObj = null;
 
-			bool checkTimeStamp = false;
+			bool securityCheck = false;
 			
 			// Both objects are created before the pre-run and service checks, which need them.
 			RmsShared.CreateLocalObject( ref localObj);
 
 			RmsShared.CreateSQLObject(targetserver, ref SQLObj);
 			
-			// Timestamp checking is switched off here, so the -t value is not validated at this
-			// stage.
-			if( !RmsShared.PreRunCheck( localObj, targetserver, virtualserver, instance, database, checkTimeStamp ) )
+			// The SQL Server security check is switched off here.
+			if( !RmsShared.PreRunCheck( localObj, targetserver, virtualserver, instance, database, securityCheck ) )
 			{
 				return 1;
 			}

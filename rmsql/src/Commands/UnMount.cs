@@ -54,7 +54,7 @@ namespace rmsql.Commands
             string virtserv = "";
             int startRecord = 0;
             string wrongHost = "";
-            bool logChanged = false;
+            bool securityCheck = false;
 
             retValue = RmsShared.ValidateServer(virtualserver);
             if (retValue != RmcliRetVal.SUCCESS)
@@ -87,7 +87,7 @@ namespace rmsql.Commands
 
             // Stops before unmount if the pre-run check fails or the local and remote arrays
             // report different serial numbers.
-            if (!RmsShared.PreRunCheck(LocalObj, virtserv, virtualserver, instance, database, logChanged) ||
+            if (!RmsShared.PreRunCheck(LocalObj, virtserv, virtualserver, instance, database, securityCheck) ||
                 !InServ.Inservecheck(SQLObj, LocalObj))
             {
                 return RmcliRetVal.FAILURE;
