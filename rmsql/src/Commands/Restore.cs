@@ -128,11 +128,11 @@ namespace rmsql.Commands
             RmSqlObject rmsqlObjLocal = null;
 
             uint l_ret = 0;
-            string tsMounted = "";
-            string errMsg = "";
+            string copyInstance = "";
+            string copyDatabase = "";
             uint serviceState = 0;
             bool unmount = false;
-            int mountedFlag = 0;
+            int mountCount = 0;
 
             //Check IsCluster
             // Note when this program is spawned by the JSE, the parent flags, ( i.e S and I values, will not be passed 
@@ -248,7 +248,7 @@ namespace rmsql.Commands
                 // An empty return means the snapshot is not mounted, "False" means it is not in
                 // the repository, and any other value means it is mounted. Only the first case
                 // continues.
-                string sErrRet = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref tsMounted, ref errMsg, log, ref mountedFlag);
+                string sErrRet = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref copyInstance, ref copyDatabase, log, ref mountCount);
                 if (sErrRet.Equals(""))
                 {
                     //virtualCopy is not mounted

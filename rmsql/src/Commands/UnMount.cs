@@ -50,10 +50,10 @@ namespace rmsql.Commands
             LocalObject LocalObj = null;
             SQLObject SQLObj = null;
             uint retValue = RmcliRetVal.SUCCESS;
-            string host = "";
+            string copyInstance = "";
             string virtserv = "";
-            int startRecord = 0;
-            string wrongHost = "";
+            int mountCount = 0;
+            string copyDatabase = "";
             bool securityCheck = false;
 
             retValue = RmsShared.ValidateServer(virtualserver);
@@ -62,7 +62,7 @@ namespace rmsql.Commands
 
             // The returned server name doubles as a status: an empty string means the copy is not
             // mounted, "False" means it is not in the repository.
-            virtserv = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref host,ref  wrongHost, log, ref startRecord);
+            virtserv = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref copyInstance,ref  copyDatabase, log, ref mountCount);
 
             if (virtserv.Equals(""))
             {
