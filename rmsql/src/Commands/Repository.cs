@@ -14,7 +14,7 @@ namespace rmsql.Commands
     class Repository : ICmd
     {
         String alterLocation = "";
-        bool retainOrignal = false;
+        bool retainOriginal = false;
         private static Dictionary<string, OptionProperties> _supportedFlags = new Dictionary<string, OptionProperties>
         {
             {"a",new OptionProperties{ArgCount = 1, Required = false}},
@@ -45,7 +45,7 @@ namespace rmsql.Commands
 
 
 
-            retainOrignal = (flags.ContainsKey("r"));
+            retainOriginal = (flags.ContainsKey("r"));
 
             return 0;
         }
@@ -84,7 +84,7 @@ namespace rmsql.Commands
                     Directory.CreateDirectory(alterLocation);
                 }
 
-                l_ret = rmsqlObjRemote.MoveRepository("", "", "", alterLocation, retainOrignal);
+                l_ret = rmsqlObjRemote.MoveRepository("", "", "", alterLocation, retainOriginal);
                 if (l_ret != 0)
                 {
                     Logger.Write(log, "Error while copying repository\n", 1);
