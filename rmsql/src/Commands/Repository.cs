@@ -55,7 +55,7 @@ namespace rmsql.Commands
         {
             RmSqlObject rmsqlObjRemote = null;
             uint l_ret = 0;
-            string repPath = "",errMsg="";
+            string repPath = "";
 
             RmsShared.CreateRmSqlObject(Dns.GetHostName().ToUpper(), ref rmsqlObjRemote);
 
