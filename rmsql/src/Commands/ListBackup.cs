@@ -60,7 +60,7 @@ namespace rmsql.Commands
                 // The repository file is kept per server under its own folder, for example
                 // DataFilePath + "srv1\srv1_" followed by the repository file name.
                 NBUxmlfilepath = RmsShared.DataFilePath + virtualserver + @"\" + virtualserver + "_" + RmsShared.NBUrepository;
-                string NBUjson = "";
+                string NBUxml = "";
                 Logger.Write(log, "Reading NBU repository from: " + NBUxmlfilepath, 0);
                 // A missing repository counts as a failure and returns 1, while a repository that
                 // is present but empty returns 0.
@@ -72,12 +72,12 @@ namespace rmsql.Commands
                 else
                 {
                     //pull XML into an string
-                    NBUjson = XmlRepository.GetXMLPlain(NBUxmlfilepath, log);
-                    Logger.Write(log, "NBUxml content: " + NBUjson + "\n", 0);
+                    NBUxml = XmlRepository.GetXMLPlain(NBUxmlfilepath, log);
+                    Logger.Write(log, "NBUxml content: " + NBUxml + "\n", 0);
 
                     //if it's an empty XML file (contains no snapshot info)
-                    if (!NBUjson.Equals(""))
-                    { NBU_display(NBUjson, virtualserver, database, instance, timestamp, log); }
+                    if (!NBUxml.Equals(""))
+                    { NBU_display(NBUxml, virtualserver, database, instance, timestamp, log); }
                     else
                     { Logger.Write(log, "\n- Your backup record is currently empty.", 1); }
                 }
