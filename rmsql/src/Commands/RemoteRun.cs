@@ -180,7 +180,7 @@ namespace rmsql.Commands
                         myvcdbautil.ExecCmd2(0, showvvCmd, outputstr, errorstr, "", "", ref retstatus);
                         newVVName = outputstr.ToString();
 
-                        Logger.Write(log, (string)newVVName, LogLevel.DEBUG);
+                        Logger.Write(log, newVVName, LogLevel.DEBUG);
                         string VvCreationTime = "";
                         
                         // The CreationTime value is taken as the token that follows the label. A
