@@ -49,7 +49,7 @@ namespace rmsql.Commands
         private bool clean = false;
         private string log;
 
-        #region ISqlCmd Members
+        #region ICmd Members
 
         public uint Validate(string subCmd, Dictionary<string, List<string>> flags)
         {
