@@ -50,11 +50,11 @@ namespace rmsql.Commands
             LocalObject LocalObj = null;
             SQLObject SQLObj = null;
             uint retValue = RmcliRetVal.SUCCESS;
-            string host = "";
+            string copyInstance = "";
             string virtserv = "";
-            int startRecord = 0;
-            string wrongHost = "";
-            bool logChanged = false;
+            int mountCount = 0;
+            string copyDatabase = "";
+            bool securityCheck = false;
 
             retValue = RmsShared.ValidateServer(virtualserver);
             if (retValue != RmcliRetVal.SUCCESS)
@@ -62,7 +62,7 @@ namespace rmsql.Commands
 
             // The returned server name doubles as a status: an empty string means the copy is not
             // mounted, "False" means it is not in the repository.
-            virtserv = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref host,ref  wrongHost, log, ref startRecord);
+            virtserv = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref copyInstance,ref  copyDatabase, log, ref mountCount);
 
             if (virtserv.Equals(""))
             {
@@ -87,7 +87,7 @@ namespace rmsql.Commands
 
             // Stops before unmount if the pre-run check fails or the local and remote arrays
             // report different serial numbers.
-            if (!RmsShared.PreRunCheck(LocalObj, virtserv, virtualserver, instance, database, logChanged) ||
+            if (!RmsShared.PreRunCheck(LocalObj, virtserv, virtualserver, instance, database, securityCheck) ||
                 !InServ.Inservecheck(SQLObj, LocalObj))
             {
                 return RmcliRetVal.FAILURE;
