@@ -575,7 +575,7 @@ namespace rmsql.Helper
             }
             return 0;
         }
-        public static String checkverison(String server)
+        public static String checkversion(String server)
         {
             Logger.Write(log, "<<checkversion>>");
             string value = (string)Registry.GetValue(@"HKEY_LOCAL_Machine\SOFTWARE\ZENTETRA\VCDBA_SQL", "Version", "");
@@ -837,7 +837,7 @@ namespace rmsql.Helper
             }
         }// RemoveClean
 
-        public static String GetVCType(String xmlcontent, String server, String timestampp)
+        public static String GetVCType(String xmlcontent, String server, String timestamp)
         {
             Logger.Write(log, "<<GetVCType>>");
             XmlDocument result = new XmlDocument();
@@ -893,7 +893,7 @@ namespace rmsql.Helper
                                                         //look for the matched one and return as
                                                         respondTimestamp = cs.FirstChild.FirstChild.Value;
                                                         Logger.Write(log, "timestamp is :" + respondTimestamp);
-                                                        if (respondTimestamp.Equals(timestampp))
+                                                        if (respondTimestamp.Equals(timestamp))
                                                         {//found a record
                                                             Logger.Write(log, "VC type is found to be: DATABASE");
                                                             docType = "database";
@@ -923,7 +923,7 @@ namespace rmsql.Helper
                                     //look for the matched one and return as
                                     respondTimestamp = cs.FirstChild.FirstChild.Value;
                                     Logger.Write(log, "timestamp is :" + respondTimestamp);
-                                    if (respondTimestamp.Equals(timestampp))
+                                    if (respondTimestamp.Equals(timestamp))
                                     {//found a record
                                         Logger.Write(log, "VC type is found to be: INSTANCE");
                                         docType = "instance";
@@ -939,7 +939,7 @@ namespace rmsql.Helper
             return docType;
         }// GetVCType
 
-        public static String GetNBUType(String xmlcontent, String server, String timestampp)
+        public static String GetNBUType(String xmlcontent, String server, String timestamp)
         {
             Logger.Write(log, "<<GetNBUType>>");
             XmlDocument result = new XmlDocument();
@@ -951,7 +951,7 @@ namespace rmsql.Helper
             XmlNodeList searchNodeList = result.GetElementsByTagName("VCTimestamp");
 
             Logger.Write(log, "Currently we have: " + searchNodeList.Count + " timestamp records");
-            Logger.Write(log, "Timestamp to match: " + timestampp);
+            Logger.Write(log, "Timestamp to match: " + timestamp);
             for (int i = 0; i < searchNodeList.Count; i++)
             {
                 XmlNode sn = searchNodeList.Item(i);
@@ -963,7 +963,7 @@ namespace rmsql.Helper
                 respondTimestamp = sn.FirstChild.Value;
                 Logger.Write(log, "timestamp is " + respondTimestamp);
 
-                if (respondTimestamp.Equals(timestampp))
+                if (respondTimestamp.Equals(timestamp))
                 {//found a record
                     // The grandparent element's name is compared with "instance" and "database" by
                     // the caller, without regard to case.
