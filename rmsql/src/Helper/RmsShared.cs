@@ -1461,25 +1461,25 @@ namespace rmsql.Helper
                     XmlRepository.saveXML(XMLoutput, filename + xmlname);
 
                     // Delete the vvols from new XML
-                    ArrayList baseVVs, vvcopyRWs, baseROs;
+                    ArrayList baseVVs, vvcopyROs, vvcopyRWs;
                     baseVVs = new ArrayList();
+                    vvcopyROs = new ArrayList();
                     vvcopyRWs = new ArrayList();
-                    baseROs = new ArrayList();
 
-                    if (XmlRepository.getbaseVVsROsRWs(filename + xmlname, ref baseVVs, ref vvcopyRWs, ref baseROs, log) == 0)
+                    if (XmlRepository.getbaseVVsROsRWs(filename + xmlname, ref baseVVs, ref vvcopyROs, ref vvcopyRWs, log) == 0)
                     {
-                        // The base read-only volumes listed in the reserved snapshot XML are
+                        // The read-write snapshots listed in the reserved snapshot XML are
                         // removed from storage one by one. The first failure closes SQLObj and
                         // returns the storage command's exit code.
-                        for (int i = 0; i < baseROs.Count; i++)
+                        for (int i = 0; i < vvcopyRWs.Count; i++)
                         {
-                            string cmd = "Tpd::rtpd {removevv " + (String)baseROs[i] + "}";
+                            string cmd = "Tpd::rtpd {removevv " + (String)vvcopyRWs[i] + "}";
                             Logger.Write(log, "exec: " + cmd + "\n");
                             Logger.Write(log, SQLObj.PipeExecute(cmd) + "\n");
                             ret = (uint)SQLObj.getexit();
                             if (ret != 0)
                             {
-                                Logger.Write(log, "Error during remove [" + (String)baseROs[i] + "]\n", 1);
+                                Logger.Write(log, "Error during remove [" + (String)vvcopyRWs[i] + "]\n", 1);
                                 SQLObj.close();
                                 return ret;
                             }// non-exist
