@@ -639,8 +639,8 @@ namespace rmsql.Helper
             String server;
             String repInstance = "";
             String repDatabase = "";
-            String disk = "";
-            int existed = 0;
+            String inFormVersion = "";
+            int mountCount = 0;
 
             // Default RW snapshots limit.  New model is 128 for Inserv 2.x
             // 2.3.1 VV and above is 256.
@@ -650,24 +650,24 @@ namespace rmsql.Helper
 
             Logger.Write(log, "<<Mount>>");
 
-            // existed is filled with the number of copies already mounted, and is checked against
+            // mountCount is filled with the number of copies already mounted, and is checked against
             // the read/write snapshot limit below. An empty result means the copy is known but not
             // mounted anywhere.
-            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref existed);
+            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref mountCount);
 
             if (server.Equals(""))
             {
                 //get InServ support level
-                if (InServ.InserveLevelcheck(SQLObj, ref disk))
+                if (InServ.InserveLevelcheck(SQLObj, ref inFormVersion))
                 {
                     // 2.3.1 InServ supports 256 snapshots max.
-                    if (disk.CompareTo("2.3.1") >= 0)
+                    if (inFormVersion.CompareTo("2.3.1") >= 0)
                         max_rw_snaps = 256;
-                    Logger.Write(log, "InForm Version: " + disk + " RW snapshot limit: " + max_rw_snaps + "\n");
+                    Logger.Write(log, "InForm Version: " + inFormVersion + " RW snapshot limit: " + max_rw_snaps + "\n");
                 }
 
                 // The limit defaults to 128 and stays there when the level check fails.
-                if (existed >= max_rw_snaps)
+                if (mountCount >= max_rw_snaps)
                 {
                     Logger.Write(log, "Can not mount more than " + max_rw_snaps+" Virtual copies on a database\n\nFailed to mount Virtual Copy ["+timestamp+"]\n", 1);
                     return 1;
@@ -778,9 +778,9 @@ namespace rmsql.Helper
             string repInstance = "";
             string repDatabase = "";
 
-            int existed = 0;
+            int mountCount = 0;
 
-            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref existed);
+            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref mountCount);
 
             // For a database request, the names in the repository must match before anything is
             // removed. This keeps a timestamp from removing a copy that belongs to a different
@@ -1234,7 +1234,7 @@ namespace rmsql.Helper
             string mount = "";
             string repInstance = "";
             string repDatabase = "";
-            int existed = 0;
+            int mountCount = 0;
 
             shouldRemoveVC = false;
 
@@ -1276,7 +1276,7 @@ namespace rmsql.Helper
                 else
                 {
                     //oldest will be removed in the wrapper
-                    mount = XmlRepository.MountServer(oldest, virtualserver, repositoryServer, ref repInstance, ref repDatabase, log, ref existed);
+                    mount = XmlRepository.MountServer(oldest, virtualserver, repositoryServer, ref repInstance, ref repDatabase, log, ref mountCount);
                     // MountServer returns "False" when the timestamp has no record, "" when the
                     // copy exists but is not mounted, and otherwise the name of the host it is
                     // mounted on.
