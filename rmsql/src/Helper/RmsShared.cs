@@ -1228,7 +1228,7 @@ namespace rmsql.Helper
             uint CurrentVCno = 0;
             int noMount = 0;
             uint result = 0;
-            uint temp = 0;
+            uint dbLimit = 0;
             bool removable = false;
             RmSqlObject rmSQLObj = null;
             string mount = "";
@@ -1245,16 +1245,16 @@ namespace rmsql.Helper
             Logger.Write(log, "CurrentVCno :" + CurrentVCno + " noVC: " + noVC + " noMount: " + noMount);
 
             CreateRmSqlObject(repositoryServer, ref rmSQLObj);
-            result = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref temp, ref noVC, ref removable);
+            result = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref dbLimit, ref noVC, ref removable);
             if (result != 0)
             {
                 Logger.Write(log, "Failed to read the Virtual Copy policy on server [" + repositoryServer + "]\n", 1);
                 return result;
             }
 
-            // A non-empty database selects the database-level limit in temp. Otherwise the
+            // A non-empty database selects the database-level limit in dbLimit. Otherwise the
             // instance-level limit already in noVC is kept.
-            noVC = (!database.Equals("")) ? temp : noVC;
+            noVC = (!database.Equals("")) ? dbLimit : noVC;
             
             Logger.Write(log, "\nCurrentVCno :" + CurrentVCno + " noVC: " + noVC + " removable " + (removable ? "true" : "false"));
             // Reaching the limit (>=) triggers the policy because this check runs before the new
@@ -1314,8 +1314,8 @@ namespace rmsql.Helper
             uint noVC = 0;
             uint CurrentVCno = 0;
             int noMount = 0;
-            uint temp = 0;
-            uint result = 0;
+            uint dbLimit = 0;
+            uint instanceLimit = 0;
             bool removable = false;
             string oldest = "";
             uint ret = 0;
@@ -1323,17 +1323,16 @@ namespace rmsql.Helper
             String localServerName = Dns.GetHostName().ToUpper();
             CreateRmSqlObject(localServerName, ref rmSQLObj);
 
-            ret = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref temp, ref result, ref removable);
+            ret = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref dbLimit, ref instanceLimit, ref removable);
             if (ret != 0)
             {
                 Logger.Write(log, "Failed to read the Virtual Copy policy on server [" + localServerName + "]\n", 1);
                 return ret;
             }
 
-            // The argument order is the reverse of ApplyPolicy's. The value returned in temp is
-            // the database-level limit and result is the instance-level limit, so an empty
-            // database selects the instance limit.
-            noVC = (database.Equals("")) ? result : temp;
+            // The choice is written the other way round from ApplyPolicy's: an empty database
+            // selects the instance-level limit, any other the database-level one.
+            noVC = (database.Equals("")) ? instanceLimit : dbLimit;
 
             CurrentVCno = (uint)XmlRepository.listsnapshot(virtualserver, instance, database, localServerName, ref oldest, log, ref noMount);
             Logger.Write(log, "CurrentVCno :" + CurrentVCno + " noVC: " + noVC + " noMount: " + noMount);
