@@ -1381,7 +1381,7 @@ namespace rmsql.Helper
             string writerdocHome = "";         // this is our writerDocHome location
             string datapath = "";
             string reserveXmlRoot = "";
-            string filename = "";
+            string reserveDir = "";
             string backupdocHomexpath = "//Snapshotinfo/SnapshotSet/BackupDocHome";
             string writerdocHomexpath = "//Snapshotinfo/SnapshotSet/WriterDocHome";
 
@@ -1448,16 +1448,16 @@ namespace rmsql.Helper
                     {
                         Directory.CreateDirectory(reserveXmlRoot);
                     }
-                    filename = reserveXmlRoot + "reserve\\";
-                    if (!Directory.Exists(filename))
+                    reserveDir = reserveXmlRoot + "reserve\\";
+                    if (!Directory.Exists(reserveDir))
                     {
-                        Directory.CreateDirectory(filename);
+                        Directory.CreateDirectory(reserveDir);
                     }
 
-                    Logger.Write(log, "New location will save at " + filename + xmlname + "\n");
+                    Logger.Write(log, "New location will save at " + reserveDir + xmlname + "\n");
 
                     // save new xml cut out to new XMLDoc/reserve location
-                    XmlRepository.saveXML(XMLoutput, filename + xmlname);
+                    XmlRepository.saveXML(XMLoutput, reserveDir + xmlname);
 
                     // Delete the vvols from new XML
                     ArrayList baseVVs, vvcopyROs, vvcopyRWs;
@@ -1465,7 +1465,7 @@ namespace rmsql.Helper
                     vvcopyROs = new ArrayList();
                     vvcopyRWs = new ArrayList();
 
-                    if (XmlRepository.getbaseVVsROsRWs(filename + xmlname, ref baseVVs, ref vvcopyROs, ref vvcopyRWs, log) == 0)
+                    if (XmlRepository.getbaseVVsROsRWs(reserveDir + xmlname, ref baseVVs, ref vvcopyROs, ref vvcopyRWs, log) == 0)
                     {
                         // The read-write snapshots listed in the reserved snapshot XML are
                         // removed from storage one by one. The first failure closes SQLObj and
@@ -1488,11 +1488,11 @@ namespace rmsql.Helper
                     // The backup and writer documents are saved under reserve before the originals
                     // on the SQL host are deleted. Mount later copies them back from reserve.
                     backupXml = SQLObj.GetXMLPlain(backupdocHome);
-                    XmlRepository.saveXMLPlain(backupXml, filename + reserveBackupXml, log);
+                    XmlRepository.saveXMLPlain(backupXml, reserveDir + reserveBackupXml, log);
 
                     //Copy the writerDocHome.xml over to xmldoc/reserve/server_writer_ts.xml but not needed for cleanup
                     writerXml = SQLObj.GetXMLPlain(writerdocHome);
-                    XmlRepository.saveXMLPlain(writerXml, filename + reserveWriterDoc, log);
+                    XmlRepository.saveXMLPlain(writerXml, reserveDir + reserveWriterDoc, log);
 
                     Logger.Write(log, "Copying done. creating rmsqlobj");
                     // These deletes run after the reserve copies are written, so the data survives
@@ -1589,11 +1589,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopyRepositoryXml(string virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper();
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper();
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper();
             String xml = virtualserver.ToUpper() + "_RCSQLServerRepository.xml";
 
-            String srcFile = filename + "\\" + xml;
+            String srcFile = srcdir + "\\" + xml;
             String destFile = destdir + "\\" + xml;
 
             SQLObj.verifyDir(destdir);
@@ -1608,11 +1608,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopySnapshotInfoXml(String timestamp, String virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
             String xml = timestamp + "_snapshotinfo.xml";
 
-            String srcFile = filename + "reserve\\" + xml;
+            String srcFile = srcdir + "reserve\\" + xml;
             String destFile = destdir + xml;
 
             SQLObj.verifyDir(destdir);
@@ -1628,11 +1628,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopyBackupXml(String timestamp, String virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
             String xml = virtualserver + "_" + timestamp + ".xml";
 
-            String srcFile = filename + "reserve\\" + xml;
+            String srcFile = srcdir + "reserve\\" + xml;
             String destFile = destdir + xml;
 
             SQLObj.verifyDir(destdir);
@@ -1647,11 +1647,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopyWriterXml(String timestamp, String virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
             String xml = virtualserver.ToUpper() + "_writer_" + timestamp + ".xml";
 
-            String srcFile = filename + "reserve\\" + xml;
+            String srcFile = srcdir + "reserve\\" + xml;
             String destFile = destdir + xml;
 
             SQLObj.verifyDir(destdir);
