@@ -430,19 +430,19 @@ namespace rmsql.Helper
                         // the scan.
                         try
                         {
-                            DBName = (String)(db.Name);
+                            DBName = db.Name;
                             if (DBName == null || DBName == "") throw new ArgumentException("Fail to get database name.");
                             Logger.Write(log, "database name:" + DBName + "\n", (int)Logger.Level.Debug);
                             DBSize = db.Size.ToString();
                             if (DBSize == null || DBSize == "") throw new ArgumentException("Fail to get database size.");
                             Logger.Write(log, "database size:" + DBSize + "\n", (int)Logger.Level.Debug);
-                            DBIsSysObj = (String)(db.IsSystemObject.ToString());
+                            DBIsSysObj = db.IsSystemObject.ToString();
                             if (DBIsSysObj == null || DBIsSysObj == "") throw new ArgumentException("Fail to check if database is a system object.");
                             Logger.Write(log, "database is a system object:" + DBIsSysObj + "\n", (int)Logger.Level.Debug);
-                            DBPrimFilePath = (String)(db.PrimaryFilePath);
+                            DBPrimFilePath = db.PrimaryFilePath;
                             if (DBPrimFilePath == null || DBPrimFilePath == "") throw new ArgumentException("Fail to get database primary file path.");
                             Logger.Write(log, "database primary file path:" + DBPrimFilePath + "\n", (int)Logger.Level.Debug);
-                            DBOwner = (String)(db.Owner);
+                            DBOwner = db.Owner;
                             if (DBOwner == null || DBOwner == "") throw new ArgumentException("Fail to get database owner.");
                             Logger.Write(log, "database owner:" + DBOwner + "\n", (int)Logger.Level.Debug);
                             DBStatus = db.Status.ToString();
