@@ -11,13 +11,9 @@ namespace rmsql
         /// </summary>
         static int Main(string[] args)
         {
-            int retval;
             RmSql rmsql = new RmSql();
 
-                       
-                retval = (int) rmsql.Run(args);
-                      
-            return retval;
+            return (int) rmsql.Run(args);
         }
 
         /// <summary>

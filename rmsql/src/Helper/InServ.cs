@@ -14,10 +14,7 @@ namespace rmsql.Helper
           Logger.Write(RmsShared.log, "InServ Checking...");
           String temps = LocalObj.PipeExecute(" showsys -d ");
           String templs;
-          char[] cArray = new char[2];
-          cArray[0] = ',';
-          cArray[1] = '\n';
-          char[] delimiters = cArray;
+          char[] delimiters = new char[] { ',', '\n' };
           // Output is split on commas and newlines, and the field after the first one containing
           // "Number" is taken as the serial.
           String[] splits = temps.Split(delimiters);

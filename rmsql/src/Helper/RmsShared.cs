@@ -548,8 +548,7 @@ namespace rmsql.Helper
 
                 // If the value is missing, the port defaults to 9932. The same default is used by
                 // checkport.
-                String tmpValue = rk.GetValue("PortNo", 9932).ToString();
-                Port = Int32.Parse(tmpValue);
+                Port = Int32.Parse(rk.GetValue("PortNo", 9932).ToString());
 
                 // Both DataFilePath and logPath will exist, if configured otherwise, not
                 if (DataFilePath.Equals(""))
@@ -578,8 +577,7 @@ namespace rmsql.Helper
         public static String checkversion(String server)
         {
             Logger.Write(log, "<<checkversion>>");
-            string value = (string)Registry.GetValue(@"HKEY_LOCAL_Machine\SOFTWARE\ZENTETRA\VCDBA_SQL", "Version", "");
-            return value;
+            return (string)Registry.GetValue(@"HKEY_LOCAL_Machine\SOFTWARE\ZENTETRA\VCDBA_SQL", "Version", "");
         }
 
         /// <summary>

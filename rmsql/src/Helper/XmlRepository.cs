@@ -326,8 +326,7 @@ namespace rmsql.Helper
                     vcdbaPSlib.Logger.Write(log, e.ToString(), 0);
                     if (e.ToString().Contains("has an invalid token"))
                     {
-                        string tmp = timestamp + " is not found\n";
-                        vcdbaPSlib.Logger.Write(log, tmp, 1);
+                        vcdbaPSlib.Logger.Write(log, timestamp + " is not found\n", 1);
                     }
                     return "False";
                 }
@@ -401,8 +400,7 @@ namespace rmsql.Helper
                         }while(nodeh!=null);
                 
                 }else{
-                    string tmp = "No Virtual Copy found for [" + timestamp + "]\n";
-                    vcdbaPSlib.Logger.Write(log, tmp, 1);
+                    vcdbaPSlib.Logger.Write(log, "No Virtual Copy found for [" + timestamp + "]\n", 1);
                     return "False";
                 }
 
