@@ -548,8 +548,7 @@ namespace rmsql.Helper
 
                 // If the value is missing, the port defaults to 9932. The same default is used by
                 // checkport.
-                String tmpValue = rk.GetValue("PortNo", 9932).ToString();
-                Port = Int32.Parse(tmpValue);
+                Port = Int32.Parse(rk.GetValue("PortNo", 9932).ToString());
 
                 // Both DataFilePath and logPath will exist, if configured otherwise, not
                 if (DataFilePath.Equals(""))
@@ -575,11 +574,10 @@ namespace rmsql.Helper
             }
             return 0;
         }
-        public static String checkverison(String server)
+        public static String checkversion(String server)
         {
             Logger.Write(log, "<<checkversion>>");
-            string value = (string)Registry.GetValue(@"HKEY_LOCAL_Machine\SOFTWARE\ZENTETRA\VCDBA_SQL", "Version", "");
-            return value;
+            return (string)Registry.GetValue(@"HKEY_LOCAL_Machine\SOFTWARE\ZENTETRA\VCDBA_SQL", "Version", "");
         }
 
         /// <summary>
@@ -639,8 +637,8 @@ namespace rmsql.Helper
             String server;
             String repInstance = "";
             String repDatabase = "";
-            String disk = "";
-            int existed = 0;
+            String inFormVersion = "";
+            int mountCount = 0;
 
             // Default RW snapshots limit.  New model is 128 for Inserv 2.x
             // 2.3.1 VV and above is 256.
@@ -650,24 +648,24 @@ namespace rmsql.Helper
 
             Logger.Write(log, "<<Mount>>");
 
-            // existed is filled with the number of copies already mounted, and is checked against
+            // mountCount is filled with the number of copies already mounted, and is checked against
             // the read/write snapshot limit below. An empty result means the copy is known but not
             // mounted anywhere.
-            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref existed);
+            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref mountCount);
 
             if (server.Equals(""))
             {
                 //get InServ support level
-                if (InServ.InserveLevelcheck(SQLObj, ref disk))
+                if (InServ.InserveLevelcheck(SQLObj, ref inFormVersion))
                 {
                     // 2.3.1 InServ supports 256 snapshots max.
-                    if (disk.CompareTo("2.3.1") >= 0)
+                    if (inFormVersion.CompareTo("2.3.1") >= 0)
                         max_rw_snaps = 256;
-                    Logger.Write(log, "InForm Version: " + disk + " RW snapshot limit: " + max_rw_snaps + "\n");
+                    Logger.Write(log, "InForm Version: " + inFormVersion + " RW snapshot limit: " + max_rw_snaps + "\n");
                 }
 
                 // The limit defaults to 128 and stays there when the level check fails.
-                if (existed >= max_rw_snaps)
+                if (mountCount >= max_rw_snaps)
                 {
                     Logger.Write(log, "Can not mount more than " + max_rw_snaps+" Virtual copies on a database\n\nFailed to mount Virtual Copy ["+timestamp+"]\n", 1);
                     return 1;
@@ -778,9 +776,9 @@ namespace rmsql.Helper
             string repInstance = "";
             string repDatabase = "";
 
-            int existed = 0;
+            int mountCount = 0;
 
-            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref existed);
+            server = XmlRepository.MountServer(timestamp, virtualserver, Dns.GetHostName().ToUpper(), ref repInstance, ref repDatabase, log, ref mountCount);
 
             // For a database request, the names in the repository must match before anything is
             // removed. This keeps a timestamp from removing a copy that belongs to a different
@@ -837,7 +835,7 @@ namespace rmsql.Helper
             }
         }// RemoveClean
 
-        public static String GetVCType(String xmlcontent, String server, String timestampp)
+        public static String GetVCType(String xmlcontent, String server, String timestamp)
         {
             Logger.Write(log, "<<GetVCType>>");
             XmlDocument result = new XmlDocument();
@@ -893,7 +891,7 @@ namespace rmsql.Helper
                                                         //look for the matched one and return as
                                                         respondTimestamp = cs.FirstChild.FirstChild.Value;
                                                         Logger.Write(log, "timestamp is :" + respondTimestamp);
-                                                        if (respondTimestamp.Equals(timestampp))
+                                                        if (respondTimestamp.Equals(timestamp))
                                                         {//found a record
                                                             Logger.Write(log, "VC type is found to be: DATABASE");
                                                             docType = "database";
@@ -923,7 +921,7 @@ namespace rmsql.Helper
                                     //look for the matched one and return as
                                     respondTimestamp = cs.FirstChild.FirstChild.Value;
                                     Logger.Write(log, "timestamp is :" + respondTimestamp);
-                                    if (respondTimestamp.Equals(timestampp))
+                                    if (respondTimestamp.Equals(timestamp))
                                     {//found a record
                                         Logger.Write(log, "VC type is found to be: INSTANCE");
                                         docType = "instance";
@@ -939,7 +937,7 @@ namespace rmsql.Helper
             return docType;
         }// GetVCType
 
-        public static String GetNBUType(String xmlcontent, String server, String timestampp)
+        public static String GetNBUType(String xmlcontent, String server, String timestamp)
         {
             Logger.Write(log, "<<GetNBUType>>");
             XmlDocument result = new XmlDocument();
@@ -951,7 +949,7 @@ namespace rmsql.Helper
             XmlNodeList searchNodeList = result.GetElementsByTagName("VCTimestamp");
 
             Logger.Write(log, "Currently we have: " + searchNodeList.Count + " timestamp records");
-            Logger.Write(log, "Timestamp to match: " + timestampp);
+            Logger.Write(log, "Timestamp to match: " + timestamp);
             for (int i = 0; i < searchNodeList.Count; i++)
             {
                 XmlNode sn = searchNodeList.Item(i);
@@ -963,7 +961,7 @@ namespace rmsql.Helper
                 respondTimestamp = sn.FirstChild.Value;
                 Logger.Write(log, "timestamp is " + respondTimestamp);
 
-                if (respondTimestamp.Equals(timestampp))
+                if (respondTimestamp.Equals(timestamp))
                 {//found a record
                     // The grandparent element's name is compared with "instance" and "database" by
                     // the caller, without regard to case.
@@ -1228,13 +1226,13 @@ namespace rmsql.Helper
             uint CurrentVCno = 0;
             int noMount = 0;
             uint result = 0;
-            uint temp = 0;
+            uint dbLimit = 0;
             bool removable = false;
             RmSqlObject rmSQLObj = null;
             string mount = "";
             string repInstance = "";
             string repDatabase = "";
-            int existed = 0;
+            int mountCount = 0;
 
             shouldRemoveVC = false;
 
@@ -1245,16 +1243,16 @@ namespace rmsql.Helper
             Logger.Write(log, "CurrentVCno :" + CurrentVCno + " noVC: " + noVC + " noMount: " + noMount);
 
             CreateRmSqlObject(repositoryServer, ref rmSQLObj);
-            result = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref temp, ref noVC, ref removable);
+            result = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref dbLimit, ref noVC, ref removable);
             if (result != 0)
             {
                 Logger.Write(log, "Failed to read the Virtual Copy policy on server [" + repositoryServer + "]\n", 1);
                 return result;
             }
 
-            // A non-empty database selects the database-level limit in temp. Otherwise the
+            // A non-empty database selects the database-level limit in dbLimit. Otherwise the
             // instance-level limit already in noVC is kept.
-            noVC = (!database.Equals("")) ? temp : noVC;
+            noVC = (!database.Equals("")) ? dbLimit : noVC;
             
             Logger.Write(log, "\nCurrentVCno :" + CurrentVCno + " noVC: " + noVC + " removable " + (removable ? "true" : "false"));
             // Reaching the limit (>=) triggers the policy because this check runs before the new
@@ -1276,7 +1274,7 @@ namespace rmsql.Helper
                 else
                 {
                     //oldest will be removed in the wrapper
-                    mount = XmlRepository.MountServer(oldest, virtualserver, repositoryServer, ref repInstance, ref repDatabase, log, ref existed);
+                    mount = XmlRepository.MountServer(oldest, virtualserver, repositoryServer, ref repInstance, ref repDatabase, log, ref mountCount);
                     // MountServer returns "False" when the timestamp has no record, "" when the
                     // copy exists but is not mounted, and otherwise the name of the host it is
                     // mounted on.
@@ -1314,8 +1312,8 @@ namespace rmsql.Helper
             uint noVC = 0;
             uint CurrentVCno = 0;
             int noMount = 0;
-            uint temp = 0;
-            uint result = 0;
+            uint dbLimit = 0;
+            uint instanceLimit = 0;
             bool removable = false;
             string oldest = "";
             uint ret = 0;
@@ -1323,17 +1321,16 @@ namespace rmsql.Helper
             String localServerName = Dns.GetHostName().ToUpper();
             CreateRmSqlObject(localServerName, ref rmSQLObj);
 
-            ret = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref temp, ref result, ref removable);
+            ret = rmSQLObj.QueryVirtualCopyPolicy(virtualserver, instance, "", ref dbLimit, ref instanceLimit, ref removable);
             if (ret != 0)
             {
                 Logger.Write(log, "Failed to read the Virtual Copy policy on server [" + localServerName + "]\n", 1);
                 return ret;
             }
 
-            // The argument order is the reverse of ApplyPolicy's. The value returned in temp is
-            // the database-level limit and result is the instance-level limit, so an empty
-            // database selects the instance limit.
-            noVC = (database.Equals("")) ? result : temp;
+            // The choice is written the other way round from ApplyPolicy's: an empty database
+            // selects the instance-level limit, any other the database-level one.
+            noVC = (database.Equals("")) ? instanceLimit : dbLimit;
 
             CurrentVCno = (uint)XmlRepository.listsnapshot(virtualserver, instance, database, localServerName, ref oldest, log, ref noMount);
             Logger.Write(log, "CurrentVCno :" + CurrentVCno + " noVC: " + noVC + " noMount: " + noMount);
@@ -1382,7 +1379,7 @@ namespace rmsql.Helper
             string writerdocHome = "";         // this is our writerDocHome location
             string datapath = "";
             string reserveXmlRoot = "";
-            string filename = "";
+            string reserveDir = "";
             string backupdocHomexpath = "//Snapshotinfo/SnapshotSet/BackupDocHome";
             string writerdocHomexpath = "//Snapshotinfo/SnapshotSet/WriterDocHome";
 
@@ -1449,37 +1446,37 @@ namespace rmsql.Helper
                     {
                         Directory.CreateDirectory(reserveXmlRoot);
                     }
-                    filename = reserveXmlRoot + "reserve\\";
-                    if (!Directory.Exists(filename))
+                    reserveDir = reserveXmlRoot + "reserve\\";
+                    if (!Directory.Exists(reserveDir))
                     {
-                        Directory.CreateDirectory(filename);
+                        Directory.CreateDirectory(reserveDir);
                     }
 
-                    Logger.Write(log, "New location will save at " + filename + xmlname + "\n");
+                    Logger.Write(log, "New location will save at " + reserveDir + xmlname + "\n");
 
                     // save new xml cut out to new XMLDoc/reserve location
-                    XmlRepository.saveXML(XMLoutput, filename + xmlname);
+                    XmlRepository.saveXML(XMLoutput, reserveDir + xmlname);
 
                     // Delete the vvols from new XML
-                    ArrayList baseVVs, vvcopyRWs, baseROs;
+                    ArrayList baseVVs, vvcopyROs, vvcopyRWs;
                     baseVVs = new ArrayList();
+                    vvcopyROs = new ArrayList();
                     vvcopyRWs = new ArrayList();
-                    baseROs = new ArrayList();
 
-                    if (XmlRepository.getbaseVVsROsRWs(filename + xmlname, ref baseVVs, ref vvcopyRWs, ref baseROs, log) == 0)
+                    if (XmlRepository.getbaseVVsROsRWs(reserveDir + xmlname, ref baseVVs, ref vvcopyROs, ref vvcopyRWs, log) == 0)
                     {
-                        // The base read-only volumes listed in the reserved snapshot XML are
+                        // The read-write snapshots listed in the reserved snapshot XML are
                         // removed from storage one by one. The first failure closes SQLObj and
                         // returns the storage command's exit code.
-                        for (int i = 0; i < baseROs.Count; i++)
+                        for (int i = 0; i < vvcopyRWs.Count; i++)
                         {
-                            string cmd = "Tpd::rtpd {removevv " + (String)baseROs[i] + "}";
+                            string cmd = "Tpd::rtpd {removevv " + (String)vvcopyRWs[i] + "}";
                             Logger.Write(log, "exec: " + cmd + "\n");
                             Logger.Write(log, SQLObj.PipeExecute(cmd) + "\n");
                             ret = (uint)SQLObj.getexit();
                             if (ret != 0)
                             {
-                                Logger.Write(log, "Error during remove [" + (String)baseROs[i] + "]\n", 1);
+                                Logger.Write(log, "Error during remove [" + (String)vvcopyRWs[i] + "]\n", 1);
                                 SQLObj.close();
                                 return ret;
                             }// non-exist
@@ -1489,11 +1486,11 @@ namespace rmsql.Helper
                     // The backup and writer documents are saved under reserve before the originals
                     // on the SQL host are deleted. Mount later copies them back from reserve.
                     backupXml = SQLObj.GetXMLPlain(backupdocHome);
-                    XmlRepository.saveXMLPlain(backupXml, filename + reserveBackupXml, log);
+                    XmlRepository.saveXMLPlain(backupXml, reserveDir + reserveBackupXml, log);
 
                     //Copy the writerDocHome.xml over to xmldoc/reserve/server_writer_ts.xml but not needed for cleanup
                     writerXml = SQLObj.GetXMLPlain(writerdocHome);
-                    XmlRepository.saveXMLPlain(writerXml, filename + reserveWriterDoc, log);
+                    XmlRepository.saveXMLPlain(writerXml, reserveDir + reserveWriterDoc, log);
 
                     Logger.Write(log, "Copying done. creating rmsqlobj");
                     // These deletes run after the reserve copies are written, so the data survives
@@ -1590,11 +1587,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopyRepositoryXml(string virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper();
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper();
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper();
             String xml = virtualserver.ToUpper() + "_RCSQLServerRepository.xml";
 
-            String srcFile = filename + "\\" + xml;
+            String srcFile = srcdir + "\\" + xml;
             String destFile = destdir + "\\" + xml;
 
             SQLObj.verifyDir(destdir);
@@ -1609,11 +1606,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopySnapshotInfoXml(String timestamp, String virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
             String xml = timestamp + "_snapshotinfo.xml";
 
-            String srcFile = filename + "reserve\\" + xml;
+            String srcFile = srcdir + "reserve\\" + xml;
             String destFile = destdir + xml;
 
             SQLObj.verifyDir(destdir);
@@ -1629,11 +1626,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopyBackupXml(String timestamp, String virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
             String xml = virtualserver + "_" + timestamp + ".xml";
 
-            String srcFile = filename + "reserve\\" + xml;
+            String srcFile = srcdir + "reserve\\" + xml;
             String destFile = destdir + xml;
 
             SQLObj.verifyDir(destdir);
@@ -1648,11 +1645,11 @@ namespace rmsql.Helper
         /// <param name="sqlhost"></param>
         public static uint CopyWriterXml(String timestamp, String virtualserver, SQLObject SQLObj)
         {
-            String filename = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
+            String srcdir = RmsShared.DataFilePath + virtualserver.ToUpper() + "\\XMLDoc\\";
             String destdir = SQLObj.getDataPath() + virtualserver.ToUpper() + "\\XMLDoc\\";
             String xml = virtualserver.ToUpper() + "_writer_" + timestamp + ".xml";
 
-            String srcFile = filename + "reserve\\" + xml;
+            String srcFile = srcdir + "reserve\\" + xml;
             String destFile = destdir + xml;
 
             SQLObj.verifyDir(destdir);
