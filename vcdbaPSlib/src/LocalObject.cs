@@ -38,8 +38,8 @@ namespace vcdbaPSlib
             sysdrive = System.Environment.GetEnvironmentVariable("SystemDrive"); ;
             Console.WriteLine(string.IsNullOrEmpty(sysdrive) ? "doesn't exist" : sysdrive);
             string OurKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL";
-            string InstallPath = (string)Microsoft.Win32.Registry.GetValue(OurKey, "LogFilePath", null);
-            remotelog = InstallPath + "rmsql_remote.log";
+            string LogFilePath = (string)Microsoft.Win32.Registry.GetValue(OurKey, "LogFilePath", null);
+            remotelog = LogFilePath + "rmsql_remote.log";
             localrcwrapper.ReloadRCGroupInformation();
             Logger.Write("New Log: "+remotelog);
         }

@@ -32,8 +32,8 @@ namespace vcdbaPSlib
         //public as it's called elsewhere
         public static bool Write(string logEntry)
         {
-            string InstallPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "LogFilePath", null);
-            string logFile = InstallPath + "RMSQLAgent.log";
+            string LogFilePath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL", "LogFilePath", null);
+            string logFile = LogFilePath + "RMSQLAgent.log";
             return Write(logFile, logEntry, 0);
         }
         //LogFile path specified, no level

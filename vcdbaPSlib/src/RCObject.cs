@@ -42,8 +42,8 @@ namespace vcdbaPSlib
             sysdrive = System.Environment.GetEnvironmentVariable("SystemDrive"); ;
             Console.WriteLine(string.IsNullOrEmpty(sysdrive) ? "doesn't exist" : sysdrive);
             string OurKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL";
-            string InstallPath = (string)Registry.GetValue(OurKey, "LogFilePath", null);
-            remotelog = InstallPath + "rmsql_remote.log";
+            string LogFilePath = (string)Registry.GetValue(OurKey, "LogFilePath", null);
+            remotelog = LogFilePath + "rmsql_remote.log";
             Logger.Write("New Log: " + remotelog);
         }
 
