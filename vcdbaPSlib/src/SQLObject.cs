@@ -147,9 +147,9 @@ namespace vcdbaPSlib
 
             StringBuilder szStdOut = new StringBuilder();
             StringBuilder szStdErr = new StringBuilder();
-            int useprivileges=0;
+            int standardErrSize=0;
 
-            exitcode = vcdbautil.ExecCmd2(0,command, szStdOut, szStdErr, "", "", ref useprivileges);
+            exitcode = vcdbautil.ExecCmd2(0,command, szStdOut, szStdErr, "", "", ref standardErrSize);
 
             if (exitcode != 0)
                 Logger.Write(remotelog, "PipeExecute: [ERR] " + szStdErr);
