@@ -374,9 +374,9 @@ namespace vcdbaPSlib
             if (File.Exists(filename))
             {
                 string sTmpXMLContent;
-                StreamReader sw = new StreamReader(filename);
-                sTmpXMLContent = sw.ReadToEnd();
-                sw.Close();
+                StreamReader sr = new StreamReader(filename);
+                sTmpXMLContent = sr.ReadToEnd();
+                sr.Close();
                 return sTmpXMLContent;
             }
             else
