@@ -268,10 +268,10 @@ namespace vcdbaPSlib
             Logger.Write(remotelog, "Checking SQL installation", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\MSSQLServer\\MSSQLServer";
             string RegName = "DefaultDomain";
-            String DataPath = (String)Registry.GetValue(RegKeyPath, RegName, null);
+            String DefaultDomain = (String)Registry.GetValue(RegKeyPath, RegName, null);
 
             // if it is null, it mean it was not found.
-            if (DataPath == null)
+            if (DefaultDomain == null)
                 return false;
             else
                 return true;
