@@ -236,14 +236,14 @@ namespace vcdbaPSlib
             return status;
         }
 
-        public uint Repository(string serverName, string instanceName, string databaseName, string alterLocation, bool retainOrignal)
+        public uint Repository(string serverName, string instanceName, string databaseName, string alterLocation, bool retainOriginal)
         {
             Logger.Write(_rmSqlLogFilePath, "Repository for server: " + serverName + " instance: " + instanceName + " database: " + databaseName);
 
             uint status;
             using (RM.Sql.RmSqlOpsNet RmSqlOps = new RM.Sql.RmSqlOpsNet(serverName, instanceName, databaseName))
             {
-                status = RmSqlOps.Repository(alterLocation, retainOrignal);
+                status = RmSqlOps.Repository(alterLocation, retainOriginal);
             }
 
             Logger.Write(_rmSqlLogFilePath, "Repository returned " + status);
@@ -272,17 +272,17 @@ namespace vcdbaPSlib
         }
 
         /// <summary>
-        /// The signature matches Repository. Both forward alterLocation and retainOrignal as they
+        /// The signature matches Repository. Both forward alterLocation and retainOriginal as they
         /// are, each to its own RmSqlOpsNet operation.
         /// </summary>
-        public uint MoveRepository(string serverName, string instanceName, string databaseName, string alterLocation, bool retainOrignal)
+        public uint MoveRepository(string serverName, string instanceName, string databaseName, string alterLocation, bool retainOriginal)
         {
             Logger.Write(_rmSqlLogFilePath, "MoveRepository for server: " + serverName + " instance: " + instanceName + " database: " + databaseName);
 
             uint status;
             using (RM.Sql.RmSqlOpsNet RmSqlOps = new RM.Sql.RmSqlOpsNet(serverName, instanceName, databaseName))
             {
-                status = RmSqlOps.MoveRepository(alterLocation, retainOrignal);
+                status = RmSqlOps.MoveRepository(alterLocation, retainOriginal);
             }
 
 
