@@ -310,11 +310,11 @@ namespace vcdbaPSlib
                 //2.retrieve vv create time by using 'showvv -d <vvname>'
                 for (int i = 0; i < sourcevvlist.Count; i++)
                 {
-                    string nexlist = "";
+                    string showvvCmd = "";
                     string command = "";
 
-                    nexlist = "showvv -d " + (String)sourcevvlist[i];
-                    command = Execute("cli.exe", nexlist);
+                    showvvCmd = "showvv -d " + (String)sourcevvlist[i];
+                    command = Execute("cli.exe", showvvCmd);
                     result1 = command.Split(new char[] { ',', ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
                    
