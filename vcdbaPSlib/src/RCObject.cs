@@ -327,7 +327,7 @@ namespace vcdbaPSlib
                         }
                     }
                     //vvname
-                    command = (String)result1[11] + "_ro_" + timestamp + "_rc";
+                    command = result1[11] + "_ro_" + timestamp + "_rc";
                     Logger.Write(remotelog, command);
                     newvvnamelist.Add(command);
                 }
