@@ -170,8 +170,7 @@ namespace vcdbaPSlib
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager data path", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            string Version = (String)Registry.GetValue(RegKeyPath, "Version", null);
-            return Version;
+            return (String)Registry.GetValue(RegKeyPath, "Version", null);
         }
 
         public string getDataPath()
@@ -243,16 +242,14 @@ namespace vcdbaPSlib
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager installation path", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            String InstallPath = (String)Registry.GetValue(RegKeyPath, "InstallPath", null);
-            return InstallPath;
+            return (String)Registry.GetValue(RegKeyPath, "InstallPath", null);
         }
 
         public string getPrvDataPath()
         {
             Logger.Write(remotelog, "Retrieving the Provider installation path", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\HWPRV";
-            String PrvPath = (String)Registry.GetValue(RegKeyPath, "InstallDir", null);
-            return PrvPath;
+            return (String)Registry.GetValue(RegKeyPath, "InstallDir", null);
         }
 
         public string isNBUinstalled()
