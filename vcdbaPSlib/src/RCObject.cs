@@ -42,8 +42,8 @@ namespace vcdbaPSlib
             sysdrive = System.Environment.GetEnvironmentVariable("SystemDrive"); ;
             Console.WriteLine(string.IsNullOrEmpty(sysdrive) ? "doesn't exist" : sysdrive);
             string OurKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\ZENTETRA\VCDBA_SQL";
-            string InstallPath = (string)Registry.GetValue(OurKey, "LogFilePath", null);
-            remotelog = InstallPath + "rmsql_remote.log";
+            string LogFilePath = (string)Registry.GetValue(OurKey, "LogFilePath", null);
+            remotelog = LogFilePath + "rmsql_remote.log";
             Logger.Write("New Log: " + remotelog);
         }
 
@@ -310,11 +310,11 @@ namespace vcdbaPSlib
                 //2.retrieve vv create time by using 'showvv -d <vvname>'
                 for (int i = 0; i < sourcevvlist.Count; i++)
                 {
-                    string nexlist = "";
+                    string showvvCmd = "";
                     string command = "";
 
-                    nexlist = "showvv -d " + (String)sourcevvlist[i];
-                    command = Execute("cli.exe", nexlist);
+                    showvvCmd = "showvv -d " + (String)sourcevvlist[i];
+                    command = Execute("cli.exe", showvvCmd);
                     result1 = command.Split(new char[] { ',', ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
                    
@@ -327,7 +327,7 @@ namespace vcdbaPSlib
                         }
                     }
                     //vvname
-                    command = (String)result1[11] + "_ro_" + timestamp + "_rc";
+                    command = result1[11] + "_ro_" + timestamp + "_rc";
                     Logger.Write(remotelog, command);
                     newvvnamelist.Add(command);
                 }

@@ -147,9 +147,9 @@ namespace vcdbaPSlib
 
             StringBuilder szStdOut = new StringBuilder();
             StringBuilder szStdErr = new StringBuilder();
-            int useprivileges=0;
+            int standardErrSize=0;
 
-            exitcode = vcdbautil.ExecCmd2(0,command, szStdOut, szStdErr, "", "", ref useprivileges);
+            exitcode = vcdbautil.ExecCmd2(0,command, szStdOut, szStdErr, "", "", ref standardErrSize);
 
             if (exitcode != 0)
                 Logger.Write(remotelog, "PipeExecute: [ERR] " + szStdErr);
@@ -170,8 +170,7 @@ namespace vcdbaPSlib
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager data path", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            string Version = (String)Registry.GetValue(RegKeyPath, "Version", null);
-            return Version;
+            return (String)Registry.GetValue(RegKeyPath, "Version", null);
         }
 
         public string getDataPath()
@@ -243,16 +242,14 @@ namespace vcdbaPSlib
         {
             Logger.Write(remotelog, "Retrieving the SQL Recovery Manager installation path", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\VCDBA_SQL";
-            String InstallPath = (String)Registry.GetValue(RegKeyPath, "InstallPath", null);
-            return InstallPath;
+            return (String)Registry.GetValue(RegKeyPath, "InstallPath", null);
         }
 
         public string getPrvDataPath()
         {
             Logger.Write(remotelog, "Retrieving the Provider installation path", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\ZENTETRA\\HWPRV";
-            String PrvPath = (String)Registry.GetValue(RegKeyPath, "InstallDir", null);
-            return PrvPath;
+            return (String)Registry.GetValue(RegKeyPath, "InstallDir", null);
         }
 
         public string isNBUinstalled()
@@ -268,10 +265,10 @@ namespace vcdbaPSlib
             Logger.Write(remotelog, "Checking SQL installation", 0);
             string RegKeyPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\MSSQLServer\\MSSQLServer";
             string RegName = "DefaultDomain";
-            String DataPath = (String)Registry.GetValue(RegKeyPath, RegName, null);
+            String DefaultDomain = (String)Registry.GetValue(RegKeyPath, RegName, null);
 
             // if it is null, it mean it was not found.
-            if (DataPath == null)
+            if (DefaultDomain == null)
                 return false;
             else
                 return true;
@@ -374,9 +371,9 @@ namespace vcdbaPSlib
             if (File.Exists(filename))
             {
                 string sTmpXMLContent;
-                StreamReader sw = new StreamReader(filename);
-                sTmpXMLContent = sw.ReadToEnd();
-                sw.Close();
+                StreamReader sr = new StreamReader(filename);
+                sTmpXMLContent = sr.ReadToEnd();
+                sr.Close();
                 return sTmpXMLContent;
             }
             else
