@@ -87,7 +87,7 @@ namespace rmsql.Commands
             VcdbaUtils.VcdbaUtilsWrapper vcdbautilwrap = new VcdbaUtils.VcdbaUtilsWrapper();
             bool mountResult = false;
             // The SQL Server security check is skipped for mount, unlike create.
-            bool securityCheck = false;
+            bool securitycheck = false;
 
             ret = RmsShared.ValidateServer(virtualserver);
             if (ret != 0)
@@ -106,7 +106,7 @@ namespace rmsql.Commands
             
             RmsShared.CreateSQLObject(targetserver, ref sqlobj_Target);
 
-            if (!RmsShared.PreRunCheck(local, targetserver, virtualserver, instance, database, securityCheck) ||
+            if (!RmsShared.PreRunCheck(local, targetserver, virtualserver, instance, database, securitycheck) ||
                 !Helper.InServ.Inservecheck(sqlobj_Target, local))
             {
                 return (uint)ReturnCode.ERR_RC;

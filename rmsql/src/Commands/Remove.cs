@@ -62,7 +62,7 @@ namespace rmsql.Commands
             LocalObject localObj = null;
 			SQLObject SQLObj = null;
 
-			bool securityCheck = false;
+			bool securitycheck = false;
 			
 			// Both objects are created before the pre-run and service checks, which need them.
 			RmsShared.CreateLocalObject( ref localObj);
@@ -70,7 +70,7 @@ namespace rmsql.Commands
 			RmsShared.CreateSQLObject(targetserver, ref SQLObj);
 			
 			// The SQL Server security check is switched off here.
-			if( !RmsShared.PreRunCheck( localObj, targetserver, virtualserver, instance, database, securityCheck ) )
+			if( !RmsShared.PreRunCheck( localObj, targetserver, virtualserver, instance, database, securitycheck ) )
 			{
 				return 1;
 			}

@@ -122,7 +122,7 @@ namespace rmsql.Commands
            
 
 
-            bool bCheckDBExistFlag = false;
+            bool securitycheck = false;
             LocalObject localObj = null;
             RmSqlObject rmsqlObjRemote = null;
             RmSqlObject rmsqlObjLocal = null;
@@ -174,11 +174,11 @@ namespace rmsql.Commands
 
             //Check if InService flag needs to be set
             if (!snaprestore && !database.Equals("") && nbubkupserver.Equals(""))
-                bCheckDBExistFlag = true;
+                securitycheck = true;
 
 
-            // bCheckDBExistFlag is set only for a database-level file copy restore.
-            if (!RmsShared.PreRunCheck(localObj, targetserver, virtualserver, instance, database, bCheckDBExistFlag) ||
+            // securitycheck is set only for a database-level file copy restore.
+            if (!RmsShared.PreRunCheck(localObj, targetserver, virtualserver, instance, database, securitycheck) ||
                 !InServ.Inservecheck(SQLObj, localObj))
             {
                 SQLObj.close();

@@ -54,7 +54,7 @@ namespace rmsql.Commands
             string virtserv = "";
             int mountCount = 0;
             string copyDatabase = "";
-            bool securityCheck = false;
+            bool securitycheck = false;
 
             retValue = RmsShared.ValidateServer(virtualserver);
             if (retValue != RmcliRetVal.SUCCESS)
@@ -87,7 +87,7 @@ namespace rmsql.Commands
 
             // Stops before unmount if the pre-run check fails or the local and remote arrays
             // report different serial numbers.
-            if (!RmsShared.PreRunCheck(LocalObj, virtserv, virtualserver, instance, database, securityCheck) ||
+            if (!RmsShared.PreRunCheck(LocalObj, virtserv, virtualserver, instance, database, securitycheck) ||
                 !InServ.Inservecheck(SQLObj, LocalObj))
             {
                 return RmcliRetVal.FAILURE;
