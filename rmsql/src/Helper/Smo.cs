@@ -496,9 +496,9 @@ namespace rmsql.Helper
         // Create XML node element
         public static XmlElement CreateInfoNode(string log, XmlDocument SQLXML, string NodeName, string NodeValue)
         {
-            XmlText NeueUeberschrift = SQLXML.CreateTextNode(NodeValue);
+            XmlText TextNode = SQLXML.CreateTextNode(NodeValue);
             XmlElement XMLHeader = SQLXML.CreateElement(NodeName);
-            XMLHeader.AppendChild(NeueUeberschrift);
+            XMLHeader.AppendChild(TextNode);
             return XMLHeader;
         }
 

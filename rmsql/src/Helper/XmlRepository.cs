@@ -295,14 +295,14 @@ namespace rmsql.Helper
 
             if (SQLObj.FileExist(repositoryFile))
             {
-                string curro = "";
-                string curru = "";
+                string currentSid = "";
+                string currentUser = "";
                 bool skipchecking = false;
 
-                SQLObj.GetLoggedOnUser(ref curru, ref curro);
+                SQLObj.GetLoggedOnUser(ref currentUser, ref currentSid);
 
                 // A LocalSystem caller skips the ownership check.
-                if (curru.Equals("NT AUTHORITY\\SYSTEM"))
+                if (currentUser.Equals("NT AUTHORITY\\SYSTEM"))
                 {
                         skipchecking = true;
                 }
@@ -359,11 +359,11 @@ namespace rmsql.Helper
                             string curr = node.FirstChild.Value;
                         	// Ownership is compared without regard to case. The loop stops at the
                         	// first Ownership element, so an Exposure after it is not read.
-                        	if ((String.Compare(curr, curro, true) != 0))
+                        	if ((String.Compare(curr, currentSid, true) != 0))
                         	{
                                 	vcdbaPSlib.Logger.Write(log, "This Virtual Copy is not owned by you ", 1);
                                 	vcdbaPSlib.Logger.Write(log, "Record [" + curr + "]", 0);
-                                	vcdbaPSlib.Logger.Write(log, "Current [" + curro + "]", 0);
+                                	vcdbaPSlib.Logger.Write(log, "Current [" + currentSid + "]", 0);
                                 	return "Not Authorized";
                         	}
                         	vcdbaPSlib.Logger.Write(log, "This Virtual Copy is owned by you ", 0);
