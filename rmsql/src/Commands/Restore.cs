@@ -172,7 +172,7 @@ namespace rmsql.Commands
             }
 
 
-            //Check if InService flag needs to be set
+            // Whether PreRunCheck runs the SQL Server security check
             if (!snaprestore && !database.Equals("") && nbubkupserver.Equals(""))
                 securitycheck = true;
 
